@@ -324,6 +324,7 @@ public partial class ZNet : MonoBehaviour
         if (wasReady)
         {
             Console.WriteLine("[Info   :ZNet] Peer " + peer.m_playerName + " (" + peer.m_uid + ") disconnected");
+            if (m_isServer) ZDOMan.instance?.ForgetPeerObjects(peer.m_uid);
             PeerDisconnected?.Invoke(peer);
         }
     }
