@@ -744,7 +744,7 @@ namespace Norvetec.Guilds
             }
         }
 
-        internal static void ReplyResult(StablePlayerId to, string messageType, bool ok, string reason, string extra)
+        internal static void ReplyResult(StablePlayerId to, string messageType, bool ok, string reason = null, string next = null)
         {
             MessageEnvelope reply = new MessageEnvelope
             {
@@ -753,7 +753,7 @@ namespace Norvetec.Guilds
                 MessageType = messageType,
                 SenderId = to,
                 SequenceNumber = 0,
-                PayloadBytes = EncodeSimpleResult(ok, reason, extra),
+                PayloadBytes = EncodeSimpleResult(ok, reason, next),
             };
             long peer = FindPeerForPlayer(to);
             // A zero peer uid would make the send target nobody in particular, so the reply is
@@ -886,7 +886,7 @@ namespace Norvetec.Guilds
             }
         }
 
-        internal static void SendToServer(string messageType, byte[] payload, string pendingMessage)
+        internal static void SendToServer(string messageType, byte[] payload, string pendingMessage = null)
         {
             StablePlayerId localId = ResolveLocalIdentity();
             if (!localId.IsValid)

@@ -185,7 +185,7 @@ public static partial class GuildService
                     {
                         // Only the first Hall location at the position counts; other location
                         // types are ignored.
-                        if (loc == null || loc.Type != Norvetec.Core.Locations.LocationType.Hall) continue;
+                        if (loc == null || loc.Type != Norvetec.Core.Locations.LocationType.GuildHall) continue;
                         inside = loc.LocationId;
                         break;
                     }

@@ -276,7 +276,7 @@ namespace Norvetec.Guilds
             NorvetecCore.Players.SetGuild(actor, guild.GuildId);
             NorvetecCore.Events.Publish(new PlayerJoinedGuildEvent("Guilds", guild.GuildId, actor));
             BroadcastTagSync();
-            PublishRosterSync(guild, includeHistory: false);
+            PublishRosterSync(guild);
             ReplyResult(actor, resultKind, true, multiWarn, next: guild.Tag);
         }
 
@@ -329,7 +329,7 @@ namespace Norvetec.Guilds
             NorvetecCore.Events.Publish(new PlayerLeftGuildEvent("Guilds", guild.GuildId, actor,
                                                                   wasKicked: false));
             BroadcastTagSync();
-            PublishRosterSync(guild, includeHistory: false);
+            PublishRosterSync(guild);
             ReplyResult(actor, "LeaveGuildResult", true);
         }
 
@@ -395,7 +395,7 @@ namespace Norvetec.Guilds
             NorvetecCore.Events.Publish(new PlayerLeftGuildEvent("Guilds", guild.GuildId, targetId,
                                                                   wasKicked: true));
             BroadcastTagSync();
-            PublishRosterSync(guild, includeHistory: false);
+            PublishRosterSync(guild);
             // The notice and HUD message go to the kicked player only after the save has
             // succeeded, so they are never told of a kick that did not persist.
             PushNotice(targetId, "GuildKickNotice",
@@ -484,7 +484,7 @@ namespace Norvetec.Guilds
             NorvetecCore.Events.Publish(new PlayerLeftGuildEvent("Guilds", guild.GuildId, evt.PlayerId,
                                                                   wasKicked: true));
             BroadcastTagSync();
-            PublishRosterSync(guild, includeHistory: false);
+            PublishRosterSync(guild);
         }
 
         // --------------------------------------------------------------
