@@ -621,6 +621,7 @@ namespace Norvetec.Balance
         private static readonly string[] EarlyMetalPortalItems = new string[]
         {
             "CopperOre", "TinOre", "IronOre",
+            "Copper", "Tin",
             "IronScrap", "Bronze", "Iron",
         };
 

@@ -124,6 +124,7 @@ public partial class ZDOMan
     {
         instance = this;
         ZNet.PeerConnected += OnPeerConnected;
+        ZNet.PeerDisconnected += peer => m_peers.Remove(peer);
     }
 
     public ZDO GetZDO(ZDOID id) { return id.IsNone() ? null : (m_objectsByID.TryGetValue(id, out var z) ? z : null); }
@@ -170,6 +171,7 @@ public partial class ZDOMan
 
     private void OnPeerConnected(ZNetPeer peer)
     {
+        m_peers.Add(peer);
         peer.m_rpc.Register("ZDOData", (rpc, pkg) => RPC_ZDOData(peer, pkg.ReadPackage()));
         if (ZNet.instance.IsServer()) SendZDOs(peer, m_objectsByID.Values.ToList(), new List<ZDOID>());
     }
@@ -177,16 +179,19 @@ public partial class ZDOMan
     /// <summary>Sends changed and destroyed ZDOs: the server to every client, a client to the server.</summary>
     public void Update()
     {
+        UpdateStats();
         if (ZNet.instance == null || (m_dirty.Count == 0 && m_destroySendList.Count == 0)) return;
         var changed = m_dirty.ToList();
         var destroyed = m_destroySendList.ToList();
         m_dirty.Clear();
         m_destroySendList.Clear();
         foreach (var peer in ZNet.instance.GetConnectedPeers()) SendZDOs(peer, changed, destroyed);
+        m_nextSendPeer = m_peers.Count > 0 ? (m_nextSendPeer + 1) % m_peers.Count : 0;
     }
 
     private static void SendZDOs(ZNetPeer peer, List<ZDO> changed, List<ZDOID> destroyed)
     {
+        instance.m_zdosSent += changed.Count;
         var pkg = new ZPackage();
         pkg.Write(changed.Count);
         foreach (var z in changed) z.Serialize(pkg);
@@ -199,6 +204,7 @@ public partial class ZDOMan
     {
         bool server = ZNet.instance.IsServer();
         int n = pkg.ReadInt();
+        m_zdosRecv += n;
         var changed = new List<ZDO>();
         for (int i = 0; i < n; i++)
         {
