@@ -165,8 +165,8 @@ namespace Norvetec.Core
                     "(Access's link flow needs zero client changes). Presence, not " +
                     "attestation: a modified client can fake the answer. Default off - " +
                     "enable deliberately.");
-                // The "Minimum 1" rule is not enforced here; a value of 0 or less makes
-                // ModCheckPolicy never warn or kick.
+                // The "Minimum 1" rule is not enforced here; ModCheckService clamps the grace to
+                // at least 60 seconds, so 0 or less still warns and kicks after one minute.
                 ModCheckGraceMinutes = Config.Bind(Category, "ModCheckGraceMinutes", 10,
                     "Minutes from link (or first sighting linked) before an unverified " +
                     "client is kicked. Warning event at half grace. Minimum 1.");
