@@ -119,7 +119,7 @@ namespace Norvetec.Economy
             catch (Exception) { return default(StablePlayerId); }
         }
 
-        internal static void SendToServer(string messageType, byte[] payload, string pendingMessage)
+        internal static void SendToServer(string messageType, byte[] payload, string pendingMessage = null)
         {
             StablePlayerId sender = ResolveLocalIdentity();
             if (!sender.IsValid)
@@ -144,7 +144,7 @@ namespace Norvetec.Economy
             if (!string.IsNullOrEmpty(pendingMessage)) Print(pendingMessage);
         }
 
-        internal static void ReplyResult(StablePlayerId to, string messageType, bool ok, string reason, string extra)
+        internal static void ReplyResult(StablePlayerId to, string messageType, bool ok, string reason, string extra = null)
         {
             MessageEnvelope envelope = new MessageEnvelope
             {

@@ -359,7 +359,7 @@ namespace Norvetec.Economy
 
         private static IEnumerable<IRegisteredLocation> MyProperties(StablePlayerId owner)
         {
-            return Norvetec.Core.NorvetecCore.Locations.GetByType(LocationType.Property).Where(l => l.OwnerPlayerId == owner);
+            return Norvetec.Core.NorvetecCore.Locations.GetByType(LocationType.RentalProperty).Where(l => l.OwnerPlayerId == owner);
         }
 
         private static bool TryFindOwnedProperty(StablePlayerId owner, string input, out IRegisteredLocation loc, out bool ambiguous)
@@ -727,7 +727,7 @@ namespace Norvetec.Economy
             IRegisteredLocation location;
             try
             {
-                location = Norvetec.Core.NorvetecCore.Locations.Register(LocationType.Property, actor, null, center, radius, false);
+                location = Norvetec.Core.NorvetecCore.Locations.Register(LocationType.RentalProperty, actor, null, center, radius, false);
             }
             catch (Exception ex)
             {

@@ -279,7 +279,7 @@ namespace Norvetec.Economy
             {
                 // When multiple guilds own locations at the exact point, the first match wins.
                 var containing = NorvetecCore.Locations.GetAt(position)
-                    .FirstOrDefault(l => l.Type == LocationType.GuildCampus && !string.IsNullOrEmpty(l.OwnerGuildId));
+                    .FirstOrDefault(l => l.Type == LocationType.GuildHall && !string.IsNullOrEmpty(l.OwnerGuildId));
                 if (containing != null)
                 {
                     ownerKind = "Guild";

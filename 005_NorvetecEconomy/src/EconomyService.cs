@@ -53,8 +53,6 @@ namespace Norvetec.Economy
         /// <summary>True once the game has been queried for landlord-piece names, so a missing prefab is not re-scanned on every removal.</summary>
         private static bool _landlordPiecePrefabNamesResolveAttempted;
 
-        internal static ManualLogSource Log { get; }
-
         internal static void RegisterContractHandlers()
         {
             // Each request handler is paired with a "...Result" handler, because dispatch returns

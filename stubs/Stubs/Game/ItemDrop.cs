@@ -43,3 +43,22 @@ public partial class Attack
 {
     public float m_attackStamina;
 }
+
+// The item's name and stack (inventories count and stack items by these), and the piece table of a building tool.
+// ItemData and SharedData are serialized data, so a copied prefab gets its own.
+public partial class ItemDrop
+{
+    [System.Serializable]
+    public partial class ItemData
+    {
+        public int m_stack = 1;
+
+        [System.Serializable]
+        public partial class SharedData
+        {
+            public string m_name = string.Empty;
+            public int m_maxStackSize = 1;
+            public PieceTable m_buildPieces;
+        }
+    }
+}

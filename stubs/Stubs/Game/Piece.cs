@@ -10,3 +10,14 @@ public partial class Piece
         public int m_amountPerLevel;
     }
 }
+
+// The piece's build-menu text and category, and whether it may be placed on rock and is enabled.
+public partial class Piece
+{
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+
+    public string m_description = string.Empty;
+    public bool m_canRockJade;
+    public PieceCategory m_category;
+    public bool m_enabled = true;
+}
