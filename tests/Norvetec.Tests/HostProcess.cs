@@ -21,7 +21,7 @@ namespace Norvetec.Tests
         public string Root { get; }
         public int Port { get; }
 
-        private HostProcess(string root, int port, string[] args)
+        private HostProcess(string root, int port, string[] args, string dll = "NorvetecHost.dll")
         {
             Root = root;
             Port = port;
@@ -30,7 +30,7 @@ namespace Norvetec.Tests
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory,
             };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "NorvetecHost.dll"));
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
             foreach (var a in args) psi.ArgumentList.Add(a);
             _process = Process.Start(psi);
             _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
@@ -77,12 +77,27 @@ namespace Norvetec.Tests
 
         public HostProcess Client(string name, string platformId, string root = null, params string[] extra)
         {
+            var c = Joining(name, platformId, root, extra);
+            c.WaitFor("Envelope transport registered");
+            return c;
+        }
+
+        /// <summary>A client started without waiting for its join to finish (the server may refuse it).</summary>
+        public HostProcess Joining(string name, string platformId, string root = null, params string[] extra)
+        {
             root = root ?? NewRoot(name);
             var args = new List<string> { "client", "--root", root, "--port", Port.ToString(), "--name", name, "--id", platformId };
             args.AddRange(extra);
-            var c = new HostProcess(root, Port, args.ToArray());
-            c.WaitFor("Envelope transport registered");
-            return c;
+            return new HostProcess(root, Port, args.ToArray());
+        }
+
+        /// <summary>The Hugin stand-in (the Discord side) on a free port; its console takes the Discord lines.</summary>
+        public static HostProcess Hugin(string secret)
+        {
+            int port = FreePort();
+            var p = new HostProcess(null, port, new[] { "--port", port.ToString(), "--secret", secret }, "NorvetecHugin.dll");
+            p.WaitFor("Listening on");
+            return p;
         }
 
         public void Send(string line)
