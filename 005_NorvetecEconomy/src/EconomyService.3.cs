@@ -233,6 +233,13 @@ namespace Norvetec.Economy
                 return;
             }
 
+            // A refusal comes in ReplyResult's layout, led by ok=false; a history reply leads with a non-empty name.
+            if (TryReadSimpleResult(envelope.PayloadBytes, out bool ok, out string refusal, out _) && !ok)
+            {
+                PrintError(refusal);
+                return;
+            }
+
             try
             {
                 var reader = new ZPackage(envelope.PayloadBytes ?? new byte[0]);
