@@ -358,7 +358,7 @@ public partial class ZNetScene : MonoBehaviour
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         GameContent.BuildAll();
