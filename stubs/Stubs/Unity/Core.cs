@@ -242,16 +242,33 @@ namespace UnityEngine
             copy.transform.rotation = go.transform.rotation;
             copy.SetActive(go.activeSelf);
             var clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+            // As in Unity, a copy made under an inactive parent does not wake until it is active.
+            if (parent != null) copy.transform.SetParent(parent);
+            bool wake = copy.activeInHierarchy;
             foreach (var c in go.components.Skip(1))
             {
                 var cc = (Component)clone.Invoke(c, null);
+                CopySerializedData(cc, clone);
                 cc.attach(copy);
                 copy.components.Add(cc);
-                if (cc is MonoBehaviour mb) { mb.started = false; Call(mb, "Awake"); }
+                if (cc is MonoBehaviour mb) { mb.started = false; if (wake) Call(mb, "Awake"); }
             }
-            if (parent != null) copy.transform.SetParent(parent);
             foreach (var child in go.transform.children.ToList()) CloneObject(child.gameObject, copy.transform);
             return copy;
+        }
+
+        /// <summary>Unity copies a component's serialized data by value: fields holding the game's [Serializable] classes.</summary>
+        private static void CopySerializedData(object obj, MethodInfo clone)
+        {
+            for (var t = obj.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!f.FieldType.IsClass || !f.FieldType.IsDefined(typeof(SerializableAttribute), false)
+                        || f.FieldType.Assembly != typeof(Engine).Assembly || f.GetValue(obj) == null) continue;
+                    var value = clone.Invoke(f.GetValue(obj), null);
+                    CopySerializedData(value, clone);
+                    f.SetValue(obj, value);
+                }
         }
 
         internal static void Schedule(MonoBehaviour target, string method, float delay, float repeat)
