@@ -667,7 +667,7 @@ namespace Norvetec.Protection
 
         /// <summary>
         /// Each owner is resolved once per call however many pieces they have. Guild keys use the
-        /// matching static hall's group activity, rental keys their location's activity, and others
+        /// matching guild hall's group activity, rental keys their location's activity, and others
         /// the player record's last seen time.
         /// </summary>
         private static Dictionary<string, DateTime> BuildLastSeenMap(List<PieceObservation> observations)
@@ -687,7 +687,7 @@ namespace Norvetec.Protection
                     if (GroupOwnerKey.TryGetGuildId(owner, out guildId))
                     {
                         // Guild-owned pieces use the guild hall's last group activity.
-                        IRegisteredLocation location = NorvetecCore.Locations.GetByType(LocationType.StaticHall)
+                        IRegisteredLocation location = NorvetecCore.Locations.GetByType(LocationType.GuildHall)
                             .FirstOrDefault(l => string.Equals(l.OwnerGuildId, guildId, StringComparison.Ordinal));
                         // A guild with no hall or no recorded activity is left out of the map,
                         // making its last-seen unknown.

@@ -254,12 +254,12 @@ namespace Norvetec.Protection.Census
             IRegisteredLocation claimHit = ResolveClaim(pos);
             // A claim counts only when it records group activity. A group or rental claim with no
             // activity stays exempt, like any other claim.
-            if (claimHit != null && claimHit.Type == LocationType.PlayerClaim_Group && claimHit.GroupLastActivityUtc != null)
+            if (claimHit != null && claimHit.Type == LocationType.GuildHall && claimHit.GroupLastActivityUtc != null)
             {
                 po.OwnerStablePlayerId = GroupOwnerKey.For(claimHit.OwnerGuildId);
                 po.Exempt = false;
             }
-            else if (claimHit != null && claimHit.Type == LocationType.Rental && claimHit.GroupLastActivityUtc != null)
+            else if (claimHit != null && claimHit.Type == LocationType.RentalProperty && claimHit.GroupLastActivityUtc != null)
             {
                 po.OwnerStablePlayerId = RentalOwnerKey.For(claimHit.LocationId);
                 po.Exempt = false;

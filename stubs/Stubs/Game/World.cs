@@ -503,7 +503,7 @@ public partial class Piece : MonoBehaviour
     public string m_name = string.Empty;
     protected ZNetView m_nview;
 
-    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    private void Awake() { m_nview = GetComponent<ZNetView>(); SetCreatorIndex(); }
 
     public void SetCreator(long uid)
     {

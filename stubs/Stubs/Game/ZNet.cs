@@ -157,6 +157,13 @@ public partial class ZNetPeer
     public bool IsReady() { return m_uid != 0 && !m_socket.m_closed; }
 }
 
+/// <summary>The loaded world (its persisted player history).</summary>
+public partial class World
+{
+    public string m_name = "world";
+    public List<ZNet.CrossNetworkUserInfo> m_playerHistory = new List<ZNet.CrossNetworkUserInfo>();
+}
+
 public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
@@ -178,14 +185,8 @@ public partial class ZNet : MonoBehaviour
         public Vector3 m_position;
     }
 
-    /// <summary>The loaded world (its persisted player history).</summary>
-    public partial class World
-    {
-        public string m_name = "world";
-        public List<CrossNetworkUserInfo> m_playerHistory = new List<CrossNetworkUserInfo>();
-    }
-
     public static World m_world = new World();
+    public static World World => m_world;
 
     private bool m_isServer;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
@@ -287,6 +288,8 @@ public partial class ZNet : MonoBehaviour
     private void RPC_ClientPeerInfo(ZNetPeer serverPeer, ZPackage pkg)
     {
         serverPeer.m_uid = pkg.ReadLong();
+        // The dedicated server's own platform id, as the client's socket to it names it.
+        serverPeer.m_socket.m_hostName = "Steam_" + serverPeer.m_uid;
         ZDOMan.s_sessionID = pkg.ReadLong();
         ZRoutedRpc.instance = new ZRoutedRpc(false);
         Console.WriteLine("[Info   :ZNet] Connected to the server as peer " + ZDOMan.GetSessionID());

@@ -22,7 +22,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Engine.Clone(original, parent); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var copy = (T)Engine.Clone(original, null);
+            var copy = (T)Engine.Clone(original, null, position, rotation);
             var go = copy as GameObject ?? (copy as Component)?.gameObject;
             if (go != null) { go.transform.position = position; go.transform.rotation = rotation; }
             return copy;
@@ -227,19 +227,20 @@ namespace UnityEngine
             }
         }
 
-        internal static Object Clone(Object original, Transform parent)
+        internal static Object Clone(Object original, Transform parent, Vector3? position = null, Quaternion? rotation = null)
         {
             var go = original as GameObject ?? (original as Component)?.gameObject;
-            var copy = CloneObject(go, parent);
+            var copy = CloneObject(go, parent, position, rotation);
             if (original is GameObject) return copy;
             return copy.components[go.components.IndexOf((Component)original)];
         }
 
-        private static GameObject CloneObject(GameObject go, Transform parent)
+        private static GameObject CloneObject(GameObject go, Transform parent, Vector3? position = null, Quaternion? rotation = null)
         {
             var copy = new GameObject(go.name + "(Clone)");
-            copy.transform.position = go.transform.position;
-            copy.transform.rotation = go.transform.rotation;
+            // Placed where Instantiate was asked to, before any component wakes (as in Unity).
+            copy.transform.position = position ?? go.transform.position;
+            copy.transform.rotation = rotation ?? go.transform.rotation;
             copy.SetActive(go.activeSelf);
             var clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
             // As in Unity, a copy made under an inactive parent does not wake until it is active.
