@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Norvetec.Tests
@@ -9,10 +8,13 @@ namespace Norvetec.Tests
         public void Tuning_runs_on_server_and_client_and_follows_the_cfg()
         {
             using var server = HostProcess.Server();
-            foreach (var step in new[] { "Swamp damage retuned on 9/9", "Resource yield scaled x1.35 on 3", "scaled x0.8 on 1 pieces and 1 recipes",
-                         "Carry weight: 300 -> 350", "Stamina drain scaled x0.75", "Weapon attack stamina cost scaled x0.75 on 1",
-                         "teleportable on 8/8", "Sail speed scaled x1.2 on 2", "Food buffs scaled x1.15 on 1" })
-                server.WaitFor(@"\[Balance\] .*" + Regex.Escape(step));
+            // Counts over content other parts share (pieces, recipes, weapons, foods) are left open.
+            foreach (var step in new[] { @"Swamp damage retuned on 9/9", @"Resource yield scaled x1\.35 on \d+", @"scaled x0\.8 on \d+ pieces and \d+ recipes",
+                         @"Carry weight: 300 -> 350", @"Stamina drain scaled x0\.75", @"Weapon attack stamina cost scaled x0\.75 on \d+",
+                         @"teleportable on 8/8", @"Sail speed scaled x1\.2 on \d+", @"Food buffs scaled x1\.15 on \d+" })
+                server.WaitFor(@"\[Balance\] .*" + step);
+            server.Send("!value forge Piece.m_resources.2.m_amount");
+            server.WaitFor(@"\[Host\] forge .* = 8$");
             server.Send("!value Copper ItemDrop.m_itemData.m_shared.m_teleportable");
             server.WaitFor(@"\[Host\] Copper .* = True");
             server.Send("!value Bonemass Humanoid.m_defaultItems.0.ItemDrop.m_itemData.m_shared.m_damages.m_blunt");
