@@ -57,6 +57,7 @@ public static class Program
             ZNet.s_localPlayerName = Opt("name", "Player");
             ZNet.s_localHostName = Opt("id", "Steam_76561198000000001");
             main.AddComponent<MessageHud>();
+            main.AddComponent<GameCamera>();
             main.AddComponent<Chat>();
             ZNet.PeerConnected += peer =>
             {

@@ -175,7 +175,7 @@ public partial class ZNet : MonoBehaviour
         public string m_displayName;
     }
 
-    public partial class PlayerInfo
+    public partial struct PlayerInfo
     {
         public string m_name;
         public string m_host;
