@@ -128,7 +128,9 @@ namespace Norvetec.VoiceChat
 
                     // Lookup order: the legacy section and key first, then the key under
                     // "VoiceChat", then a scan by key name alone.
-                    var entry = config[currentSection, key] ?? config["VoiceChat", key];
+                    // The indexer throws for a pair that is not bound, so each pair is checked first.
+                    var entry = config.Keys.Contains(new ConfigDefinition(currentSection, key)) ? config[currentSection, key]
+                        : config.Keys.Contains(new ConfigDefinition("VoiceChat", key)) ? config["VoiceChat", key] : null;
                     if (entry == null)
                     {
                         // Fall back to a key-only scan if the section/key pair doesn't match.

@@ -10,7 +10,7 @@ namespace Norvetec.VoiceChat.Network
     public class VoiceNetwork : MonoBehaviour
     {
         public const string RpcName = "ProxChat_VoiceV1";
-        private const byte PacketVersion = 1;
+        public const byte PacketVersion = 1;
         private const int MaxInboundBytes = 30000;
         private const float NameBroadcastInterval = 2f;
 
@@ -530,8 +530,8 @@ namespace Norvetec.VoiceChat.Network
             try
             {
                 nowPresent = new HashSet<long>();
-                Player[] players = Player.GetAllPlayers();
-                for (int i = 0; i < players.Length; i++)
+                List<Player> players = Player.GetAllPlayers();
+                for (int i = 0; i < players.Count; i++)
                 {
                     if (players[i] == null)
                     {
@@ -641,8 +641,8 @@ namespace Norvetec.VoiceChat.Network
         {
             try
             {
-                Player[] allPlayers = Player.GetAllPlayers();
-                for (int i = 0; i < allPlayers.Length; i++)
+                List<Player> allPlayers = Player.GetAllPlayers();
+                for (int i = 0; i < allPlayers.Count; i++)
                 {
                     if (allPlayers[i] != null && allPlayers[i].GetPlayerID() == playerId)
                     {

@@ -686,7 +686,7 @@ namespace Norvetec.VoiceChat.UI
         private void DrawDiagnosticsSection()
         {
             GUILayout.Label("Session details", _headerStyle);
-            GUILayout.Label(string.Format("Game {0}   net v{1}", SafeVersionString(), VoicePacket.ProtocolVersion), _dimStyle);
+            GUILayout.Label(string.Format("Game {0}   net v{1}", SafeVersionString(), VoiceNetwork.PacketVersion), _dimStyle);
 
             string header = "No session (main menu or loading).";
             string peers = "";
@@ -759,7 +759,7 @@ namespace Norvetec.VoiceChat.UI
             try
             {
                 if (Plugin.Log == null) return;
-                Plugin.Log.LogInfo("[ProxChat][DIAG] version=" + SafeVersionString() + " net=" + VoicePacket.ProtocolVersion
+                Plugin.Log.LogInfo("[ProxChat][DIAG] version=" + SafeVersionString() + " net=" + VoiceNetwork.PacketVersion
                     + " devices=[" + string.Join(", ", _devices) + "] active=" + (_micCapture != null ? _micCapture.ActiveDeviceName : "?")
                     + " capturing=" + (_micCapture != null && _micCapture.IsCapturing));
                 

@@ -1,5 +1,5 @@
-// Stand-in for the game's ZPackage: a byte buffer with typed writes and reads (7-bit length-prefixed strings
-// and arrays, little-endian numbers), and ZRpc.Serialize/Deserialize of RPC argument lists.
+// Stand-in for the game's ZPackage: a byte buffer with typed writes and reads (7-bit length-prefixed strings,
+// Int32 length-prefixed arrays, little-endian numbers), and ZRpc.Serialize/Deserialize of RPC argument lists.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,7 +33,7 @@ public partial class ZPackage
     public void Write(bool data) { m_writer.Write(data); }
     public void Write(byte data) { m_writer.Write(data); }
     public void Write(string data) { m_writer.Write(data ?? string.Empty); }
-    public void Write(byte[] array) { array = array ?? new byte[0]; m_writer.Write7BitEncodedInt(array.Length); m_writer.Write(array); }
+    public void Write(byte[] array) { array = array ?? new byte[0]; m_writer.Write(array.Length); m_writer.Write(array); }
     public void Write(ZPackage pkg) { Write(pkg.GetArray()); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
@@ -48,7 +48,8 @@ public partial class ZPackage
     public bool ReadBool() { return m_reader.ReadBoolean(); }
     public byte ReadByte() { return m_reader.ReadByte(); }
     public string ReadString() { return m_reader.ReadString(); }
-    public byte[] ReadByteArray() { int n = m_reader.Read7BitEncodedInt(); var b = m_reader.ReadBytes(n); if (b.Length != n) throw new EndOfStreamException(); return b; }
+    public byte[] ReadByteArray() { return ReadByteArray(m_reader.ReadInt32()); }
+    public byte[] ReadByteArray(int num) { var b = m_reader.ReadBytes(num); if (b.Length != num) throw new EndOfStreamException(); return b; }
     public ZPackage ReadPackage() { return new ZPackage(ReadByteArray()); }
     public Vector3 ReadVector3() { return new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
     public Quaternion ReadQuaternion() { return new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
