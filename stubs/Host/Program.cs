@@ -24,7 +24,7 @@ public static class Program
         if (args.Length == 0 || (args[0] != "server" && args[0] != "client"))
         {
             Console.WriteLine("usage: NorvetecHost server --root DIR [--port N] [--admin PLATFORM_ID]\n" +
-                              "       NorvetecHost client --root DIR [--port N] --name NAME --id PLATFORM_ID [--pos X,Z]");
+                              "       NorvetecHost client --root DIR [--port N] --name NAME --id PLATFORM_ID [--pos X,Z] [--without Norvetec.X,...]");
             return 2;
         }
         IsServer = args[0] == "server";
@@ -35,8 +35,10 @@ public static class Program
         Paths.SetGameRoot(root);
 
         // The plugins load first, then the game builds its scene and network, as BepInEx does.
+        // `--without Norvetec.X,...` leaves those plugins out, as a player who has not installed them.
+        var without = Opt("without", "").Split(',');
         var plugins = Directory.GetFiles(AppContext.BaseDirectory, "Norvetec.*.dll").Where(f => !f.EndsWith(".Tests.dll"))
-            .Select(f => Assembly.LoadFrom(f)).ToList();
+            .Where(f => !without.Contains(Path.GetFileNameWithoutExtension(f))).Select(f => Assembly.LoadFrom(f)).ToList();
         Chainloader.Start(plugins);
 
         var main = new GameObject("_GameMain");
