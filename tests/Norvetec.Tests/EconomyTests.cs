@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx.Configuration;
+using Norvetec.Core.Persistence;
+using Norvetec.Economy;
+using Norvetec.Economy.Data;
+using Xunit;
+
+namespace Norvetec.Tests
+{
+    public class EconomyTests
+    {
+        internal const string AliceId = "Steam_76561198000000001";
+        internal const string BobId = "Steam_76561198000000002";
+
+        /// <summary>A server with Alice as admin.</summary>
+        internal static HostProcess Server(string root = null) { return HostProcess.Server(root, 0, "--admin", AliceId); }
+
+        [Fact]
+        public void Ledger_balance_history_and_admin_grant_freeze_unfreeze_repair_run_and_refuse_a_player()
+        {
+            using var server = Server();
+            using var alice = server.Client("Alice", AliceId);
+            using var bob = server.Client("Bob", BobId);
+            alice.Send("/economy grant Bob 100 welcome");
+            alice.WaitFor(@"Bob's new balance: 100");
+            alice.Send("/economy grant Bob abc welcome");
+            alice.WaitFor(@"Usage: grant <player> <amount> <reason>");
+            bob.Send("/economy grant Alice 5 gift");
+            bob.WaitFor(@"\[Chat\] .*Admin only\.");
+            bob.Send("/economy history Alice");
+            bob.WaitFor(@"Only an admin can check another player's history\.");
+            bob.Send("/economy balance");
+            bob.WaitFor(@"You have 100 gold");
+            alice.Send("/economy freeze Bob");
+            alice.WaitFor(@"Bob's currency frozen\.");
+            alice.Send("/economy balance Bob");
+            alice.WaitFor(@"Bob's balance is 100 gold \(FROZEN\)");
+            alice.Send("/economy grant Bob 5 more");
+            alice.WaitFor(@"Currency is frozen\.");
+            alice.Send("/economy unfreeze Bob");
+            alice.WaitFor(@"Bob's currency unfrozen\.");
+            alice.Send("/economy repair-balance Bob");
+            alice.WaitFor(@"Bob's balance rebuilt from the ledger: 100");
+            alice.Send("/economy history Bob 5");
+            alice.WaitFor(@"=== Bob's currency history \(1\) ===");
+            alice.WaitFor(@"\+100 -> 100  \(AdminGrant: welcome\)");
+        }
+
+        [Fact]
+        public void A_ban_from_Access_freezes_the_ledger_an_unban_unfreezes_it_and_hacksilver_is_credited_at_the_rate()
+        {
+            using var hugin = HostProcess.Hugin("test-secret");
+            string root = HostProcess.NewRoot("server");
+            HostProcess.SetConfig(root, "com.norvetec.access.hugin", "Hugin", "BaseUrl", "http://127.0.0.1:" + hugin.Port);
+            HostProcess.SetConfig(root, "com.norvetec.access.hugin", "Hugin", "Secret", "test-secret");
+            using var server = Server(root);
+            using var bob = server.Client("Bob", BobId);
+            hugin.Send("/hacksilver " + BobId + " 251");
+            bob.WaitFor(@"Converted 251 hacksilver -> 125 gold\. New balance: 125");
+            hugin.Send("/ban " + BobId + " griefing");
+            server.WaitFor(@"\[Economy\] FROZE currency for " + BobId);
+            hugin.Send("/unban " + BobId);
+            server.WaitFor(@"\[Economy\] UNFROZE currency for " + BobId);
+        }
+
+        [Fact]
+        public void Wanted_orders_are_created_listed_and_cancelled_or_fulfilled_by_their_buyer_with_the_listed_id()
+        {
+            using var server = Server();
+            using var alice = server.Client("Alice", AliceId);
+            using var bob = server.Client("Bob", BobId);
+            alice.Send("/order create Iron bars gold:50");
+            alice.WaitFor(@"Wanted order created\.");
+            alice.Send("/order create Twenty wolf pelts");
+            alice.WaitFor(@"Wanted order created\.");
+            alice.Send("/order create " + new string('x', 201));
+            alice.WaitFor(@"Description is too long \(max 200 characters\)\.");
+            bob.Send("/order list iron");
+            string iron = bob.WaitFor(@"\[Chat\] \[\w{8}\] Iron bars \(50 gold\)");
+            string ironId = iron.Substring(iron.IndexOf('[', 7) + 1, 8);
+            bob.Send("/order cancel " + ironId);
+            bob.WaitFor(@"You do not own that order\.");
+            alice.Send("/order fulfill " + ironId);
+            alice.WaitFor(@"Wanted order marked fulfilled\.");
+            alice.Send("/order cancel " + ironId);
+            alice.WaitFor(@"That order is already Fulfilled\.");
+            alice.Send("/order list");
+            string pelts = alice.WaitFor(@"\[Chat\] \[\w{8}\] Twenty wolf pelts");
+            alice.Send("/order cancel " + pelts.Substring(pelts.IndexOf('[', 7) + 1, 8));
+            alice.WaitFor(@"Wanted order cancelled\.");
+            alice.Send("/order list");
+            alice.WaitFor(@"No open wanted orders\.");
+        }
+
+        // --- Rules the jobs rest on, in-process ------------------------------------------------------------------------
+
+        [Fact]
+        public void Filtering_parses_gold_and_hours_tokens_splits_give_get_and_resolves_player_names()
+        {
+            Filtering.ParseGoldToken("Iron bars gold:50 please", out string text, out long? gold);
+            Assert.Equal(("Iron bars  please", 50L), (text, gold.Value));
+            Filtering.ParseGoldToken("Iron gold:abc", out text, out gold);
+            Assert.Equal(("Iron gold:abc", (long?)null), (text, gold));
+            Filtering.ParseHoursToken("10 wood hours:12", out text, out int? hours);
+            Assert.Equal(("10 wood", 12), (text, hours.Value));
+            Assert.True(Filtering.SplitGiveGet("10 wood get: 2 iron", out string give, out string get, out _));
+            Assert.Equal(("10 wood", "2 iron"), (give, get));
+            Assert.False(Filtering.SplitGiveGet("10 wood", out _, out _, out string error));
+            Assert.StartsWith("Missing get:", error);
+            Assert.True(Filtering.IsWithinLength(new string('x', 200), 200));
+            Assert.False(Filtering.IsWithinLength(new string('x', 201), 200));
+
+            var names = new List<string> { "Alice", "Bob Stone", "Bobby" };
+            Assert.True(Filtering.ResolvePlayerName(names, new[] { "bob", "stone", "5" }, out string name, out int used));
+            Assert.Equal(("Bob Stone", 2), (name, used));
+            Assert.True(Filtering.ResolvePlayerName(names, new[] { "lic" }, out name, out _));
+            Assert.Equal("Alice", name);
+            Assert.False(Filtering.ResolvePlayerName(names, new[] { "bo" }, out _, out _));
+            Assert.Equal(125L, Filtering.ComputeConvertedGold(251, 0.5f));
+            Assert.Equal(0L, Filtering.ComputeConvertedGold(-5, 0.5f));
+        }
+
+        [Fact]
+        public void Filtering_allows_only_the_legal_contract_rental_and_order_transitions()
+        {
+            Assert.True(Filtering.IsLegalContractTransition("Open", "FulfillClaimed"));
+            Assert.True(Filtering.IsLegalContractTransition("FulfillClaimed", "Completed"));
+            Assert.True(Filtering.IsLegalContractTransition("Disputed", "Cancelled"));
+            Assert.False(Filtering.IsLegalContractTransition("Open", "Completed"));
+            Assert.False(Filtering.IsLegalContractTransition("Completed", "Disputed"));
+            Assert.True(Filtering.IsLegalRentalTransition("Active", "Overdue"));
+            Assert.True(Filtering.IsLegalRentalTransition("Overdue", "Active"));
+            Assert.False(Filtering.IsLegalRentalTransition("Terminated", "Active"));
+            Assert.True(Filtering.IsLegalOrderTransition("Open", "Fulfilled"));
+            Assert.False(Filtering.IsLegalOrderTransition("Fulfilled", "Cancelled"));
+            Assert.False(Filtering.IsLegalOrderTransition("Open", "Open"));
+            var now = DateTime.UtcNow;
+            Assert.True(Filtering.ContractIsExpired("Open", now.AddMinutes(-1), now));
+            Assert.False(Filtering.ContractIsExpired("Disputed", now.AddMinutes(-1), now));
+            Assert.True(Filtering.IsRentDue(now, now));
+            Assert.False(Filtering.IsRentDue(null, now));
+        }
+
+        [Fact]
+        public void Ledger_write_path_applies_a_transaction_id_once_and_refuses_frozen_owners_and_negative_results()
+        {
+            BepInEx.Paths.SetGameRoot(HostProcess.NewRoot("ledger"));
+            var balances = new JsonPersistentStore<CurrencyBalanceRecord>("Economy", null);
+            SetStore(nameof(EconomyStores.Balances), balances);
+            SetStore(nameof(EconomyStores.Transactions), new JsonPersistentStore<CurrencyTransactionRecord>("Economy", null));
+            EconomyPlugin.StartingGoldBalance = new ConfigFile(Path.Combine(BepInEx.Paths.ConfigPath, "economy-test.cfg"), false)
+                .Bind("Economy", "StartingGoldBalance", 10L, "");
+
+            Assert.True(EconomyService.TryApplyDelta("guild_g1", 40, "deposit", "tx-1", out long balance, out _));
+            Assert.Equal(50L, balance);
+            Assert.True(EconomyService.TryApplyDelta("guild_g1", 40, "deposit", "tx-1", out balance, out _));
+            Assert.Equal(50L, balance);
+            Assert.Equal(50L, EconomyService.GetBalance("guild_g1"));
+            Assert.False(EconomyService.TryApplyDelta("guild_g1", -51, "withdraw", "tx-2", out _, out string error));
+            Assert.Equal("Insufficient funds.", error);
+            Assert.False(EconomyService.TryApplyDelta("guild_g1", -5, "withdraw", "", out _, out error));
+            Assert.Equal("Missing transaction id.", error);
+            balances.Save("guild_g2", new CurrencyBalanceRecord { SchemaVersion = 1, OwnerIdValue = "guild_g2", Balance = 5, Frozen = true });
+            Assert.False(EconomyService.TryApplyDelta("guild_g2", 1, "deposit", "tx-3", out _, out error));
+            Assert.Equal("Currency is frozen.", error);
+        }
+
+        private static void SetStore(string name, object store)
+        {
+            typeof(EconomyStores).GetProperty(name, BindingFlags.Public | BindingFlags.Static).SetValue(null, store);
+        }
+    }
+
+    /// <summary>The stall job waits for the marker sweep's reaper (a minute after its first pass), so it runs beside the others.</summary>
+    public class EconomyStallTests
+    {
+        [Fact]
+        public void Shop_content_is_registered_and_taught_and_a_placed_stall_is_edited_listed_removed_and_reaped()
+        {
+            using var server = EconomyTests.Server();
+            using var alice = server.Client("Alice", EconomyTests.AliceId);
+            alice.WaitFor(@"\[Game\] Alice learnt the piece Market Stall");
+            alice.WaitFor(@"\[Game\] Alice learnt the piece Treasury Chest");
+            alice.WaitFor(@"\[Game\] Alice learnt the recipe NorvetecShopTool_Recipe");
+            alice.Send("!value NorvetecShopTool ItemDrop.m_itemData.m_shared.m_name");
+            alice.WaitFor(@"\[Host\] NorvetecShopTool .* = Shop Hammer");
+            alice.Send("!value Hammer ItemDrop.m_itemData.m_shared.m_name");
+            alice.WaitFor(@"\[Host\] Hammer .* = \$item_hammer");
+            alice.Send("!value NorvetecShopTool_Recipe m_craftingStation");
+            alice.WaitFor(@"= piece_workbench");
+
+            alice.Send("!place NorvetecMarketStallMarker");
+            server.WaitFor(@"Stall registered from sweep: listing \w+ for " + EconomyTests.AliceId);
+            alice.Send("/market edit name Alice Goods");
+            alice.WaitFor(@"Listing updated\.");
+            alice.Send("/market edit gold -5");
+            alice.WaitFor(@"Failed: Gold amount must be a non-negative whole number\.");
+            alice.Send("/market edit offers wood and stone");
+            alice.WaitFor(@"Listing updated\.");
+            alice.Send("/market list goods");
+            alice.WaitFor(@"\[Chat\] Alice Goods - offers: wood and stone");
+            alice.Send("/market remove");
+            alice.WaitFor(@"Listing removed\.");
+            alice.Send("/market list");
+            alice.WaitFor(@"No market listings found\.");
+
+            alice.Send("!move 20 0");
+            alice.Send("!place NorvetecMarketStallMarker");
+            string line = server.WaitFor(@"Stall registered from sweep: listing \w+ for " + EconomyTests.AliceId + @" at \(20\.00");
+            string listing = System.Text.RegularExpressions.Regex.Match(line, @"listing (\w+)").Groups[1].Value;
+            alice.Send("!remove NorvetecMarketStallMarker");
+            server.WaitFor(@"Stall piece gone - deregistered listing " + listing, 90000);
+        }
+    }
+}
