@@ -229,6 +229,13 @@ namespace Norvetec.Economy
                 return;
             }
 
+            // A refusal comes in ReplyResult's layout, led by ok=false; a status reply leads with the agreement id.
+            if (TryReadSimpleResult(envelope.PayloadBytes, out bool ok, out string refusal, out _) && !ok)
+            {
+                PrintError(refusal);
+                return;
+            }
+
             try
             {
                 // All nine fields arrive as preformatted strings. The client only prints them and

@@ -491,7 +491,7 @@ namespace Norvetec.Economy
             }
             if (!TryReadSingleString(envelope.PayloadBytes, out var treasuryId, out _) || string.IsNullOrEmpty(treasuryId))
             {
-                ReplyResult(actor, "RequestTreasuryBalanceResult", false, "Malformed request.", string.Empty);
+                SendTreasuryBalanceReply(actor, false, treasuryId ?? string.Empty, string.Empty, string.Empty, 0, false, "Malformed request.");
                 return;
             }
             var record = EconomyStores.Treasuries.Load(treasuryId);

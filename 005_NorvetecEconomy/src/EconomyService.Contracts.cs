@@ -591,6 +591,8 @@ namespace Norvetec.Economy
         private static void OnContractDetailResult(MessageEnvelope envelope)
         {
             if (ZNet.instance != null && ZNet.instance.IsDedicated()) return;
+            // A refusal comes in ReplyResult's layout, led by ok=false; a detail reply leads with the contract id.
+            if (TryReadSimpleResult(envelope.PayloadBytes, out bool ok, out string refusal, out _) && !ok) { PrintError(refusal); return; }
             try
             {
                 ZPackage r = new ZPackage(envelope.PayloadBytes ?? Array.Empty<byte>());

@@ -417,7 +417,7 @@ namespace Norvetec.Economy
                 Log?.LogWarning($"[Economy] Property pending lookup failed: {ex.Message}");
             }
             ZPackage package = new ZPackage();
-            package.Write(mine.Count);
+            package.Write(Math.Min(mine.Count, 20));
             foreach (IConsentRequest request in mine.Take(20))
             {
                 bool incoming = request.TargetId == actor;
