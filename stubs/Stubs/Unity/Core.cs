@@ -214,9 +214,9 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (var child in go.transform.children.ToList()) Destroy(child.gameObject);
+                go.transform.SetParent(null);
                 foreach (var c in go.components.ToList()) Destroy(c);
                 go.destroyed = true;
-                go.transform.SetParent(null);
                 Objects.Remove(go);
             }
             else if (obj is Component c)
