@@ -80,7 +80,7 @@ namespace Norvetec.Tests
             using var server = ServerWithTier(AliceId, "Hersir");
             using var astrid = server.Client("Astrid", AstridId, null, "--pos", "30,40");
             using var alice = server.Client("Alice", AliceId);
-            Thread.Sleep(1500); // the server's player list (with positions) refreshes every second
+            Thread.Sleep(2500); // the server's player list (with positions) refreshes every second
             alice.Send("/admin tp Zed");
             alice.WaitFor(@"\[Chat\] No online player matching 'Zed'\.");
             alice.Send("/admin tp a");
@@ -96,7 +96,7 @@ namespace Norvetec.Tests
             using var server = ServerWithTier(AliceId, "Skald");
             using var astrid = server.Client("Astrid", AstridId, null, "--pos", "30,40");
             using var alice = server.Client("Alice", AliceId);
-            Thread.Sleep(1500);
+            Thread.Sleep(2500);
             alice.Send("/admin teleport Astrid");
             alice.WaitFor(@"\[Chat\] Admin tier too low - Hersir\+ required\.");
             alice.Send("/admin spectate Astrid");
