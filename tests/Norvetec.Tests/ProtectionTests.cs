@@ -83,10 +83,10 @@ namespace Norvetec.Tests
         [Fact]
         public void Admin_destroys_one_candidate_after_the_owner_passed_the_window()
         {
-            // Window of ~2 s: the owner is past it whether the record on file or an arrival refresh gives last-seen.
+            // Window of 1 s: the owner is past it whether the record on file or an arrival refresh gives last-seen.
             string root = HostProcess.NewRoot("server");
             AgeOwner(root, AliceId, 10);
-            HostProcess.SetConfig(root, Guid, "Protection", "AbandonmentWindowDays", (2.0 / 86400).ToString("R", CultureInfo.InvariantCulture));
+            HostProcess.SetConfig(root, Guid, "Protection", "AbandonmentWindowDays", (1.0 / 86400).ToString("R", CultureInfo.InvariantCulture));
             using var server = HostProcess.Server(root, 0, "--admin", BobId);
             using var alice = server.Client("Alice", AliceId);
             using var bob = server.Client("Bob", BobId);
