@@ -95,6 +95,96 @@ namespace Norvetec.Tests
             alice.WaitFor(@"No open wanted orders\.");
         }
 
+        [Fact]
+        public void Contracts_are_proposed_answered_claimed_confirmed_with_gold_disputed_ruled_withdrawn_and_cancelled()
+        {
+            using var server = Server();
+            using var alice = server.Client("Alice", AliceId);
+            using var bob = server.Client("Bob", BobId);
+            server.WaitFor(@"\[Access\] CONNECTED 'Bob'");
+            alice.Send("/economy grant Bob 100 seed");
+            alice.WaitFor(@"Bob's new balance: 100");
+            alice.Send("/contract propose Bob 10 wood get: 2 iron gold:30");
+            string offer = bob.WaitFor(@"Alice proposes a contract: give 10 wood / get 2 iron \(30 gold, you pay if accepted\)\. /contract accept \w{8}");
+            bob.Send("/contract pending");
+            bob.WaitFor(@"\[\w{8}\] from Alice: give 10 wood / get 2 iron \(30 gold\)");
+            bob.Send("/contract accept " + Id(offer, "accept"));
+            string open = bob.WaitFor(@"Contract \w{8} is Open\.");
+            string cid = Id(open, "Contract");
+            alice.Send("/contract list");
+            alice.WaitFor(@"\[" + cid + @"\] Open with Bob: give 10 wood / get 2 iron");
+            alice.Send("/contract claim " + cid);
+            alice.WaitFor(@"Fulfillment claimed\.");
+            alice.Send("/contract confirm " + cid);
+            alice.WaitFor(@"You claimed it - the other party confirms\.");
+            bob.Send("/contract confirm " + cid);
+            bob.WaitFor(@"Contract completed\.");
+            bob.Send("/economy balance");
+            bob.WaitFor(@"You have 70 gold");
+            alice.Send("/economy balance");
+            alice.WaitFor(@"You have 30 gold");
+            alice.Send("/contract show " + cid);
+            alice.WaitFor(@"=== Contract " + cid + @" \[Completed\] ===");
+            alice.Send("/contract show zzzzzzzz");
+            alice.WaitFor(@"\[Chat\] <color=#FF0000>No such contract\.");
+
+            bob.Send("/contract propose Alice 5 stone get: 1 bread");
+            string second = alice.WaitFor(@"/contract accept \w{8}");
+            alice.Send("/contract accept " + Id(second, "accept"));
+            string cid2 = Id(alice.WaitFor(@"Contract \w{8} is Open\."), "Contract");
+            bob.Send("/contract claim " + cid2);
+            bob.WaitFor(@"Fulfillment claimed\.");
+            alice.Send("/contract dispute " + cid2 + " no bread came");
+            alice.WaitFor(@"Contract disputed and frozen\.");
+            bob.Send("/contract rule " + cid2 + " cancel settled");
+            bob.WaitFor(@"Failed: .*");
+            alice.Send("/contract rule " + cid2 + " cancel settled between them");
+            alice.WaitFor(@"Ruling recorded\.");
+            bob.Send("/contract show " + cid2);
+            bob.WaitFor(@"=== Contract " + cid2 + @" \[Cancelled\] ===");
+
+            bob.Send("/contract propose Alice one axe get: one bow");
+            string third = alice.WaitFor(@"/contract accept \w{8}");
+            bob.Send("/contract withdraw " + Id(third, "accept"));
+            bob.WaitFor(@"Proposal withdrawn\.");
+            alice.Send("/contract propose Bob one net get: one fish");
+            alice.Send("/contract pending");
+            string fourth = alice.WaitFor(@"\[\w{8}\] to Bob: give one net");
+            bob.Send("/contract decline " + fourth.Substring(fourth.IndexOf('[', 7) + 1, 8));
+            bob.WaitFor(@"Response recorded\. Declined\.");
+            alice.Send("/contract propose Bob one hide get: one tooth");
+            string fifth = bob.WaitFor(@"/contract accept \w{8}");
+            bob.Send("/contract accept " + Id(fifth, "accept"));
+            string cid5 = Id(bob.WaitFor(@"Contract \w{8} is Open\."), "Contract");
+            bob.Send("/contract cancel " + cid5);
+            bob.WaitFor(@"Contract cancelled\.");
+
+            alice.Send("/contract propose Bob one horn get: one mead");
+            string sixth = bob.WaitFor(@"/contract accept \w{8}");
+            bob.Send("/contract accept " + Id(sixth, "accept"));
+            string cid6 = Id(bob.WaitFor(@"Contract \w{8} is Open\."), "Contract");
+            SetStoredDate(server.Root, "ContractRecord", cid6, "ExpiresAtUtc", DateTime.UtcNow.AddMinutes(-1));
+            alice.Send("/contract claim " + cid6);
+            alice.WaitFor(@"That contract already expired\.");
+            bob.WaitFor(@"expired");
+        }
+
+        /// <summary>Moves a date in a stored Economy record (time passing for the record): the file whose key starts with the id.</summary>
+        internal static void SetStoredDate(string root, string type, string idPrefix, string field, DateTime value)
+        {
+            string folder = Path.Combine(root, "BepInEx", "config", "Norvetec", "Economy", type);
+            string file = Directory.GetFiles(folder, idPrefix + "*.json")[0];
+            string json = System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(file), "\"" + field + "\": \"[^\"]*\"",
+                "\"" + field + "\": \"" + value.ToString("o") + "\"");
+            File.WriteAllText(file, json);
+        }
+
+        /// <summary>The 8-character id that follows the word in a printed line.</summary>
+        internal static string Id(string line, string word)
+        {
+            return System.Text.RegularExpressions.Regex.Match(line, word + @" (\w{8})").Groups[1].Value;
+        }
+
         // --- Rules the jobs rest on, in-process ------------------------------------------------------------------------
 
         [Fact]
