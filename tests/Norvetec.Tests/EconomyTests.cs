@@ -305,4 +305,89 @@ namespace Norvetec.Tests
             server.WaitFor(@"Stall piece gone - deregistered listing " + listing, 90000);
         }
     }
+
+    /// <summary>Properties and rent: the rent sweep runs as the server starts, so time passes for the stored agreements between two runs.</summary>
+    public class EconomyPropertyTests
+    {
+        [Fact]
+        public void Properties_are_registered_sold_with_their_pieces_and_rented_and_the_sweep_collects_marks_overdue_and_evicts()
+        {
+            string root = HostProcess.NewRoot("server"), aliceRoot = HostProcess.NewRoot("Alice"), bobRoot = HostProcess.NewRoot("Bob");
+            var agreements = new Dictionary<string, string>();
+            using (var server = EconomyTests.Server(root))
+            using (var alice = server.Client("Alice", EconomyTests.AliceId, aliceRoot))
+            using (var bob = server.Client("Bob", EconomyTests.BobId, bobRoot))
+            {
+                server.WaitFor(@"\[Access\] CONNECTED 'Bob'");
+                alice.Send("/economy grant Bob 100 seed");
+                alice.WaitFor(@"Bob's new balance: 100");
+                alice.Send("/property register 8");
+                string sold = EconomyTests.Id(alice.WaitFor(@"Property \w{8} registered \(radius 8m\)"), "Property");
+                alice.Send("!place wood_floor");
+                alice.WaitFor(@"\[Host\] Placed wood_floor");
+                alice.Send("/property register 8");
+                alice.WaitFor(@"\[Chat\] <color=#FF0000>That area overlaps an existing RentalProperty claim\.");
+                alice.Send("/property sell " + sold + " Bob 0");
+                alice.WaitFor(@"Price must be a positive whole number\.");
+                alice.Send("/property sell " + sold + " Bob 20");
+                string sale = bob.WaitFor(@"offers to sell you property " + sold + @" for 20 gold\. /property accept \w{8}");
+                bob.Send("/property accept " + EconomyTests.Id(sale, "accept"));
+                bob.WaitFor(@"Bought property " + sold + @" for 20 gold\.");
+                server.WaitFor(@"ownership rewrite for " + EconomyTests.BobId + @": 1 piece\(s\) in claim, 1 display-rewritten, 1 access-rewritten");
+                bob.Send("/property list");
+                bob.WaitFor(@"\[" + sold + @"\] radius 8m - vacant");
+
+                foreach (var (x, rent) in new[] { (30, "10"), (60, "1000"), (90, "999") })
+                {
+                    alice.Send("!move " + x + " 0");
+                    System.Threading.Thread.Sleep(300);
+                    alice.Send("/property register 8");
+                    string property = EconomyTests.Id(alice.WaitFor(@"Property \w{8} registered"), "Property");
+                    if (x == 30)
+                    {
+                        alice.Send("/property rent offer " + property + " Bob 20000 1");
+                        alice.WaitFor(@"Rent must be a positive whole number, at most 10000\.");
+                        alice.Send("/property rent offer " + property + " Bob 10 0");
+                        alice.WaitFor(@"Period days must be between 1 and 90\.");
+                    }
+                    alice.Send("/property rent offer " + property + " Bob " + rent + " 1");
+                    alice.WaitFor(@"Offered Bob a rental on property " + property);
+                    bob.Send("/property pending");
+                    string offer = bob.WaitFor(@"\] RentalOffer from Alice .*/property accept \w{8}");
+                    bob.Send("/property accept " + EconomyTests.Id(offer, "accept"));
+                    bob.WaitFor(@"Renting property " + property + " \\(" + rent + " gold / 1d\\)");
+                }
+                bob.Send("/property list");
+                for (int i = 0; i < 3; i++)
+                {
+                    string line = bob.WaitFor(@"\[\w{8}\] property \w{8} - Active - \d+ gold/period");
+                    agreements[System.Text.RegularExpressions.Regex.Match(line, @"(\d+) gold/period").Groups[1].Value] = line.Substring(line.IndexOf('[', 7) + 1, 8);
+                }
+                bob.Send("/property rent pay " + agreements["10"]);
+                bob.WaitFor(@"Not due yet - next due");
+                bob.Send("/property rent status " + agreements["10"]);
+                bob.WaitFor(@"=== Rental " + agreements["10"] + @" \[Active\] ===");
+                alice.Send("/property rent status zzzzzzzz");
+                alice.WaitFor(@"\[Chat\] <color=#FF0000>No such agreement\.");
+            }
+
+            EconomyTests.SetStoredDate(root, "RentalAgreementRecord", agreements["10"], "NextDueAtUtc", DateTime.UtcNow.AddHours(-1));
+            EconomyTests.SetStoredDate(root, "RentalAgreementRecord", agreements["1000"], "NextDueAtUtc", DateTime.UtcNow.AddHours(-1));
+            EconomyTests.SetStoredDate(root, "RentalAgreementRecord", agreements["999"], "NextDueAtUtc", DateTime.UtcNow.AddDays(-5));
+            using (var server = EconomyTests.Server(root))
+            using (var bob = server.Client("Bob", EconomyTests.BobId, bobRoot))
+            {
+                bob.Send("/economy balance");
+                bob.WaitFor(@"You have 70 gold");
+                bob.Send("/property rent status " + agreements["1000"]);
+                bob.WaitFor(@"=== Rental " + agreements["1000"] + @" \[Overdue\] ===");
+                bob.Send("/property rent status " + agreements["999"]);
+                bob.WaitFor(@"=== Rental " + agreements["999"] + @" \[Terminated\] ===");
+                bob.Send("/property rent end " + agreements["10"]);
+                bob.WaitFor(@"Rental agreement ended\.");
+                bob.Send("/property rent end " + agreements["10"]);
+                bob.WaitFor(@"This agreement is already Terminated\.");
+            }
+        }
+    }
 }
