@@ -10,7 +10,8 @@ public partial class CraftingStation : MonoBehaviour
     private static List<CraftingStation> m_allStations = new List<CraftingStation>();
     public float m_rangeBuild = 20f;
 
-    private void Start() { m_allStations.Add(this); }
+    /// <summary>A live station lists itself as it wakes; a prefab (built while views make no ZDO) does not.</summary>
+    private void Awake() { if (!ZNetView.m_forceDisableInit) m_allStations.Add(this); }
     private void OnDestroy() { m_allStations.Remove(this); }
 
     public float GetStationBuildRange() { return m_rangeBuild; }
