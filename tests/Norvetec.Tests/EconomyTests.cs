@@ -390,4 +390,89 @@ namespace Norvetec.Tests
             }
         }
     }
+
+    /// <summary>Treasuries and their panel (the panel is printed with !ui and worked with !fill and !click).</summary>
+    public class EconomyTreasuryTests
+    {
+        [Fact]
+        public void A_placed_treasury_opens_its_panel_and_deposits_and_withdraws_coins_within_the_limits()
+        {
+            string root = HostProcess.NewRoot("server");
+            HostProcess.SetConfig(root, "com.norvetec.economy", "Economy", "MaxTreasuryWithdrawalPerDay", "50");
+            using var server = EconomyTests.Server(root);
+            using var alice = server.Client("Alice", EconomyTests.AliceId);
+            using var bob = server.Client("Bob", EconomyTests.BobId);
+            alice.Send("!give Coins 300");
+            alice.Send("!place NorvetecTreasury");
+            server.WaitFor(@"Treasury registered: \w+ \(Player " + EconomyTests.AliceId + @"\)");
+            Open(alice);
+            alice.WaitFor(@"\[UI\] text: Treasury$");
+            Shows(alice, @"\[UI\] text: 0 gold");
+            alice.WaitFor(@"\[UI\] field 1: '' \(amount\)");
+            alice.WaitFor(@"\[UI\] button \d+: Deposit");
+            alice.WaitFor(@"\[UI\] button \d+: Withdraw");
+            alice.WaitFor(@"\[UI\] button \d+: Close");
+
+            alice.Send("!fill 1 100");
+            alice.Send("!click Deposit");
+            alice.WaitFor(@"\[Chat\] .*Deposited 100 gold\.");
+            Shows(alice, @"\[UI\] text: 100 gold");
+            alice.WaitFor(@"\[UI\] text: Deposited 100 gold\.");
+            alice.Send("!inventory");
+            alice.WaitFor(@"\[Host\] item \$item_coins x200");
+            alice.Send("!fill 1 6000");
+            alice.Send("!click Deposit");
+            alice.WaitFor(@"Amount exceeds the per-action limit \(5000\)\.");
+            alice.Send("!fill 1 40");
+            alice.Send("!click Withdraw");
+            alice.WaitFor(@"\[Chat\] .*Withdrew 40 gold\.");
+            Shows(alice, @"\[UI\] text: 60 gold");
+            alice.Send("!fill 1 20");
+            alice.Send("!click Withdraw");
+            alice.WaitFor(@"daily withdrawal limit \(50; 40 already withdrawn today\)");
+            alice.Send("!fill 1 0");
+            alice.Send("!click Deposit");
+            Shows(alice, @"\[UI\] text: Enter a positive amount\.");
+            alice.Send("!inventory");
+            alice.WaitFor(@"\[Host\] item \$item_coins x240");
+            alice.Send("/economy balance");
+            alice.WaitFor(@"You have 60 gold");
+            alice.Send("!click Close");
+            alice.Send("!click Deposit");
+            alice.WaitFor(@"No open button 'Deposit'");
+            Open(alice);
+            alice.Send("!press Escape");
+            System.Threading.Thread.Sleep(300);
+            alice.Send("!click Close");
+            alice.WaitFor(@"No open button 'Close'");
+
+            bob.Send("!move 0 0");
+            Open(bob);
+            Shows(bob, @"\[UI\] text: This is not your Treasury\.");
+        }
+
+        /// <summary>Uses the treasury in reach (its hover text says it is registered) and prints the panel.</summary>
+        private static void Open(HostProcess player)
+        {
+            for (int i = 0; ; i++)
+            {
+                player.Send("!interact");
+                try { player.WaitFor(@"\[Host\] Hover: Treasury \| \[Interact\] Open", 1000); break; }
+                catch (TimeoutException) when (i < 10) { }
+            }
+            player.Send("!ui");
+            player.WaitFor(@"\[UI\] canvas NorvetecTreasuryCanvas");
+        }
+
+        /// <summary>Prints the open panels until a line matches (the panel fills in as replies arrive).</summary>
+        private static void Shows(HostProcess player, string pattern)
+        {
+            for (int i = 0; ; i++)
+            {
+                player.Send("!ui");
+                try { player.WaitFor(pattern, 1000); return; }
+                catch (TimeoutException) when (i < 10) { }
+            }
+        }
+    }
 }
