@@ -329,6 +329,9 @@ namespace Norvetec.Tests
                 alice.WaitFor(@"\[Chat\] <color=#FF0000>That area overlaps an existing RentalProperty claim\.");
                 alice.Send("/property sell " + sold + " Bob 0");
                 alice.WaitFor(@"Price must be a positive whole number\.");
+                alice.Send("/property sell " + sold + " Bob 25");
+                bob.Send("/property decline " + EconomyTests.Id(bob.WaitFor(@"for 25 gold\. /property accept \w{8}"), "accept"));
+                bob.WaitFor(@"\[Chat\] <color=#00FF00>Declined\.");
                 alice.Send("/property sell " + sold + " Bob 20");
                 string sale = bob.WaitFor(@"offers to sell you property " + sold + @" for 20 gold\. /property accept \w{8}");
                 bob.Send("/property accept " + EconomyTests.Id(sale, "accept"));
@@ -365,6 +368,9 @@ namespace Norvetec.Tests
                 }
                 bob.Send("/property rent pay " + agreements["10"]);
                 bob.WaitFor(@"Not due yet - next due");
+                EconomyTests.SetStoredDate(root, "RentalAgreementRecord", agreements["10"], "NextDueAtUtc", DateTime.UtcNow.AddHours(-1));
+                bob.Send("/property rent pay " + agreements["10"]);
+                alice.WaitFor(@"Bob paid rent \(10 gold\) on agreement " + agreements["10"]);
                 bob.Send("/property rent status " + agreements["10"]);
                 bob.WaitFor(@"=== Rental " + agreements["10"] + @" \[Active\] ===");
                 alice.Send("/property rent status zzzzzzzz");
@@ -378,7 +384,7 @@ namespace Norvetec.Tests
             using (var bob = server.Client("Bob", EconomyTests.BobId, bobRoot))
             {
                 bob.Send("/economy balance");
-                bob.WaitFor(@"You have 70 gold");
+                bob.WaitFor(@"You have 60 gold");
                 bob.Send("/property rent status " + agreements["1000"]);
                 bob.WaitFor(@"=== Rental " + agreements["1000"] + @" \[Overdue\] ===");
                 bob.Send("/property rent status " + agreements["999"]);
