@@ -11,8 +11,6 @@ public partial class Player
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private PieceTable m_buildPieces;
 
-    public PieceTable GetBuildPieces() { return m_buildPieces; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPlaceMode(PieceTable buildPieces) { m_buildPieces = buildPieces; }
 

@@ -6,7 +6,7 @@ public static partial class ZInput
 {
     private static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode>
     {
-        { "Chat", KeyCode.Return }, { "Use", KeyCode.E },
+        { "Chat", KeyCode.Return },
     };
 
     public static bool GetButtonDown(string name) { return Buttons.TryGetValue(name, out var key) && Input.GetKeyDown(key); }
