@@ -67,6 +67,7 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            if (typeof(Transform).IsAssignableFrom(type) && components.Count > 0) return ReplaceTransform(type);
             var c = (Component)Activator.CreateInstance(type, true);
             c.attach(this);
             components.Add(c);
