@@ -457,6 +457,37 @@ namespace Norvetec.Tests
             Shows(bob, @"\[UI\] text: This is not your Treasury\.");
         }
 
+        [Fact]
+        public void A_treasury_inside_a_guild_hall_is_the_guilds_and_lets_only_members_in()
+        {
+            using var server = EconomyTests.Server();
+            using var alice = server.Client("Alice", EconomyTests.AliceId);
+            using var bob = server.Client("Bob", EconomyTests.BobId);
+            alice.Send("/guild create Vikings VIK");
+            alice.WaitFor(@"Guild \[VIK\] created\.");
+            for (int d = 2; d <= 6; d++)
+            {
+                alice.Send("!place wood_wall " + d);
+                alice.WaitFor(@"\[Host\] Placed wood_wall");
+            }
+            do alice.Send("/guild hall register 20");
+            while (!alice.WaitFor(@"Guild hall registered\.|Only \d guild-built piece").Contains("registered"));
+            alice.Send("!give Coins 50");
+            alice.Send("!place NorvetecTreasury 1");
+            server.WaitFor(@"Treasury registered: \w+ \(Guild \w+\)");
+            Open(alice);
+            Shows(alice, @"\[UI\] text: 0 gold");
+            alice.Send("!fill 1 30");
+            alice.Send("!click Deposit");
+            alice.WaitFor(@"\[Chat\] .*Deposited 30 gold\.");
+            Shows(alice, @"\[UI\] text: 30 gold");
+            alice.Send("/economy balance");
+            alice.WaitFor(@"You have 0 gold");
+            bob.Send("!move 0 0");
+            Open(bob);
+            Shows(bob, @"\[UI\] text: Not a member of this guild\.");
+        }
+
         /// <summary>Uses the treasury in reach (its hover text says it is registered) and prints the panel.</summary>
         private static void Open(HostProcess player)
         {
