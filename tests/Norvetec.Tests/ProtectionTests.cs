@@ -109,6 +109,26 @@ namespace Norvetec.Tests
         }
 
         [Fact]
+        public void Pieces_in_a_guild_hall_are_keyed_to_the_guild_and_its_verdict_is_published()
+        {
+            string root = HostProcess.NewRoot("server");
+            AgeOwner(root, AliceId, 10);
+            HostProcess.SetConfig(root, Guid, "Protection", "AbandonmentWindowDays", (1.0 / 86400).ToString("R", CultureInfo.InvariantCulture));
+            using var server = HostProcess.Server(root, 0, "--admin", AliceId);
+            using var alice = server.Client("Alice", AliceId);
+            alice.Send("/guild create Wolves WLF");
+            alice.WaitFor(@"Guild \[WLF\] created");
+            for (int d = 2; d <= 6; d++) alice.Send("!place wood_wall " + d);
+            Thread.Sleep(1000);
+            alice.Send("/guild hall register 30");
+            alice.WaitFor(@"Guild hall registered");
+            Thread.Sleep(2000);
+            alice.Send("/decay census");
+            alice.WaitFor(@"^  guild_\w+: 5 pcs");
+            server.WaitFor(@"\[Protection\] Decay verdict escalated for guild_\w+: None -> Warn100 \(5 pieces\)");
+        }
+
+        [Fact]
         public void Decay_policy_crosses_50_80_and_100_percent_of_the_window()
         {
             var now = new DateTime(2026, 1, 11, 0, 0, 0, DateTimeKind.Utc);
