@@ -246,7 +246,7 @@ namespace UnityEngine
             var clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
             // As in Unity, a copy made under an inactive parent does not wake until it is active.
             if (parent != null) copy.transform.SetParent(parent);
-            bool wake = copy.activeInHierarchy;
+            bool wake = parent == null || parent.gameObject.activeInHierarchy;
             foreach (var c in go.components.Skip(1))
             {
                 var cc = (Component)clone.Invoke(c, null);
