@@ -1,5 +1,5 @@
 // Host commands for the uGUI/TextMeshPro panels (the renderer's stand-in): `!ui` prints every open canvas's texts,
-// buttons (with their labels) and input fields; `!click LABEL [N]` clicks the Nth open button with that label;
+// buttons (with their labels) and input fields, then their counts; `!click LABEL [N]` clicks the Nth open button with that label;
 // `!fill N TEXT` types TEXT into the Nth open input field and leaves it (ending the edit).
 using System;
 using System.Collections.Generic;
@@ -28,6 +28,7 @@ public static partial class HostCommands
                         Console.WriteLine("[UI] text: " + t.text.Replace("\n", " | "));
                 }
             }
+            Console.WriteLine("[UI] " + buttons + " button(s), " + fields + " field(s)");
         });
         Add("click", "LABEL [N]", a =>
         {

@@ -203,12 +203,14 @@ namespace Norvetec.Tests
         [Fact]
         public void Guild_and_officer_channels_and_tags_in_normal_chat()
         {
-            using var server = HostProcess.Server();
+            string root = HostProcess.NewRoot("server");
+            HostProcess.SetConfig(root, "com.norvetec.guilds", "Guilds", "GuildChatColor", "#123456");
+            using var server = HostProcess.Server(root);
             using var alice = server.Client("Alice", AliceId);
             using var bob = server.Client("Bob", BobId);
             FoundWithBob(server, alice, bob);
             alice.Send("/g shields up");
-            bob.WaitFor(@"Alice.*shields up");
+            bob.WaitFor(@"<color=#123456>Guild</color>.*Alice.*shields up");
             bob.Send("/o secret plan");
             bob.WaitFor(@"Officers only\.");
             alice.Send("/guild promote Bob");
@@ -386,10 +388,11 @@ namespace Norvetec.Tests
             alice.Send("!place piece_chest 1");
             alice.WaitFor(@"\[Host\] Placed piece_chest");
             carl.Send("!move 0 0");
-            Assert.Contains("refused", Interact(carl));
-            Assert.True(carl.Saw(@"\[Chat\] Locked: guild members only\."));
+            // The lock takes hold once the hall's guard table has reached the client (tag sync).
+            Until(carl, "!interact", @"Nothing to interact with|\[Game\] piece_chest (opened|refused)", "refused");
+            Assert.True(carl.Saw(@"\[Chat\] Locked: guild members only\."), carl.Output);
             Assert.Contains("opened", Interact(alice));
-            Assert.Contains("refused", Interact(bob));
+            Until(bob, "!interact", @"Nothing to interact with|\[Game\] piece_chest (opened|refused)", "refused");
             alice.Send("/guild rank perm Recruit chests on");
             alice.WaitFor(@"Permission updated\.");
             Until(bob, "!interact", @"\[Game\] piece_chest (opened|refused)", "opened");
@@ -447,17 +450,16 @@ namespace Norvetec.Tests
             RegisterHall(alice);
             alice.Send("!place NorvetecTreasury 1");
             server.WaitFor(@"\[Economy\] Treasury registered: \w+ \(Guild \w+\)");
-            Interact(alice, @"\[Host\] Hover: Treasury", "Hover");
-            alice.Send("!ui");
-            alice.WaitFor(@"\[UI\] text: Guild Treasury");
+            Interact(alice, @"\[Host\] Hover: Treasury", "Open");
+            // The panel shows "Loading..." until the server's answer arrives.
+            Until(alice, "!ui", @"\[UI\] text: (Guild )?Treasury", "Guild Treasury");
             alice.WaitFor(@"\[UI\] button 2: Withdraw");
-            Interact(bob, @"\[Host\] Hover: Treasury", "Hover");
-            bob.Send("!ui");
-            bob.WaitFor(@"\[UI\] text: Guild Treasury");
-            bob.WaitFor(@"\[UI\] button 2: Close");
+            Interact(bob, @"\[Host\] Hover: Treasury", "Open");
+            Until(bob, "!ui", @"\[UI\] text: (Guild )?Treasury", "Guild Treasury");
+            Assert.Contains("2 button(s)", bob.WaitFor(@"\[UI\] \d+ button\(s\)"));
             carl.Send("!move 0 0");
-            Interact(carl, @"\[Host\] Hover: Treasury", "Hover");
-            carl.WaitFor(@"member", 20000);
+            Interact(carl, @"\[Host\] Hover: Treasury", "Open");
+            Until(carl, "!ui", @"\[UI\] (\d+ button\(s\)|text: .*Not a member of this guild\.)", "Not a member");
         }
 
         // ---- rules ----
