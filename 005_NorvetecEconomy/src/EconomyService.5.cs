@@ -265,7 +265,7 @@ namespace Norvetec.Economy
         }
 
         /// <summary>Server authority. Mints a Treasury record when one is placed. A placement
-        /// inside a guild campus is guild-owned; elsewhere it is personal.
+        /// inside a guild hall is guild-owned; elsewhere it is personal.
         /// Returns the registered record, or null when this peer is not the server.</summary>
         internal static TreasuryRecord RegisterNewTreasury(StablePlayerId placer, Vector3 position, string zdoKeyAnchor)
         {
