@@ -145,7 +145,8 @@ public partial class ZNetPeer
     public ZDOID m_characterID = ZDOID.None;
     public Vector3 m_refPos;
     public bool m_publicRefPos;
-    public long m_playerID => m_uid;
+    /// <summary>The player's profile id (what a piece records as its creator).</summary>
+    public long m_playerID => Player.ProfileIdFor(m_socket.GetHostName());
 
     public ZNetPeer(ZSocket socket, bool server)
     {
