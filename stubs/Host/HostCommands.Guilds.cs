@@ -13,6 +13,7 @@ public static partial class HostCommands
         {
             foreach (var p in ZNet.instance.GetPlayerList())
                 Console.WriteLine("[Host] map " + p.m_name + " " + (p.m_publicPosition ? "shown at " + p.m_position : "hidden"));
+            Console.WriteLine("[Host] map: " + ZNet.instance.GetPlayerList().Count + " player(s)");
         });
         Add("hide", "", a => ZNet.instance.SetReferencePosition(Player.m_localPlayer.transform.position, false));
         Add("lines", "", a =>

@@ -204,10 +204,12 @@ namespace Norvetec.Tests
         public void Guild_and_officer_channels_and_tags_in_normal_chat()
         {
             string root = HostProcess.NewRoot("server");
+            string bobRoot = HostProcess.NewRoot("Bob");
             HostProcess.SetConfig(root, "com.norvetec.guilds", "Guilds", "GuildChatColor", "#123456");
+            HostProcess.SetConfig(bobRoot, "com.norvetec.guilds", "Guilds", "GuildChatColor", "#123456");
             using var server = HostProcess.Server(root);
             using var alice = server.Client("Alice", AliceId);
-            using var bob = server.Client("Bob", BobId);
+            using var bob = server.Client("Bob", BobId, bobRoot);
             FoundWithBob(server, alice, bob);
             alice.Send("/g shields up");
             bob.WaitFor(@"<color=#123456>Guild</color>.*Alice.*shields up");
@@ -349,8 +351,8 @@ namespace Norvetec.Tests
             FoundWithBob(server, alice, bob);
             bob.Send("!hide");
             // The server sends its player list once a second.
-            Until(carl, "!map", @"\[Host\] map Bob ", "hidden");
-            Until(alice, "!map", @"\[Host\] map Bob ", "shown at (30.00, 0.00, 40.00)");
+            Until(carl, "!map", @"\[Host\] map (Bob |: )", "hidden");
+            Until(alice, "!map", @"\[Host\] map (Bob |: )", "shown at (30.00, 0.00, 40.00)");
         }
 
         [Fact]
@@ -363,7 +365,7 @@ namespace Norvetec.Tests
             using var bob = server.Client("Bob", BobId, null, "--pos", "30,40");
             FoundWithBob(server, alice, bob);
             bob.Send("!hide");
-            Until(alice, "!map", @"\[Host\] map Bob ", "hidden");
+            Until(alice, "!map", @"\[Host\] map (Bob |: )", "hidden");
         }
 
         /// <summary>Uses the chest in reach once it has reached this client's world; returns the game's answer.</summary>
