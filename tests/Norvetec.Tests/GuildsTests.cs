@@ -357,8 +357,8 @@ namespace Norvetec.Tests
             FoundWithBob(server, alice, bob);
             bob.Send("!hide");
             // The server sends its player list once a second.
-            Until(carl, "!map", @"\[Host\] map (Bob |: )", "hidden");
-            Until(alice, "!map", @"\[Host\] map (Bob |: )", "shown at (30.00, 0.00, 40.00)");
+            Until(carl, "!map", @"\[Host\] map( Bob |: )", "hidden");
+            Until(alice, "!map", @"\[Host\] map( Bob |: )", "shown at (30.00, 0.00, 40.00)");
         }
 
         [Fact]
@@ -371,7 +371,7 @@ namespace Norvetec.Tests
             using var bob = server.Client("Bob", BobId, null, "--pos", "30,40");
             FoundWithBob(server, alice, bob);
             bob.Send("!hide");
-            Until(alice, "!map", @"\[Host\] map (Bob |: )", "hidden");
+            Until(alice, "!map", @"\[Host\] map( Bob |: )", "hidden");
         }
 
         /// <summary>Uses the chest in reach once it has reached this client's world; returns the game's answer.</summary>
