@@ -152,6 +152,8 @@ namespace Norvetec.Tests
             string fourth = alice.WaitFor(@"\[\w{8}\] to Bob: give one net");
             bob.Send("/contract decline " + fourth.Substring(fourth.IndexOf('[', 7) + 1, 8));
             bob.WaitFor(@"Response recorded\. Declined\.");
+            // Core's validator takes at most 20 Economy messages a second per sender; a player types slower.
+            System.Threading.Thread.Sleep(1100);
             alice.Send("/contract propose Bob one hide get: one tooth");
             string fifth = bob.WaitFor(@"/contract accept \w{8}");
             bob.Send("/contract accept " + Id(fifth, "accept"));
@@ -159,6 +161,7 @@ namespace Norvetec.Tests
             bob.Send("/contract cancel " + cid5);
             bob.WaitFor(@"Contract cancelled\.");
 
+            System.Threading.Thread.Sleep(1100);
             alice.Send("/contract propose Bob one horn get: one mead");
             string sixth = bob.WaitFor(@"/contract accept \w{8}");
             bob.Send("/contract accept " + Id(sixth, "accept"));
