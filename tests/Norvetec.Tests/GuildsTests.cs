@@ -108,7 +108,7 @@ namespace Norvetec.Tests
             using (var bob = server.Client("Bob", BobId, bobRoot))
                 FoundWithBob(server, alice, bob);
             alice.WaitFor(@"Bob went offline\.");
-            Until(alice, "/guild who", @"=== Online \(\d+\) ===", "(1)");
+            Until(alice, "/guild who", @"=== Online \(\d+\) ===|No guild members online", "(1)");
             alice.Send("/guild disband");
             alice.WaitFor(@"Type /guild disband again within 60 seconds");
             alice.Send("/guild disband");
@@ -189,8 +189,8 @@ namespace Norvetec.Tests
             alice.WaitFor(@"Guild \[VIK\] created\.");
             bob.Send("/guild create Ravens RAV");
             bob.WaitFor(@"Guild \[RAV\] created\.");
-            alice.Send("/guild who");
-            alice.WaitFor(@"=== Online \(1\) ===");
+            // Alice shows in the server's player list a moment after she joins: ask again until she does.
+            Until(alice, "/guild who", @"=== Online \(\d+\) ===|No guild members online", "(1)");
             alice.WaitFor(@"Alice - Founder");
             alice.Send("/guild list");
             alice.WaitFor(@"Ravens");
