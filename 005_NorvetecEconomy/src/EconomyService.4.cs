@@ -462,8 +462,8 @@ namespace Norvetec.Economy
             IRegisteredLocation stallLocation;
             try
             {
-                // The registry reports a conflicting placement by throwing InvalidOperationException.
-                // Only that exception is caught, and it results in a null return.
+                // The registry reports a conflicting placement by throwing ArgumentException. Only
+                // that exception is caught, and it results in a null return.
                 stallLocation = NorvetecCore.Locations.Register(
                     LocationType.MarketStall,
                     ownerPlayer,
@@ -473,7 +473,7 @@ namespace Norvetec.Economy
                     true
                 );
             }
-            catch (InvalidOperationException ex)
+            catch (ArgumentException ex)
             {
                 Log?.LogWarning($"[Economy] Stall placement at {position} rejected by the location registry: {ex.Message}");
                 return null;

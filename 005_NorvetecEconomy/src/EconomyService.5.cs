@@ -82,8 +82,9 @@ namespace Norvetec.Economy
             }
 
             // /order list shows the first 8 characters of an id; a prefix that names one order is that order.
-            var prefixMatches = AllOrders().Where(o => o.OrderId != null && o.OrderId.StartsWith(orderId, StringComparison.Ordinal)).Take(2).ToList();
-            var order = EconomyStores.Orders.Load(orderId) ?? (prefixMatches.Count == 1 ? prefixMatches[0] : null);
+            var order = EconomyStores.Orders.Load(orderId);
+            var prefixMatches = order != null ? null : AllOrders().Where(o => o.OrderId != null && o.OrderId.StartsWith(orderId, StringComparison.OrdinalIgnoreCase)).Take(2).ToList();
+            if (order == null && prefixMatches.Count == 1) order = prefixMatches[0];
             if (order == null)
             {
                 ReplyResult(actor, resultMessageType, false, "No such order.", string.Empty);

@@ -287,6 +287,8 @@ namespace Norvetec.Tests
 
             alice.Send("!place NorvetecMarketStallMarker");
             server.WaitFor(@"Stall registered from sweep: listing \w+ for " + EconomyTests.AliceId);
+            alice.Send("!place NorvetecMarketStallMarker 3");
+            server.WaitFor(@"Stall at \(0\.00, 0\.00, 3\.00\) could not be registered: That area overlaps an existing MarketStall claim\. Marking it handled");
             alice.Send("/market edit name Alice Goods");
             alice.WaitFor(@"Listing updated\.");
             alice.Send("/market edit gold -5");
@@ -306,6 +308,7 @@ namespace Norvetec.Tests
             string listing = System.Text.RegularExpressions.Regex.Match(line, @"listing (\w+)").Groups[1].Value;
             alice.Send("!remove NorvetecMarketStallMarker");
             server.WaitFor(@"Stall piece gone - deregistered listing " + listing, 90000);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(server.Output, @"could not be registered"));
         }
     }
 
