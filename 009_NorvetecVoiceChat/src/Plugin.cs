@@ -11,10 +11,9 @@ namespace Norvetec.VoiceChat
     /// the playback, the voice network and the F9 panel to the plugin's object and joins them.
     /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    [BepInDependency("com.norvetec.core")]
     public class Plugin : BaseUnityPlugin
     {
-        public const string PluginGuid = "com.norvetec.voicechat";
+        public const string PluginGuid = "norvetec.voicechat";
         public const string PluginName = "Norvetec.VoiceChat";
         public const string PluginVersion = "0.1.0";
 
@@ -25,8 +24,6 @@ namespace Norvetec.VoiceChat
             // Set first: the config migration logs through it.
             Log = Logger;
             Configuration.Bind(Config);
-            // The mute list is read from this player's own file now, before a server's config push can replace it.
-            MuteList.EnsureLoaded();
 
             var mic = gameObject.AddComponent<MicrophoneCapture>();
             var playback = gameObject.AddComponent<AudioPlaybackManager>();

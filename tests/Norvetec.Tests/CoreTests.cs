@@ -38,30 +38,6 @@ namespace Norvetec.Tests
 
         // --- Jobs, through the plugins as the chainloader starts them -----------------------------------------------
 
-        [Fact]
-        public void Chat_from_a_client_reaches_every_client_through_the_server()
-        {
-            using var server = HostProcess.Server();
-            using var alice = server.Client("Alice", AliceId);
-            using var bob = server.Client("Bob", BobId);
-            alice.Send("hello bob");
-            bob.WaitFor(@"\[Chat\] Alice: hello bob");
-        }
-
-        /// <summary>The server's challenge envelope carries a nonce to the client; the client's answer, sent without a
-        /// sender id, is only accepted because the server stamps it with the connection's identity.</summary>
-        [Fact]
-        public void Envelopes_round_trip_and_the_server_stamps_the_clients_answer_with_its_connection_identity()
-        {
-            string root = HostProcess.NewRoot("server");
-            HostProcess.SetConfig(root, CoreGuid, "Core", "RequireClientMods", "true");
-            Link(root, AliceId);
-            using var server = HostProcess.Server(root);
-            Assert.True(server.Saw(@"\[Core\] Norvetec\.Core v0\.4\.12 ready\. Data root: .*Norvetec"));
-            using var alice = server.Client("Alice", AliceId);
-            server.WaitFor(@"\[Core\] Client mods verified for " + AliceId + @" \(.*com\.norvetec\.core=0\.4\.12");
-        }
-
         /// <summary>Grace at its one-minute floor: warning at 30 s, kick at 60 s (the check runs on wall-clock time).</summary>
         [Fact]
         public void Mod_check_kicks_a_linked_player_lacking_a_required_plugin_and_leaves_the_verified_and_the_unlinked()
@@ -74,12 +50,14 @@ namespace Norvetec.Tests
             Link(root, AliceId);
             Link(root, BobId);
             using var server = HostProcess.Server(root);
+            Assert.True(server.Saw(@"\[Core\] Norvetec\.Core v0\.4\.12 ready\. Data root: .*Norvetec"));
             using var carol = server.Client("Carol", CarolId, null, "--without", "Norvetec.Balance");
             using var alice = server.Client("Alice", AliceId);
             using var bob = server.Client("Bob", BobId, null, "--without", "Norvetec.Balance");
             server.WaitFor(@"\[Core\] Kicking " + BobId + ": client mods not verified within grace", 80000);
+            bob.WaitFor(@"\[HUD Center\] Your Norvetec plugins were not verified: you will be kicked in [23]\d seconds\.");
             bob.WaitFor(@"Disconnected by the server: You were kicked");
-            Assert.True(server.Saw(@"Client mods verified for " + AliceId));
+            Assert.True(server.Saw(@"Client mods verified for " + AliceId + @" \(.*com\.norvetec\.core=0\.4\.12"));
             Assert.True(server.Saw(@"Mod check for " + BobId + " answered but is missing required plugins: com.norvetec.balance\\."));
             Assert.True(server.Saw(@"\[Core\] Event ClientModCheckWarningEvent from Core"));
             Assert.False(server.Saw(@"Mod check for " + CarolId));

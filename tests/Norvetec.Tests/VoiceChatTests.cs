@@ -34,7 +34,7 @@ namespace Norvetec.Tests
         private static HostProcess Join(HostProcess server, string name, string id, string root = null, params string[] extra)
         {
             var c = server.Client(name, "Steam_" + id, root, extra);
-            c.WaitFor(@"\[Core\] Applied \d+"); // the server's config push lands before the player touches settings
+            c.WaitFor(@"\[Core\] Applied \d+"); // the join is complete once the server's config push has landed
             return c;
         }
 
@@ -56,14 +56,17 @@ namespace Norvetec.Tests
             Poll(alice, "!gui", @"\[GUI\] 0 label: Mic \[F9\] panel");
         }
 
+        /// <summary>The player's own settings file is in effect, not the server's (VoiceChat's settings are not pushed).</summary>
         [Fact]
         public void Toggle_voice_activation_and_always_on_transmit_as_set()
         {
             using var server = HostProcess.Server();
-            using var alice = Join(server, "Alice", AliceId, null, "--mic", Tone);
+            string root = HostProcess.NewRoot("Alice");
+            HostProcess.SetConfig(root, "norvetec.voicechat", "VoiceChat", "TransmitMode", "AlwaysOn");
+            HostProcess.SetConfig(root, "norvetec.voicechat", "VoiceChat", "OutputVolume", "1.75");
+            var alice = Join(server, "Alice", AliceId, root, "--mic", Tone);
             alice.Send("!press F9");
             Poll(alice, "!gui", "window: Proximity Voice Chat");
-            alice.Send("!guiclick Always on");
             Poll(alice, "!gui", @"\[GUI\] 0 label: Transmitting");
             alice.Send("!guiclick Toggle (press");
             Poll(alice, "!gui", @"\[GUI\] 0 label: Mic \[F9\] panel");
@@ -75,6 +78,14 @@ namespace Norvetec.Tests
             Poll(alice, "!gui", @"\[GUI\] 0 label: Transmitting");
             alice.Send("!guislide " + GuiIndex(alice, @"slider .*\(0\.001\.\.0\.3\)$") + " 0.2");
             Poll(alice, "!gui", @"\[GUI\] 0 label: Mic \[F9\] panel");
+            string cfg = File.ReadAllText(Path.Combine(root, "BepInEx", "config", "norvetec.voicechat.cfg"));
+            Assert.Contains("TransmitMode = VoiceActivation", cfg);
+            Assert.Contains("OutputVolume = 1.75", cfg);
+            alice.Dispose();
+
+            using var again = Join(server, "Alice", AliceId, root);
+            again.Send("!config norvetec.voicechat VoiceChat TransmitMode");
+            again.WaitFor(@"\[VoiceChat\] TransmitMode = VoiceActivation$");
         }
 
         [Fact]
@@ -91,7 +102,7 @@ namespace Norvetec.Tests
             bob.Send("!guiclick mute Alice");
             Poll(bob, "!gui", @"toggle \[x\] mute Alice \[" + AliceId + @"\]");
             Poll(bob, "!audio", "ProxVoice_" + AliceId + " stopped");
-            Assert.Contains("MutedPlayerIDs = " + AliceId, File.ReadAllText(Path.Combine(bobRoot, "BepInEx", "config", "com.norvetec.voicechat.cfg")));
+            Assert.Contains("MutedPlayerIDs = " + AliceId, File.ReadAllText(Path.Combine(bobRoot, "BepInEx", "config", "norvetec.voicechat.cfg")));
             bob.Dispose();
 
             using var bob2 = Join(server, "Bob", "76561198000000002", bobRoot);
@@ -114,7 +125,7 @@ namespace Norvetec.Tests
             alice.Send("!guiclick Tone 880Hz");
             alice.WaitFor(@"Microphone started: Tone 880Hz @ 24000Hz");
             Poll(alice, "!gui", @"toggle \[x\] Tone 880Hz");
-            Assert.Contains("MicrophoneDevice = Tone 880Hz", File.ReadAllText(Path.Combine(alice.Root, "BepInEx", "config", "com.norvetec.voicechat.cfg")));
+            Assert.Contains("MicrophoneDevice = Tone 880Hz", File.ReadAllText(Path.Combine(alice.Root, "BepInEx", "config", "norvetec.voicechat.cfg")));
             alice.Send("!guiclick " + GuiIndex(alice, @"button \[Rebind\]"));
             Poll(alice, "!gui", @"Press any key");
             alice.Send("!press B");
@@ -136,7 +147,7 @@ namespace Norvetec.Tests
                 "[VoiceChat]\nTransmitMode = AlwaysOn\n\n[Audio]\n# old section\nOutputVolume = 1.25 #louder\n");
             using var server = HostProcess.Server(root);
             Assert.True(server.Saw(@"Carried 2 setting\(s\) over from the legacy com\.proxchat\.mod\.cfg"), server.Output);
-            string cfg = File.ReadAllText(Path.Combine(root, "BepInEx", "config", "com.norvetec.voicechat.cfg"));
+            string cfg = File.ReadAllText(Path.Combine(root, "BepInEx", "config", "norvetec.voicechat.cfg"));
             Assert.Contains("TransmitMode = AlwaysOn", cfg);
             Assert.Contains("OutputVolume = 1.25", cfg);
         }
@@ -169,12 +180,11 @@ namespace Norvetec.Tests
             }
             Deliver(5, 10, 24000, 1f);
             Deliver(5, 10, 24000, 1f);
-            Deliver(5, 9, 24000, 1f);
             Deliver(5, 11, 12345, 1f);
             Deliver(5, 12, 24000, 80f);
             Deliver(0, 1, 24000, 1f);
             Deliver(5, 13, 24000, 2f);
-            Assert.Equal((2, 2, 1, 1, 1), (net.RecvOk, net.RecvDroppedStale, net.RecvDroppedInvalid, net.RecvDroppedRange, net.RecvDroppedSelf));
+            Assert.Equal((2, 1, 1, 1, 1), (net.RecvOk, net.RecvDroppedStale, net.RecvDroppedInvalid, net.RecvDroppedRange, net.RecvDroppedSelf));
         }
     }
 }

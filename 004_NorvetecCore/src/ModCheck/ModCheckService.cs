@@ -254,6 +254,8 @@ namespace Norvetec.Core.ModCheck
                         // 180.
                         try { NorvetecCore.Events.Publish(new ClientModCheckWarningEvent("Core", sid, (int)(grace - elapsed))); }
                         catch (Exception) { }
+                        long warnUid;
+                        if (peerIds.TryGetValue(idValue, out warnUid)) { HudNotice.Send(warnUid, HudNotice.Center, "Your Norvetec plugins were not verified: you will be kicked in " + (int)(grace - elapsed) + " seconds. Install the Norvetec pack and rejoin.", _log); }
                     }
                 }
             }
