@@ -83,11 +83,9 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void LogInfo(object data) { Write("Info", data); }
-        public void LogMessage(object data) { Write("Message", data); }
         public void LogWarning(object data) { Write("Warning", data); }
         public void LogError(object data) { Write("Error", data); }
         public void LogDebug(object data) { Write("Debug", data); }
-        public void LogFatal(object data) { Write("Fatal", data); }
 
         private void Write(string level, object data)
         {

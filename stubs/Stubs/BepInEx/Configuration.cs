@@ -97,7 +97,6 @@ namespace BepInEx.Configuration
     public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         private T _typedValue;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, typeof(T), defaultValue, description)
@@ -113,7 +112,6 @@ namespace BepInEx.Configuration
                 value = (T)ClampValue(value);
                 if (Equals(_typedValue, value)) return;
                 _typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 OnSettingChanged(this);
             }
         }
@@ -261,7 +259,6 @@ namespace BepInEx.Configuration
 
         public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey); }
         public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey); }
-        public bool IsUp() { return MainKey != KeyCode.None && Input.GetKeyUp(MainKey); }
 
         public override string ToString()
         {

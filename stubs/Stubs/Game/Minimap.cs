@@ -10,10 +10,6 @@ public partial class Minimap : MonoBehaviour
     public partial class PinData
     {
         public string m_name;
-        public PinType m_type;
-        public Vector3 m_pos;
-        public bool m_save;
-        public long m_ownerID;
     }
 
     private static Minimap s_instance;
@@ -32,7 +28,7 @@ public partial class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
     {
-        var pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_ownerID = ownerID };
+        var pin = new PinData { m_name = name };
         m_pins.Add(pin);
         Console.WriteLine("[Map] Pin " + type + " '" + name + "' at " + pos);
         return pin;

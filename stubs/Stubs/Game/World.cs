@@ -36,8 +36,6 @@ public partial class ZDO
     public void SetPosition(Vector3 pos) { if (pos != m_position) { m_position = pos; Changed(); } }
     public Quaternion GetRotation() { return m_rotation; }
     public void SetRotation(Quaternion rot) { m_rotation = rot; Changed(); }
-    public long GetOwner() { return m_owner; }
-    public bool HasOwner() { return m_owner != 0L; }
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
     public void SetOwner(long uid) { if (m_owner != uid) { m_owner = uid; OwnerRevision++; Changed(); } }
     public bool IsValid() { return ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this; }
@@ -64,7 +62,6 @@ public partial class ZDO
     public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(name.GetStableHashCode(), defaultValue); }
     public bool GetBool(string name, bool defaultValue = false) { return GetBool(name.GetStableHashCode(), defaultValue); }
     public string GetString(string name, string defaultValue = "") { return GetString(name.GetStableHashCode(), defaultValue); }
-    public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetValue(name.GetStableHashCode(), defaultValue); }
     public int GetInt(int hash, int defaultValue = 0) { return GetValue(hash, defaultValue); }
     public long GetLong(int hash, long defaultValue = 0L) { return GetValue(hash, defaultValue); }
     public float GetFloat(int hash, float defaultValue = 0f) { return GetValue(hash, defaultValue); }
@@ -165,7 +162,6 @@ public partial class ZDOMan
     }
 
     public IEnumerable<ZDO> GetAllZDOs() { return m_objectsByID.Values.ToList(); }
-    public int NrOfObjects() { return m_objectsByID.Count; }
 
     internal void MarkDirty(ZDO zdo) { if (!m_applyingRemote && m_objectsByID.ContainsKey(zdo.m_uid)) m_dirty.Add(zdo); }
 
@@ -282,7 +278,6 @@ public static partial class Utils
         int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
         return (i >= 0 ? name.Substring(0, i) : name).Trim();
     }
-    public static float DistanceXZ(Vector3 a, Vector3 b) { float dx = a.x - b.x, dz = a.z - b.z; return Mathf.Sqrt(dx * dx + dz * dz); }
 }
 
 /// <summary>The world's content: each GameContent.Build* method adds its prefabs (Prefabs), item prefabs (Items,

@@ -34,7 +34,6 @@ public partial class ZSocket
     }
 
     public virtual string GetHostName() { return m_hostName; }
-    public bool IsConnected() { return !m_closed; }
     public int GetSendQueueSize() { return 0; }
 
     public void Send(ZPackage pkg)
@@ -103,8 +102,6 @@ public partial class ZRpc
     private readonly Dictionary<string, Action<ZRpc, ZPackage>> m_functions = new Dictionary<string, Action<ZRpc, ZPackage>>();
 
     public ZRpc(ZSocket socket) { m_socket = socket; }
-
-    public ZSocket GetSocket() { return m_socket; }
 
     /// <summary>The handler reads the call's arguments from the package, in order (a ZPackage argument with ReadPackage).</summary>
     public void Register(string name, Action<ZRpc, ZPackage> f) { m_functions[name] = f; }
@@ -210,12 +207,9 @@ public partial class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() { return m_peers.ToList(); }
     public List<ZNetPeer> GetConnectedPeers() { return m_peers.Where(p => p.IsReady()).ToList(); }
     public ZNetPeer GetPeer(long uid) { return m_peers.FirstOrDefault(p => p.m_uid == uid); }
-    public ZNetPeer GetPeerByPlayerName(string name) { return m_peers.FirstOrDefault(p => p.m_playerName == name); }
     public List<PlayerInfo> GetPlayerList() { return m_players; }
-    public int GetNrOfPlayers() { return m_players.Count; }
     public List<string> GetAdminList() { return m_adminList.ToList(); }
     public bool IsAdmin(string hostName) { return m_adminList.Contains(hostName); }
-    public static World GetWorld() { return m_world; }
 
     /// <summary>Starts the dedicated server on 127.0.0.1:port. adminList holds platform ids (adminlist.txt).</summary>
     public void StartServer(int port, IEnumerable<string> adminList)

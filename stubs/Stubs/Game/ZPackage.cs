@@ -57,7 +57,6 @@ public partial class ZPackage
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public void SetPos(int pos) { m_stream.Position = pos; }
-    public int GetPos() { return (int)m_stream.Position; }
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
 }
 

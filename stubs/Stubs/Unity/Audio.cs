@@ -153,11 +153,9 @@ namespace UnityEngine
         private int m_position;
 
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
         public bool loop { get; set; }
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
         public bool isPlaying { get; private set; }
 
         /// <summary>The output's record (not Unity API): samples played so far and the peak of the last sound.</summary>
@@ -194,7 +192,7 @@ namespace UnityEngine
             m_position += n;
             if (m_position >= clip.samples) { m_position %= clip.samples; if (!loop) isPlaying = false; }
             float peak = 0f;
-            foreach (var x in buffer) peak = Math.Max(peak, Math.Abs(x * volume));
+            foreach (var x in buffer) peak = Math.Max(peak, Math.Abs(x));
             PlayedSamples += n;
             if (peak > 0f) PeakLevel = peak;
         }

@@ -15,7 +15,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) { Engine.Destroy(obj); }
         public static void Destroy(Object obj, float t) { Engine.Destroy(obj); }
-        public static void DestroyImmediate(Object obj) { Engine.Destroy(obj); }
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Engine.Clone(original, null); }
@@ -107,17 +106,11 @@ namespace UnityEngine
     public partial class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public partial class MonoBehaviour : Behaviour
     {
         internal bool started;
-
-        public void Invoke(string methodName, float time) { Engine.Schedule(this, methodName, time, -1f); }
-        public void InvokeRepeating(string methodName, float time, float repeatRate) { Engine.Schedule(this, methodName, time, repeatRate); }
-        public void CancelInvoke() { Engine.CancelSchedule(this, null); }
-        public void CancelInvoke(string methodName) { Engine.CancelSchedule(this, methodName); }
     }
 
     public partial class Transform : Component, IEnumerable<Transform>
@@ -127,9 +120,6 @@ namespace UnityEngine
 
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 localPosition { get => position; set => position = value; }
-        public Quaternion localRotation { get => rotation; set => rotation = value; }
-        public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -150,8 +140,6 @@ namespace UnityEngine
         public Transform GetChild(int index) { return children[index]; }
         public Transform Find(string n) { return children.FirstOrDefault(c => c.name == n || c.gameObject.name == n); }
         public void SetAsLastSibling() { if (_parent != null) { _parent.children.Remove(this); _parent.children.Add(this); } }
-        public void SetAsFirstSibling() { if (_parent != null) { _parent.children.Remove(this); _parent.children.Insert(0, this); } }
-        public int GetSiblingIndex() { return _parent == null ? 0 : _parent.children.IndexOf(this); }
 
         internal IEnumerable<Transform> Walk()
         {
@@ -163,12 +151,10 @@ namespace UnityEngine
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    /// <summary>The host loop's side of the engine stand-in: lifecycle calls, Invoke timers and destruction.</summary>
+    /// <summary>The host loop's side of the engine stand-in: lifecycle calls and destruction.</summary>
     public static partial class Engine
     {
         private static readonly List<GameObject> Objects = new List<GameObject>();
-        private static readonly List<(MonoBehaviour target, string method, float due, float repeat)> Timers =
-            new List<(MonoBehaviour, string, float, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> MethodCache = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>Runs before each frame's Update calls (the host pumps network and input here).</summary>
@@ -273,30 +259,13 @@ namespace UnityEngine
                 }
         }
 
-        internal static void Schedule(MonoBehaviour target, string method, float delay, float repeat)
-        {
-            Timers.Add((target, method, Time.time + delay, repeat));
-        }
-
-        internal static void CancelSchedule(MonoBehaviour target, string method)
-        {
-            Timers.RemoveAll(t => t.target == target && (method == null || t.method == method));
-        }
-
-        /// <summary>One frame: timers, Start, Update, LateUpdate and OnGUI on every live behaviour.</summary>
+        /// <summary>One frame: Start, Update, LateUpdate and OnGUI on every live behaviour.</summary>
         public static void Tick(float deltaTime)
         {
             Time.Advance(deltaTime);
             BeforeUpdate?.Invoke();
             var behaviours = FindAll<MonoBehaviour>().Where(b => b.enabled && b.gameObject.activeInHierarchy).ToList();
             foreach (var b in behaviours) if (!b.started && !b.destroyed) { b.started = true; Call(b, "Start"); }
-            foreach (var t in Timers.Where(t => t.due <= Time.time).ToList())
-            {
-                Timers.Remove(t);
-                if (t.target == null) continue;
-                if (t.repeat >= 0) Timers.Add((t.target, t.method, Time.time + t.repeat, t.repeat));
-                Call(t.target, t.method);
-            }
             foreach (var b in behaviours) if (!b.destroyed) Call(b, "Update");
             foreach (var b in behaviours) if (!b.destroyed) Call(b, "LateUpdate");
             foreach (var b in behaviours) if (!b.destroyed) Call(b, "OnGUI");

@@ -14,7 +14,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { m_calls.Add(call); }
-        public void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke() { foreach (var c in m_calls.ToList()) c(); }
     }
 
@@ -22,7 +21,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { m_calls.Add(call); }
-        public void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke(T0 arg0) { foreach (var c in m_calls.ToList()) c(arg0); }
     }
 }
@@ -35,12 +33,11 @@ namespace UnityEngine.EventSystems
     {
         private static EventSystem s_current;
         public static EventSystem current { get => s_current; set => s_current = value; }
-        public GameObject currentSelectedGameObject { get; private set; }
 
         private void Awake() { if (s_current == null) s_current = this; }
         private void OnDestroy() { if (s_current == this) s_current = null; }
 
-        public void SetSelectedGameObject(GameObject selected) { currentSelectedGameObject = selected; }
+        public void SetSelectedGameObject(GameObject selected) { }
     }
 
     public partial class BaseInputModule : UIBehaviour { }
