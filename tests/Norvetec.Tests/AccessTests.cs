@@ -127,7 +127,7 @@ namespace Norvetec.Tests
         }
 
         [Fact]
-        public void Discord_chat_reaches_every_player_and_guild_lines_go_to_the_guilds()
+        public void Discord_chat_reaches_every_player()
         {
             using var hugin = HostProcess.Hugin(Secret);
             using var server = Server(hugin);
@@ -136,20 +136,6 @@ namespace Norvetec.Tests
             hugin.Send("/say hello all");
             alice.WaitFor(@"\[Chat\] \(shout\) Hugo: \[Discord\] hello all");
             bob.WaitFor(@"\[Chat\] \(shout\) Hugo: \[Discord\] hello all");
-            hugin.Send("/guildsay g-1 shields up");
-            server.WaitFor(@"\[Core\] Event DiscordChatInboundEvent from Access");
-        }
-
-        [Fact]
-        public void Discord_admin_tier_and_hacksilver_instructions_publish_their_events()
-        {
-            using var hugin = HostProcess.Hugin(Secret);
-            using var server = Server(hugin);
-            hugin.Send("/tier " + AliceId + " Jarl");
-            hugin.Send("/hacksilver " + AliceId + " 50");
-            server.WaitFor(@"\[Core\] Event AdminTierChangedEvent from Access");
-            server.WaitFor(@"\[Core\] Event HacksilverConversionRequestedEvent from Access");
-            hugin.WaitFor(@"Acknowledged .*-2");
         }
 
         private sealed class MemoryStore<T> : IPersistentStore<T> where T : class

@@ -137,7 +137,7 @@ namespace Norvetec.Tests
             alice.Send("/contract dispute " + cid2 + " no bread came");
             alice.WaitFor(@"Contract disputed and frozen\.");
             bob.Send("/contract rule " + cid2 + " cancel settled");
-            bob.WaitFor(@"Failed: .*");
+            bob.WaitFor(@"Failed: Admin only\.");
             alice.Send("/contract rule " + cid2 + " cancel settled between them");
             alice.WaitFor(@"Ruling recorded\.");
             bob.Send("/contract show " + cid2);
@@ -169,7 +169,7 @@ namespace Norvetec.Tests
             SetStoredDate(server.Root, "ContractRecord", cid6, "ExpiresAtUtc", DateTime.UtcNow.AddMinutes(-1));
             alice.Send("/contract claim " + cid6);
             alice.WaitFor(@"That contract already expired\.");
-            bob.WaitFor(@"expired");
+            bob.WaitFor(@"Contract " + cid6 + @" expired before completion\.");
         }
 
         /// <summary>Moves a date in a stored Economy record (time passing for the record): the file whose key starts with the id.</summary>
@@ -476,8 +476,13 @@ namespace Norvetec.Tests
                 alice.Send("!place wood_wall " + d);
                 alice.WaitFor(@"\[Host\] Placed wood_wall");
             }
-            do alice.Send("/guild hall register 20");
-            while (!alice.WaitFor(@"Guild hall registered\.|Only \d guild-built piece").Contains("registered"));
+            for (int i = 0; ; i++)
+            {
+                alice.Send("/guild hall register 20");
+                if (alice.WaitFor(@"Guild hall registered\.|Only \d guild-built piece").Contains("registered")) break;
+                Assert.True(i < 29, "/guild hall register never counted the walls:\n" + alice.Output);
+                System.Threading.Thread.Sleep(300);
+            }
             alice.Send("!give Coins 50");
             alice.Send("!place NorvetecTreasury 1");
             server.WaitFor(@"Treasury registered: \w+ \(Guild \w+\)");
