@@ -378,6 +378,7 @@ namespace Norvetec.Guilds
                 return;
             }
 
+            BroadcastTagSync(); // hall guard rosters follow ranks
             NorvetecCore.Events.Publish(new GuildLeadershipTransferredEvent("Guilds", guild.GuildId,
                 StablePlayerId.FromPersistedString(oldFounderId), actor));
             ReplyResult(actor, resultName, true, null, guild.Tag);

@@ -559,8 +559,9 @@ namespace Norvetec.Guilds
             {
                 ReplyResult(actor, resultKind, false, "Server failed to save the guild. Try again."); return;
             }
-            // Unlike join, leave and kick, a rank change sends no tag or roster sync; only the
-            // event is published.
+            // Unlike join, leave and kick, a rank change sends no roster sync; the tag sync goes
+            // out, as hall guard rosters follow ranks.
+            BroadcastTagSync();
             NorvetecCore.Events.Publish(new PlayerRankChangedEvent("Guilds", guild.GuildId,
                                                                     StablePlayerId.FromPersistedString(target.StablePlayerIdValue),
                                                                     oldRankId, newRank.RankId, actor));
