@@ -295,10 +295,10 @@ namespace Norvetec.Guilds
         private static void OnRequestTagSync(MessageEnvelope envelope)
         {
             if (!IsServerAuthority()) return;
-            // An invalid sender id would have no peer to reply to, so the request is dropped
-            // silently.
+            // An invalid sender id is dropped silently. The snapshot goes to everyone: the others
+            // key the requester's tag by his character id, which is new each session.
             if (!envelope.SenderId.IsValid) return;
-            PushTagSyncTo(envelope.SenderId);
+            BroadcastTagSync();
         }
 
         internal static void SubscribeConnectSync()
