@@ -438,6 +438,11 @@ public static partial class GuildService
         // The untagged text is captured before prefixing so chat forwarding sees what the sender
         // typed, not the local "[TAG] " copy.
         string original = text;
+        // Forwarding runs before and outside the tagging try so a tagging failure or early return
+        // still forwards; each step swallows its own exceptions so neither can break the game's
+        // chat handler.
+        try { MaybeForwardGlobalChat(senderID, type, original); }
+        catch (Exception _) { }
         try
         {
             // Messages already prefixed with "[Discord] " are left untagged, and forwarding skips
@@ -461,12 +466,6 @@ public static partial class GuildService
 
             text = "[" + tag + "] " + (text ?? string.Empty);
         }
-        catch (Exception _) { }
-
-        // Forwarding runs outside the tagging try so a tagging failure or early return still
-        // forwards; each step swallows its own exceptions so neither can break the game's chat
-        // handler.
-        try { MaybeForwardGlobalChat(senderID, type, original); }
         catch (Exception _) { }
     }
 
