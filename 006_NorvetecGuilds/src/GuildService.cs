@@ -196,7 +196,7 @@ namespace Norvetec.Guilds
             GuildRank senderRank = RankOf(guild, sender);
             string senderName = ResolveDisplayName(actor);
             byte[] payload = EncodeChatMessage(guild.Tag, senderName, senderRank != null ? senderRank.Name : null, text);
-            int sent = FanOutToIds(new HashSet<string>(guild.Members.Where(m => IsOfficerRankId(m.RankId)).Select(m => m.StablePlayerIdValue)),
+            int sent = FanOutToIds(new HashSet<string>(guild.Members.Where(m => HasOfficerAccess(guild, m)).Select(m => m.StablePlayerIdValue)),
                 "OfficerChatMessage", payload);
             if (Log != null) Log.LogInfo("[Guilds] Officer chat from " + senderName + " [" + guild.Tag + "] to " + sent + " officer(s).");
 
