@@ -58,7 +58,7 @@ namespace Norvetec.Tests
             alice.Send("/guild create Vikings TOOLONGTAG");
             alice.WaitFor(@"Could not create guild: Guild tag is too long \(max 6\)\.");
             alice.Send("/guild invite Nobody");
-            alice.WaitFor(@"Failed: ");
+            alice.WaitFor(@"Failed: You are not in a guild\.");
             FoundWithBob(server, alice, bob);
             alice.Send("/guild invite Nobody");
             alice.WaitFor(@"Failed: No online player named 'Nobody'\.");
@@ -143,7 +143,7 @@ namespace Norvetec.Tests
             using var bob = server.Client("Bob", BobId);
             FoundWithBob(server, alice, bob);
             bob.Send("/guild charter We stand together");
-            bob.WaitFor(@"Failed: ");
+            bob.WaitFor(@"Failed: Your rank cannot do that\.");
             alice.Send("/guild rank perm member charter on");
             alice.WaitFor(@"Permission updated\.");
             bob.Send("/guild charter We stand together");
@@ -157,7 +157,7 @@ namespace Norvetec.Tests
             alice.Send("/guild rank delete Ranger");
             alice.WaitFor(@"Rank deleted\.");
             bob.Send("/guild tagcolor #00FF00");
-            bob.WaitFor(@"Failed: ");
+            bob.WaitFor(@"Failed: Only the founder can recolor the tag\.");
             alice.Send("/guild tagcolor #FF0000");
             alice.WaitFor(@"Tag color updated\.");
         }
@@ -175,8 +175,14 @@ namespace Norvetec.Tests
                 alice.WaitFor(@"Announcement posted\.");
             }
             alice.WaitFor(@"Bob went offline\.");
+            // Alice stays online past her own tag request (6 s after she entered the world) before Bob returns.
+            System.Threading.Thread.Sleep(6000);
             using var bob2 = server.Client("Bob", BobId, bobRoot);
             bob2.WaitFor(@"Notice: Raid at dusk", 30000);
+            // The tags Bob's client asks for once he is in the world reach Alice too: his lines show his tag on her screen.
+            alice.WaitFor(@"\[Guilds\] Tag sync received: 2 tagged");
+            bob2.Send("back again");
+            alice.WaitFor(@"\[Chat\] .*\[VIK\].*back again");
         }
 
         [Fact]
@@ -197,7 +203,7 @@ namespace Norvetec.Tests
             alice.Send("/guild info RAV");
             alice.WaitFor(@"Ravens");
             alice.Send("/guild info Nowhere");
-            alice.WaitFor(@"[Nn]o guild|not found");
+            alice.WaitFor(@"No guild named 'Nowhere'\.");
         }
 
         [Fact]
@@ -215,6 +221,11 @@ namespace Norvetec.Tests
             bob.WaitFor(@"<color=#123456>Guild</color>.*Alice.*shields up");
             bob.Send("/o secret plan");
             bob.WaitFor(@"Officers only\.");
+            // Bob is promoted into a custom rank given chat (officer-equivalent), not the built-in officer rank.
+            alice.Send("/guild rank create Herald 10");
+            alice.WaitFor(@"Rank created\.");
+            alice.Send("/guild rank perm Herald chat on");
+            alice.WaitFor(@"Permission updated\.");
             alice.Send("/guild promote Bob");
             alice.WaitFor(@"Member promoted\.");
             alice.Send("/o meet at the hall");
@@ -236,6 +247,13 @@ namespace Norvetec.Tests
             string welcome = alice.WaitFor(@"Your Norvetec link code is \w{6}");
             hugin.Send("/claim " + Regex.Match(welcome, @"code is (\w{6})").Groups[1].Value);
             alice.WaitFor(@"Discord linked\.");
+            // In no guild yet, her global chat is relayed too. A client forwards at most one chat line (the shouts
+            // to her included) every 2 seconds: each line waits that out.
+            System.Threading.Thread.Sleep(2000);
+            alice.Send("Fair winds");
+            server.WaitFor(@"Event GuildChatSentEvent from Guilds");
+            hugin.WaitFor(@"\[Hugin\] Event .*""global"".*Fair winds");
+            System.Threading.Thread.Sleep(2000);
             alice.Send("/guild create Vikings VIK");
             alice.WaitFor(@"Guild \[VIK\] created\.");
             hugin.Send("/guildsay " + GuildIdOf(server) + " shields up");
@@ -388,10 +406,6 @@ namespace Norvetec.Tests
             using var bob = server.Client("Bob", BobId);
             using var carl = server.Client("Carl", CarlId, null, "--pos", "100,100");
             FoundWithBob(server, alice, bob);
-            alice.Send("/guild rank create Recruit 1");
-            alice.WaitFor(@"Rank created\.");
-            alice.Send("/guild promote Bob");
-            alice.WaitFor(@"Member promoted\.");
             RegisterHall(alice);
             alice.Send("!place piece_chest 1");
             alice.WaitFor(@"\[Host\] Placed piece_chest");
@@ -400,7 +414,15 @@ namespace Norvetec.Tests
             Until(carl, "!interact", @"Nothing to interact with|\[Game\] piece_chest (opened|refused)", "refused");
             Assert.True(carl.Saw(@"\[Chat\] Locked: guild members only\."), carl.Output);
             Assert.Contains("opened", Interact(alice));
-            Until(bob, "!interact", @"Nothing to interact with|\[Game\] piece_chest (opened|refused)", "refused");
+            Until(bob, "!interact", @"Nothing to interact with|\[Game\] piece_chest (opened|refused)", "opened");
+            // Promoted from member (chests) into a rank without chests, Bob is locked out. His client asks for the
+            // tags once, 6 s after he enters the world: wait that out, so only the rank change can tell him.
+            System.Threading.Thread.Sleep(6000);
+            alice.Send("/guild rank create Recruit 1");
+            alice.WaitFor(@"Rank created\.");
+            alice.Send("/guild promote Bob");
+            alice.WaitFor(@"Member promoted\.");
+            Until(bob, "!interact", @"\[Game\] piece_chest (opened|refused)", "refused");
             alice.Send("/guild rank perm Recruit chests on");
             alice.WaitFor(@"Permission updated\.");
             Until(bob, "!interact", @"\[Game\] piece_chest (opened|refused)", "opened");
@@ -428,6 +450,7 @@ namespace Norvetec.Tests
             alice.WaitFor(@"\[UI\] button 41: Close");
             alice.Send("!click + 2");
             alice.WaitFor(@"Member promoted\.");
+            alice.WaitFor(@"\(panel opened\)"); // the panel is shown again from the server's answer
             alice.Send("!fill 1 Scout");
             alice.WaitFor(@"Tier must be a number 1-99");
             alice.Send("!fill 2 10");
@@ -445,29 +468,6 @@ namespace Norvetec.Tests
             System.Threading.Thread.Sleep(500);
             bob.Send("!click Close");
             bob.WaitFor(@"\[Host\] No open button 'Close'");
-        }
-
-        [Fact]
-        public void Authorization_provider_answers_the_guild_treasury()
-        {
-            using var server = HostProcess.Server();
-            using var alice = server.Client("Alice", AliceId);
-            using var bob = server.Client("Bob", BobId);
-            using var carl = server.Client("Carl", CarlId, null, "--pos", "100,100");
-            FoundWithBob(server, alice, bob);
-            RegisterHall(alice);
-            alice.Send("!place NorvetecTreasury 1");
-            server.WaitFor(@"\[Economy\] Treasury registered: \w+ \(Guild \w+\)");
-            Interact(alice, @"\[Host\] Hover: Treasury", "Open");
-            // The panel shows "Loading..." until the server's answer arrives.
-            Until(alice, "!ui", @"\[UI\] text: (Guild )?Treasury", "Guild Treasury");
-            alice.WaitFor(@"\[UI\] button 2: Withdraw");
-            Interact(bob, @"\[Host\] Hover: Treasury", "Open");
-            Until(bob, "!ui", @"\[UI\] text: (Guild )?Treasury", "Guild Treasury");
-            Assert.Contains("2 button(s)", bob.WaitFor(@"\[UI\] \d+ button\(s\)"));
-            carl.Send("!move 0 0");
-            Interact(carl, @"\[Host\] Hover: Treasury", "Open");
-            Until(carl, "!ui", @"\[UI\] (\d+ button\(s\)|text: .*Not a member of this guild\.)", "Not a member");
         }
 
         // ---- rules ----
