@@ -195,9 +195,8 @@ namespace Norvetec.Tests
             alice.WaitFor(@"Guild \[VIK\] created\.");
             bob.Send("/guild create Ravens RAV");
             bob.WaitFor(@"Guild \[RAV\] created\.");
-            // Alice shows in the server's player list a moment after she joins: ask again until she does.
-            Until(alice, "/guild who", @"=== Online \(\d+\) ===|No guild members online", "(1)");
-            alice.WaitFor(@"Alice - Founder");
+            // Alice shows by name in the server's player list a moment after she joins: ask again until she does.
+            Until(alice, "/guild who", @" - Founder|No guild members online", "Alice - Founder");
             alice.Send("/guild list");
             alice.WaitFor(@"Ravens");
             alice.Send("/guild info RAV");
