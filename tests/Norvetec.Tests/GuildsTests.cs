@@ -327,6 +327,8 @@ namespace Norvetec.Tests
             using var bob = server.Client("Bob", BobId);
             using var carl = server.Client("Carl", CarlId);
             using var dan = server.Client("Dan", "Steam_76561198000000004");
+            // Guild messages reach the players in the server's player list: wait until the last of the four is in it.
+            server.WaitFor(@"\[Access\] CONNECTED 'Dan'");
             alice.Send("/guild create Vikings VIK");
             bob.Send("/guild create Ravens RAV");
             carl.Send("/guild create Wolves WOL");
