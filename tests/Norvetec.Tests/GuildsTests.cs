@@ -191,6 +191,8 @@ namespace Norvetec.Tests
             using var server = HostProcess.Server();
             using var alice = server.Client("Alice", AliceId);
             using var bob = server.Client("Bob", BobId);
+            // A founder's name is taken from the server's player list when the guild is created: wait until both are in it.
+            server.WaitFor(@"\[Access\] CONNECTED 'Bob'");
             alice.Send("/guild create Vikings VIK");
             alice.WaitFor(@"Guild \[VIK\] created\.");
             bob.Send("/guild create Ravens RAV");
