@@ -28,6 +28,13 @@ namespace Norvetec.Tests
                 "{\"StablePlayerIdValue\":\"" + id + "\",\"DisplayName\":\"Alice\",\"FirstSeenUtc\":\"" + seen + "\",\"LastSeenUtc\":\"" + seen + "\",\"SchemaVersion\":1}");
         }
 
+        /// <summary>A placed piece reaches the server on the client's next update: asks the server until it holds it.</summary>
+        private static void ServerHolds(HostProcess server, string placed)
+        {
+            string uid = Regex.Match(placed, @"Placed \S+ (\S+)").Groups[1].Value;
+            for (int i = 0; i < 50 && !server.Saw(@"\[Host\] piece " + Regex.Escape(uid) + " "); i++) { server.Send("!pieces"); Thread.Sleep(200); }
+        }
+
         [Fact]
         public void Census_commands_answer_an_admin_in_chat_and_refuse_a_non_admin()
         {
@@ -37,7 +44,7 @@ namespace Norvetec.Tests
             alice.Send("!place piece_workbench");
             alice.Send("!move 50 50");
             alice.Send("!place wood_wall");
-            alice.WaitFor(@"\[Host\] Placed wood_wall");
+            ServerHolds(server, alice.WaitFor(@"\[Host\] Placed wood_wall"));
             alice.Send("/decay census");
             alice.WaitFor(@"\[Chat\] Full census: 2 pieces, 0 unattributed");
             alice.WaitFor(@"^  " + AliceId + @": 2 pcs \(1 unworked, 0 touched\)");
@@ -119,7 +126,7 @@ namespace Norvetec.Tests
             alice.Send("/guild create Wolves WLF");
             alice.WaitFor(@"Guild \[WLF\] created");
             for (int d = 2; d <= 6; d++) alice.Send("!place wood_wall " + d);
-            Thread.Sleep(1000);
+            for (int d = 2; d <= 6; d++) ServerHolds(server, alice.WaitFor(@"\[Host\] Placed wood_wall"));
             alice.Send("/guild hall register 30");
             alice.WaitFor(@"Guild hall registered");
             Thread.Sleep(2000);
