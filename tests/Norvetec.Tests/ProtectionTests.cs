@@ -97,6 +97,7 @@ namespace Norvetec.Tests
             using var server = HostProcess.Server(root, 0, "--admin", BobId);
             using var alice = server.Client("Alice", AliceId);
             using var bob = server.Client("Bob", BobId);
+            server.WaitFor(@"\[Access\] CONNECTED 'Alice'");
             alice.Send("!place wood_wall");
             alice.WaitFor(@"\[Host\] Placed wood_wall");
             Thread.Sleep(5000);
@@ -123,6 +124,7 @@ namespace Norvetec.Tests
             HostProcess.SetConfig(root, Guid, "Protection", "AbandonmentWindowDays", (1.0 / 86400).ToString("R", CultureInfo.InvariantCulture));
             using var server = HostProcess.Server(root, 0, "--admin", AliceId);
             using var alice = server.Client("Alice", AliceId);
+            server.WaitFor(@"\[Access\] CONNECTED 'Alice'");
             alice.Send("/guild create Wolves WLF");
             alice.WaitFor(@"Guild \[WLF\] created");
             for (int d = 2; d <= 6; d++) alice.Send("!place wood_wall " + d);
