@@ -123,7 +123,14 @@ namespace Norvetec.Tests
 
             hugin.Send("/unban " + BobId);
             server.WaitFor(@"\[Core\] Event PlayerUnbannedEvent from Access");
-            Assert.Matches(@"""IsActive"":\s*false", File.ReadAllText(StoredPath(root, "Access/BanRecord", BobId)));
+            string lifted = File.ReadAllText(StoredPath(root, "Access/BanRecord", BobId));
+            Assert.Matches(@"""IsActive"":\s*false", lifted);
+
+            // A new ban after the unban carries its own date, not the lifted one's.
+            hugin.Send("/ban " + BobId + " again");
+            server.WaitFor(@"\[Access\] BANNED " + BobId + @" \(tier 2\): again");
+            string firstBan = Regex.Match(lifted, @"""BannedAtUtc"":\s*""([^""]+)").Groups[1].Value;
+            Assert.DoesNotContain(firstBan, File.ReadAllText(StoredPath(root, "Access/BanRecord", BobId)));
         }
 
         [Fact]
@@ -161,6 +168,13 @@ namespace Norvetec.Tests
             Assert.Equal("banned: no reason recorded", GatePolicy.Evaluate(bob));
             bans.Save(BobId, new BanRecord { IsActive = false, Reason = "griefing" });
             Assert.Null(GatePolicy.Evaluate(bob));
+        }
+
+        [Fact]
+        public void A_ban_without_an_instruction_id_is_refused()
+        {
+            var cascade = new RemovalCascade(new ManualLogSource("Access"));
+            Assert.False(cascade.ApplyBan(StablePlayerId.FromPersistedString(BobId), "griefing", false, null, false));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Norvetec.Protection.Census;
@@ -151,6 +152,17 @@ namespace Norvetec.Tests
             Assert.True(DecayPolicy.IsEscalation(DecayVerdict.Warn50, DecayVerdict.Warn80));
             Assert.False(DecayPolicy.IsEscalation(DecayVerdict.Warn100, DecayVerdict.None));
             Assert.Null(DecayPolicy.NoticeText(DecayVerdict.None, "3 pieces", 10));
+        }
+
+        [Fact]
+        public void Piece_prefabs_are_resolved_on_a_sweep_after_the_scene_is_ready()
+        {
+            var resolve = typeof(PieceCensus).GetMethod("ResolvePiecePrefabNames", BindingFlags.NonPublic | BindingFlags.Static);
+            ZNetScene.instance = null;
+            Assert.Null(resolve.Invoke(null, null));
+            new UnityEngine.GameObject("_NetScene").AddComponent<ZNetScene>();
+            Assert.Contains("wood_wall", (List<string>)resolve.Invoke(null, null));
+            ZNetScene.instance = null;
         }
 
         [Fact]

@@ -60,10 +60,10 @@ namespace Norvetec.Access.Runtime
         public bool ApplyBan(StablePlayerId id, string reason, bool purgeBuilds, string instructionId, bool fromDiscord)
         {
             if (!id.IsValid) return true;
-            // Calls without an instruction id are ignored; the caller must supply a real instructionId.
+            // Calls without an instruction id are refused; the caller must supply a real instructionId.
             if (string.IsNullOrEmpty(instructionId))
             {
-                return true;
+                return false;
             }
             BanRecord existing;
             try { existing = AccessStores.Bans.Load(id.Value); }
@@ -77,9 +77,9 @@ namespace Norvetec.Access.Runtime
             if (existing != null && existing.IsActive && existing.InstructionId == instructionId)
                 return true; // already banned by this instruction; a duplicate delivery is a no-op
             var now = DateTime.UtcNow;
-            // Preserve original ban timestamp across re-applies; overwrite other fields so a repeat
-            // report with a different reason or purge flag takes effect.
-            if (existing != null && existing.BannedAtUtc != default(System.DateTime)) now = existing.BannedAtUtc;
+            // Preserve the active ban's timestamp across re-applies; overwrite other fields so a repeat
+            // report with a different reason or purge flag takes effect. A lifted ban starts anew.
+            if (existing != null && existing.IsActive && existing.BannedAtUtc != default(System.DateTime)) now = existing.BannedAtUtc;
             try
             {
                 AccessStores.Bans.Save(id.Value, new BanRecord

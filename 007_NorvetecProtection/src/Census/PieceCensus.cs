@@ -183,7 +183,8 @@ namespace Norvetec.Protection.Census
 
         /// <summary>
         /// Build the sweep list from ZNetScene's prefabs, keeping those with a Piece
-        /// component. Resolved once and cached. Returns null if the prefab list is unreadable.
+        /// component. Resolved once and cached. Returns null if the prefab list is unreadable;
+        /// a scene that is not ready yet is asked again on the next sweep.
         /// </summary>
         private static List<string> ResolvePiecePrefabNames()
         {
@@ -192,9 +193,8 @@ namespace Norvetec.Protection.Census
 
             try
             {
-                // Returning here still leaves the attempted flag set, so the null result is what
-                // gets cached.
-                if (ZNetScene.instance == null || ZNetScene.instance.m_prefabs == null) return null;
+                // The scene is not ready yet: the attempt is not counted, so the next sweep resolves.
+                if (ZNetScene.instance == null || ZNetScene.instance.m_prefabs == null) { _piecePrefabNamesResolveAttempted = false; return null; }
 
                 var names = new List<string>();
                 foreach (GameObject go in ZNetScene.instance.m_prefabs)
