@@ -88,8 +88,9 @@ namespace Norvetec.VoiceChat
         }
 
         // Reads the legacy com.proxchat.mod.cfg if it exists and carries its values over into
-        // this mod's config. Runs whenever the legacy file is present; a failure here is logged
-        // and ignored rather than stopping the mod from starting.
+        // this mod's config once: the carried file is then renamed to com.proxchat.mod.cfg.migrated,
+        // so later starts keep the player's own settings. A failure here is logged and ignored
+        // rather than stopping the mod from starting.
         private static void MigrateLegacyConfig(ConfigFile config)
         {
             try
@@ -168,6 +169,7 @@ namespace Norvetec.VoiceChat
                 {
                     config.Save();
                     Plugin.Log.LogInfo($"[VoiceChat] Carried {carried} setting(s) over from the legacy com.proxchat.mod.cfg.");
+                    System.IO.File.Move(legacyPath, legacyPath + ".migrated", true);
                 }
             }
             catch (System.Exception ex)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Norvetec.VoiceChat;
 using Norvetec.VoiceChat.Audio;
 using Norvetec.VoiceChat.Network;
 using UnityEngine;
@@ -128,6 +129,8 @@ namespace Norvetec.Tests
             Assert.Contains("MicrophoneDevice = Tone 880Hz", File.ReadAllText(Path.Combine(alice.Root, "BepInEx", "config", "norvetec.voicechat.cfg")));
             alice.Send("!guiclick " + GuiIndex(alice, @"button \[Rebind\]"));
             Poll(alice, "!gui", @"Press any key");
+            alice.Send("!press Mouse0"); // a click while capturing is not taken as the key
+            Poll(alice, "!gui", @"Press any key");
             alice.Send("!press B");
             Poll(alice, "!gui", @"Push-to-talk key: \[B\]");
             alice.Send("!guislide " + GuiIndex(alice, @"slider .*\(0\.\.300\)") + " 120");
@@ -150,6 +153,27 @@ namespace Norvetec.Tests
             string cfg = File.ReadAllText(Path.Combine(root, "BepInEx", "config", "norvetec.voicechat.cfg"));
             Assert.Contains("TransmitMode = AlwaysOn", cfg);
             Assert.Contains("OutputVolume = 1.25", cfg);
+            server.Dispose();
+
+            // A setting changed after the carry-over survives the next start.
+            HostProcess.SetConfig(root, "norvetec.voicechat", "VoiceChat", "TransmitMode", "PushToTalk");
+            using var again = HostProcess.Server(root);
+            Assert.Contains("TransmitMode = PushToTalk", File.ReadAllText(Path.Combine(root, "BepInEx", "config", "norvetec.voicechat.cfg")));
+        }
+
+        [Fact]
+        public void A_mute_query_before_the_settings_are_bound_keeps_the_saved_mutes()
+        {
+            string root = HostProcess.NewRoot("mutes");
+            HostProcess.SetConfig(root, "norvetec.voicechat", "VoiceChat", "MutedPlayerIDs", "5");
+            var config = new BepInEx.Configuration.ConfigFile(Path.Combine(root, "BepInEx", "config", "norvetec.voicechat.cfg"), true);
+            Configuration.MutedPlayerIDs = null;
+            MuteList.IsMuted(5);
+            Configuration.MutedPlayerIDs = config.Bind("VoiceChat", "MutedPlayerIDs", "", "");
+            MuteList.SetMuted(7, true);
+            string saved = Configuration.MutedPlayerIDs.Value;
+            MuteList.Clear();
+            Assert.Equal("5,7", saved);
         }
 
         [Fact]

@@ -16,14 +16,14 @@ namespace Norvetec.VoiceChat.Network
                 return;
             }
 
-            _loaded = true;
-
             try
             {
                 if (Configuration.MutedPlayerIDs == null)
                 {
                     return;
                 }
+
+                _loaded = true;
 
                 string raw = Configuration.MutedPlayerIDs.Value;
                 if (string.IsNullOrEmpty(raw))

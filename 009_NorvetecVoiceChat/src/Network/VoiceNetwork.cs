@@ -247,7 +247,7 @@ namespace Norvetec.VoiceChat.Network
                 return;
             }
 
-            int targetsAttempted = _cachedTargets.Count;
+            int targetsSent = 0;
             foreach (long peerUid in _cachedTargets)
             {
                 try
@@ -255,6 +255,7 @@ namespace Norvetec.VoiceChat.Network
                     var packageCopy = new ZPackage(baseBytes);
                     ZRoutedRpc.instance.InvokeRoutedRPC(
                         peerUid, RpcName, new object[] { packageCopy });
+                    targetsSent++;
                 }
                 catch (Exception e)
                 {
@@ -263,8 +264,8 @@ namespace Norvetec.VoiceChat.Network
                 }
             }
 
-            SentPackets += targetsAttempted;
-            SentBytes += (long)baseBytes.Length * targetsAttempted;
+            SentPackets += targetsSent;
+            SentBytes += (long)baseBytes.Length * targetsSent;
         }
 
         // Host uses IsReady; non-host authorityless mode has no ready member

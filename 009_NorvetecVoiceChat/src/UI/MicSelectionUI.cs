@@ -102,8 +102,9 @@ namespace Norvetec.VoiceChat.UI
                 foreach (var key in BepInEx.UnityInput.Current.SupportedKeyCodes)
                 {
                     // Escape is left out because it is handled above as cancel, so it can never
-                    // become a binding.
-                    if (key == KeyCode.None || key == KeyCode.Escape) continue;
+                    // become a binding; the mouse buttons (Mouse0 to Mouse6) are left out so a click on
+                    // the panel, such as Rebind again to cancel, reaches the panel instead.
+                    if (key == KeyCode.None || key == KeyCode.Escape || (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse0 + 6)) continue;
                     if (!BepInEx.UnityInput.Current.GetKeyDown(key)) continue;
 
                     var shortcut = new KeyboardShortcut(key);
@@ -122,14 +123,15 @@ namespace Norvetec.VoiceChat.UI
         // capture's config every frame.
         private void Update()
         {
-            // The rebind capture runs before the toggle check, and the toggle is ignored while
-            // rebinding, so the key just pressed for a new binding does not also open or close the
-            // panel.
+            // The rebind capture runs before the toggle check, and the toggle is ignored in any
+            // frame that began rebinding, so the key just pressed for a new binding does not also
+            // open or close the panel.
+            bool wasRebinding = _rebinding != RebindTarget.None;
             UpdateRebindCapture();
 
             try
             {
-                if (_rebinding == RebindTarget.None && Configuration.MicUIToggleKey != null)
+                if (!wasRebinding && Configuration.MicUIToggleKey != null)
                 {
                     // Never open the panel while the player is typing in the
                     // console, a text input, the pause menu, or their inventory.
@@ -356,7 +358,7 @@ namespace Norvetec.VoiceChat.UI
                 }
 
                 string name;
-                try { name = other.GetPlayerName(); } catch (Exception) { name = "?"; }
+                try { name = SanitizeForDisplay(other.GetPlayerName()); } catch (Exception) { name = "?"; }
                 Vector2 size = _nameStyle.CalcSize(new GUIContent(name));
                 var nameRect = new Rect(sp.x - size.x / 2f, screenY - r - size.y - 8f, size.x, size.y);
 
