@@ -546,12 +546,13 @@ namespace Norvetec.Economy
         /// If the balance record diverges for any reason, rebuild it from the
         /// transaction log.
         /// </summary>
-        internal static long RepairBalance(string ownerKey)
+        internal static long? RepairBalance(string ownerKey)
         {
-            // The rebuild starts from zero and sums every logged delta for this owner. For
-            // example, deltas of +50 and -20 give 30. The scan reads the whole transaction store,
-            // so its cost grows with the total log size, not with this owner's entries.
-            long rebuilt = 0L;
+            // The rebuild starts from the configured starting gold, as the ledger did, and sums
+            // every logged delta for this owner. For example, a start of 10 with deltas of +50 and
+            // -20 gives 40. The scan reads the whole transaction store, so its cost grows with the
+            // total log size, not with this owner's entries.
+            long rebuilt = EconomyPlugin.StartingGoldBalance.Value;
             try
             {
                 IEnumerable<string> keys = EconomyStores.Transactions.ListKeys(string.Empty);
@@ -566,6 +567,8 @@ namespace Norvetec.Economy
             catch (Exception ex)
             {
                 if (Log != null) Log.LogError("[Economy] repair-balance scan failed for " + ownerKey + ": " + ex.Message);
+                // A partial sum is not saved over the balance; null reports the failure.
+                return null;
             }
 
             try
@@ -579,11 +582,12 @@ namespace Norvetec.Economy
             catch (Exception ex)
             {
                 if (Log != null) Log.LogError("[Economy] repair-balance save failed for " + ownerKey + ": " + ex.Message);
+                return null;
             }
             return rebuilt;
         }
 
-        internal static long RepairBalance(StablePlayerId player)
+        internal static long? RepairBalance(StablePlayerId player)
         {
             if (!player.IsValid) return 0L;
             return RepairBalance(player.Value);

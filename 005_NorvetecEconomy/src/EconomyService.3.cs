@@ -62,9 +62,9 @@ namespace Norvetec.Economy
                     subject = resolved;
                     subjectName = displayName;
                     pos++;
-                    if (tokens.Length > pos)
+                    if (tokens.Length > pos && int.TryParse(tokens[pos], out parsedCount))
                     {
-                        int.TryParse(tokens[pos], out count);
+                        count = parsedCount;
                     }
                 }
             }
@@ -88,6 +88,8 @@ namespace Norvetec.Economy
                 {
                     Log.LogWarning("[Economy] History scan failed: " + ex.Message);
                 }
+                ReplyResult(actor, "RequestCurrencyHistoryResult", false, "Could not read the currency history. Try again.", string.Empty);
+                return;
             }
 
             List<CurrencyTransactionRecord> sorted = entries.OrderByDescending(t => t.AtUtc).Take(count).ToList();
@@ -189,7 +191,12 @@ namespace Norvetec.Economy
 
                 case "repair-balance":
                     {
-                        long rebuilt = RepairBalance(target);
+                        long? rebuilt = RepairBalance(target);
+                        if (rebuilt == null)
+                        {
+                            ReplyResult(actor, "AdminCurrencyCommandResult", false, "Could not rebuild " + targetName + "'s balance from the ledger; it was left as it was.", string.Empty);
+                            break;
+                        }
                         ReplyResult(actor, "AdminCurrencyCommandResult", true, targetName + "'s balance rebuilt from the ledger: " + rebuilt, string.Empty);
                         break;
                     }

@@ -707,10 +707,12 @@ namespace Norvetec.Economy
             TryReadSingleString(envelope.PayloadBytes, out string filterArg, out _);
 
             // At most 50 listings are sent, sorted by shop name without regard to case, so the
-            // reply stays bounded.
+            // reply stays bounded. A GuildOnly listing is sent only to members of its guild.
             const int MaxResults = 50;
             List<MarketListingRecord> listings = AllListings()
                 .Where(l => Filtering.MatchesListingFilter(l, filterArg))
+                .Where(l => Filtering.IsVisibleTo(l, !string.IsNullOrEmpty(l.GuildId) && NorvetecCore.GroupAuthorization != null
+                    && NorvetecCore.GroupAuthorization.HasPermission(l.GuildId, sender, "IsMember", out _) ? l.GuildId : null))
                 .OrderBy(l => l.ShopName, StringComparer.OrdinalIgnoreCase)
                 .Take(MaxResults)
                 .ToList();

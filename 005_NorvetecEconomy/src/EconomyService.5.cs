@@ -710,7 +710,7 @@ namespace Norvetec.Economy
             SendToServerRaw("TreasuryDepositConfirm", EncodeIdAndBool(transactionId, removed));
             if (!removed)
             {
-                PrintError("Deposit failed: you no longer have " + amount + " Coins - the gold has been returned to the Treasury's ledger.");
+                PrintError("Deposit failed: you no longer have " + amount + " Coins.");
             }
         }
 
@@ -743,7 +743,12 @@ namespace Norvetec.Economy
             else
             {
                 // Client could not remove the Coins; revert the ledger credit.
-                TryApplyDelta(pending.OwnerKey, -pending.Amount, "TreasuryDepositRevert:" + transactionId, transactionId + "-revert", out _, out _);
+                if (!TryApplyDelta(pending.OwnerKey, -pending.Amount, "TreasuryDepositRevert:" + transactionId, transactionId + "-revert", out _, out var revertError))
+                {
+                    Log?.LogError("[Economy] Treasury deposit " + transactionId + " could not be reverted for " + pending.OwnerKey + ": " + revertError);
+                    ReplyResult(actor, "TreasuryDepositResult", false, "Deposit failed - your Coins were not removed, and the gold could not be taken back from the Treasury's ledger: " + revertError, string.Empty);
+                    return;
+                }
                 ReplyResult(actor, "TreasuryDepositResult", false, "Deposit failed - your Coins were not removed, so the gold was returned.", string.Empty);
             }
         }

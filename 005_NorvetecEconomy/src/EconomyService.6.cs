@@ -194,7 +194,7 @@ namespace Norvetec.Economy
             SendToServerRaw("TreasuryWithdrawConfirm", EncodeIdAndBool(txnId, delivered));
             if (!delivered)
             {
-                PrintError("Withdraw failed: not enough inventory space for " + amount + " Coins - the gold has been returned to the Treasury.");
+                PrintError("Withdraw failed: not enough inventory space for " + amount + " Coins.");
             }
         }
 
@@ -242,9 +242,14 @@ namespace Norvetec.Economy
             else
             {
                 // Revert the debit so the gold is never lost.
-                TryApplyDelta(pending.OwnerKey, pending.Amount, "TreasuryWithdrawRevert:" + txnId, txnId + "-revert", out _, out _);
                 // The revert uses its own transaction id (txn id plus "-revert"), so the ledger
                 // sees it as a separate entry from the original debit.
+                if (!TryApplyDelta(pending.OwnerKey, pending.Amount, "TreasuryWithdrawRevert:" + txnId, txnId + "-revert", out _, out var revertError))
+                {
+                    Log?.LogError("[Economy] Treasury withdraw " + txnId + " could not be reverted for " + pending.OwnerKey + ": " + revertError);
+                    ReplyResult(actor, "TreasuryWithdrawResult", false, "Withdraw failed - the Coins did not fit, and the gold could not be returned to the Treasury's ledger: " + revertError, string.Empty);
+                    return;
+                }
                 ReplyResult(actor, "TreasuryWithdrawResult", false, "Withdraw failed - the Coins did not fit, so the gold was returned.", string.Empty);
             }
         }

@@ -596,9 +596,12 @@ namespace Norvetec.Economy
             {
                 // A racing duplicate accept lands here after the first one
                 // already resolved the request - answer idempotently instead
-                // of erroring for a response that actually succeeded.
-                ContractRecord existing = AllContracts().FirstOrDefault(
-                    c => !string.IsNullOrEmpty(c.ConsentRequestId) && c.ConsentRequestId.StartsWith(id.Trim(), StringComparison.OrdinalIgnoreCase));
+                // of erroring for a response that actually succeeded. Only the
+                // sender's own accepted proposals count, by the same 4-character
+                // minimum prefix as a pending one.
+                ContractRecord existing = id.Trim().Length < 4 ? null : AllContracts().FirstOrDefault(
+                    c => !string.IsNullOrEmpty(c.ConsentRequestId) && string.Equals(c.TargetPlayerIdValue, target.Value, StringComparison.Ordinal)
+                         && c.ConsentRequestId.StartsWith(id.Trim(), StringComparison.OrdinalIgnoreCase));
                 if (isAccept && existing != null)
                 {
                     ReplyResult(target, "RespondContractResult", true, "Already accepted.", ShortId(existing.ContractId));

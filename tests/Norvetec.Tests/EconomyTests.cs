@@ -111,6 +111,8 @@ namespace Norvetec.Tests
             bob.Send("/contract accept " + Id(offer, "accept"));
             string open = bob.WaitFor(@"Contract \w{8} is Open\.");
             string cid = Id(open, "Contract");
+            bob.Send("/contract accept " + Id(offer, "accept").Substring(0, 1));
+            bob.WaitFor(@"No such pending proposal");
             alice.Send("/contract list");
             alice.WaitFor(@"\[" + cid + @"\] Open with Bob: give 10 wood / get 2 iron");
             alice.Send("/contract claim " + cid);
@@ -252,6 +254,7 @@ namespace Norvetec.Tests
             Assert.True(EconomyService.TryApplyDelta("guild_g1", 40, "deposit", "tx-1", out balance, out _));
             Assert.Equal(50L, balance);
             Assert.Equal(50L, EconomyService.GetBalance("guild_g1"));
+            Assert.Equal(50L, EconomyService.RepairBalance("guild_g1"));
             Assert.False(EconomyService.TryApplyDelta("guild_g1", -51, "withdraw", "tx-2", out _, out string error));
             Assert.Equal("Insufficient funds.", error);
             Assert.False(EconomyService.TryApplyDelta("guild_g1", -5, "withdraw", "", out _, out error));
@@ -267,14 +270,15 @@ namespace Norvetec.Tests
         }
     }
 
-    /// <summary>The stall job waits for the marker sweep's reaper (a minute after its first pass), so it runs beside the others.</summary>
+    /// <summary>The stall job: a placed marker registers its stall, and taking the piece down deregisters it.</summary>
     public class EconomyStallTests
     {
         [Fact]
-        public void Shop_content_is_registered_and_taught_and_a_placed_stall_is_edited_listed_removed_and_reaped()
+        public void Shop_content_is_registered_and_taught_and_a_placed_stall_is_edited_listed_removed_and_taken_down_with_its_piece()
         {
             using var server = EconomyTests.Server();
             using var alice = server.Client("Alice", EconomyTests.AliceId);
+            using var bob = server.Client("Bob", EconomyTests.BobId);
             alice.WaitFor(@"\[Game\] Alice learnt the piece Market Stall");
             alice.WaitFor(@"\[Game\] Alice learnt the piece Treasury Chest");
             alice.WaitFor(@"\[Game\] Alice learnt the recipe NorvetecShopTool_Recipe");
@@ -286,7 +290,7 @@ namespace Norvetec.Tests
             alice.WaitFor(@"= piece_workbench");
 
             alice.Send("!place NorvetecMarketStallMarker");
-            server.WaitFor(@"Stall registered from sweep: listing \w+ for " + EconomyTests.AliceId);
+            server.WaitFor(@"\[Economy\] Stall registered: \w+ at \(0\.00, 0\.00, 2\.00\)");
             alice.Send("!place NorvetecMarketStallMarker 3");
             server.WaitFor(@"Stall at \(0\.00, 0\.00, 3\.00\) could not be registered: That area overlaps an existing MarketStall claim\. Marking it handled");
             alice.Send("/market edit name Alice Goods");
@@ -297,6 +301,10 @@ namespace Norvetec.Tests
             alice.WaitFor(@"Listing updated\.");
             alice.Send("/market list goods");
             alice.WaitFor(@"\[Chat\] Alice Goods - offers: wood and stone");
+            alice.Send("/market edit visibility GuildOnly");
+            alice.WaitFor(@"Listing updated\.");
+            bob.Send("/market list");
+            bob.WaitFor(@"No market listings found\.");
             alice.Send("/market remove");
             alice.WaitFor(@"Listing removed\.");
             alice.Send("/market list");
@@ -304,10 +312,10 @@ namespace Norvetec.Tests
 
             alice.Send("!move 20 0");
             alice.Send("!place NorvetecMarketStallMarker");
-            string line = server.WaitFor(@"Stall registered from sweep: listing \w+ for " + EconomyTests.AliceId + @" at \(20\.00");
-            string listing = System.Text.RegularExpressions.Regex.Match(line, @"listing (\w+)").Groups[1].Value;
+            string line = server.WaitFor(@"\[Economy\] Stall registered: \w+ at \(20\.00");
+            string listing = System.Text.RegularExpressions.Regex.Match(line, @"registered: (\w+)").Groups[1].Value;
             alice.Send("!remove NorvetecMarketStallMarker");
-            server.WaitFor(@"Stall piece gone - deregistered listing " + listing, 90000);
+            server.WaitFor(@"Stall removed: " + listing);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(server.Output, @"could not be registered"));
         }
     }

@@ -9,7 +9,7 @@ namespace Norvetec.Economy.Prefabs
     /// <summary>
     /// Drives a mod-owned market stall marker. On the server authority a newly
     /// placed marker registers a stall for the player who placed it and stamps the
-    /// listing and location ids on its ZDO. Destroying the marker outside of
+    /// listing and location ids on its ZDO. Removing the piece (its ZDO gone) outside of
     /// application shutdown removes the stall by its location id.
     /// </summary>
     public class EconomyStallMarker : MonoBehaviour
@@ -26,6 +26,7 @@ namespace Norvetec.Economy.Prefabs
 
         private ZNetView _nview;
         private string _cachedLocationId;
+        private ZDOID _zdoId;
 
         public void Init()
         {
@@ -56,6 +57,9 @@ namespace Norvetec.Economy.Prefabs
             // Markers that were never registered or stamped have no location id and remove
             // nothing.
             if (string.IsNullOrEmpty(_cachedLocationId)) return;
+            // An area unload destroys this instance while the piece's ZDO stays; only a removed
+            // piece has lost its ZDO.
+            if (ZDOMan.instance != null && ZDOMan.instance.GetZDO(_zdoId) != null) return;
             try
             {
                 EconomyService.RemoveStallByLocationId(_cachedLocationId);
@@ -72,6 +76,7 @@ namespace Norvetec.Economy.Prefabs
             if (_nview == null || !_nview.IsValid()) return;
             ZDO zdo = _nview.GetZDO();
             if (zdo == null) return;
+            _zdoId = zdo.m_uid;
             // An already-stamped ZDO belongs to an existing stall; only remember
             // its location id for teardown.
             if (!string.IsNullOrEmpty(zdo.GetString(ZdoKeyListingId, string.Empty)))
@@ -106,16 +111,17 @@ namespace Norvetec.Economy.Prefabs
         {
             try
             {
-                // Zero means no creator was recorded; such markers stay unregistered.
-                long creatorUserId = zdo.GetLong(ZDOVars.s_creator, 0L);
-                if (creatorUserId == 0) return default;
+                // The creator is the placing player's profile id (the peer's player id); zero
+                // means no creator was recorded, and such markers stay unregistered.
+                long creatorPlayerId = zdo.GetLong(ZDOVars.s_creator, 0L);
+                if (creatorPlayerId == 0) return default;
                 // The creator must still be connected to be resolved; if they left before Start
                 // ran, the stall is not registered.
                 foreach (ZNetPeer peer in ZNet.instance.GetConnectedPeers())
                 {
                     if (peer == null) continue;
                     if (peer.m_characterID.IsNone()) continue;
-                    if (peer.m_characterID.UserID != creatorUserId) continue;
+                    if (peer.m_playerID != creatorPlayerId) continue;
                     return PeerIdentity.FromPeer(peer);
                 }
             }

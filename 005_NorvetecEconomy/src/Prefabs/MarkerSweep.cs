@@ -67,13 +67,13 @@ namespace Norvetec.Economy.Prefabs
                 // Both prefabs add to one live set, so a binding of either kind counts as live if
                 // its ZDO appears under either prefab name.
                 var liveKeys = new HashSet<string>();
-                SweepPrefab(
+                bool stallsComplete = SweepPrefab(
                     "NorvetecMarketStallMarker",
                     history,
                     onlineByPlayerId,
                     (zdo, owner) => RegisterStall(zdo, owner),
                     liveKeys);
-                SweepPrefab(
+                bool treasuriesComplete = SweepPrefab(
                     "NorvetecTreasury",
                     history,
                     onlineByPlayerId,
@@ -81,8 +81,12 @@ namespace Norvetec.Economy.Prefabs
                     liveKeys);
 
                 // Reaping runs last, after both sweeps have filled the live set; running it
-                // earlier would treat every marker as destroyed.
-                ReapDestroyedMarkers(liveKeys);
+                // earlier, or after an enumeration that did not finish, would treat every marker
+                // it missed as destroyed.
+                if (stallsComplete && treasuriesComplete)
+                {
+                    ReapDestroyedMarkers(liveKeys);
+                }
             }
             catch (Exception ex)
             {
@@ -95,9 +99,10 @@ namespace Norvetec.Economy.Prefabs
         /// <summary>
         /// Sweeps every loaded ZDO with the given prefab name, registering any
         /// not already bound. <paramref name="register"/> is called once per
-        /// ZDO with the resolved placing player (possibly invalid).
+        /// ZDO with the resolved placing player (possibly invalid). Returns false when the
+        /// enumeration failed or stopped at its cap before walking every ZDO.
         /// </summary>
-        private static void SweepPrefab(
+        private static bool SweepPrefab(
             string prefabName,
             List<ZNet.CrossNetworkUserInfo> history,
             Dictionary<long, StablePlayerId> onlineByPlayerId,
@@ -121,7 +126,7 @@ namespace Norvetec.Economy.Prefabs
                 catch (Exception ex)
                 {
                     Log?.LogWarning($"[Economy] GetAllZDOsWithPrefabIterative('{prefabName}') failed: {ex.Message}");
-                    return;
+                    return false;
                 }
                 callCount++;
             }
@@ -153,6 +158,7 @@ namespace Norvetec.Economy.Prefabs
                     }
                 }
             }
+            return done;
         }
 
         private static string BindingKey(ZDO zdo)

@@ -9,7 +9,7 @@ namespace Norvetec.Economy.Prefabs
     /// Behaviour on the <c>NorvetecTreasury</c> prefab. Server-side,
     /// <c>Start</c> registers a <see cref="TreasuryRecord"/> for the placing
     /// player (via <see cref="EconomyService.RegisterNewTreasury"/>) and stamps
-    /// its id onto the ZDO; <c>OnDestroy</c> removes it again. Client-side,
+    /// its id onto the ZDO; <c>OnDestroy</c> removes it again once the piece's ZDO is gone. Client-side,
     /// interacting opens the treasury panel.
     /// </summary>
     public class TreasuryMarker : UnityEngine.MonoBehaviour, Hoverable, Interactable
@@ -25,6 +25,7 @@ namespace Norvetec.Economy.Prefabs
         private ZNetView _nview;
         private string _cachedTreasuryId;
         private string _cachedDisplayName = "Treasury";
+        private ZDOID _zdoId;
 
         private static ManualLogSource Log => EconomyPlugin.Log;
 
@@ -48,8 +49,8 @@ namespace Norvetec.Economy.Prefabs
         }
 
         /// <summary>
-        /// OnDestroy also runs when the area unloads, so removal is limited to server authority and
-        /// to ids that this instance cached.
+        /// OnDestroy also runs when the area unloads, so removal is limited to server authority, to
+        /// ids that this instance cached, and to a piece whose ZDO is gone.
         /// </summary>
         private void OnDestroy()
         {
@@ -63,6 +64,11 @@ namespace Norvetec.Economy.Prefabs
             }
             // A Treasury destroyed before it ever registered has nothing to undo.
             if (string.IsNullOrEmpty(_cachedTreasuryId))
+            {
+                return;
+            }
+            // An area unload destroys this instance while the piece's ZDO stays.
+            if (ZDOMan.instance != null && ZDOMan.instance.GetZDO(_zdoId) != null)
             {
                 return;
             }
@@ -97,6 +103,7 @@ namespace Norvetec.Economy.Prefabs
             {
                 return;
             }
+            _zdoId = zdo.m_uid;
 
             // Idempotent guard: an id already on the ZDO is reused.
             var existingFallback = zdo.GetString(ZdoKeyTreasuryId, string.Empty);
