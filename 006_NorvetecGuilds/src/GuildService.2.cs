@@ -365,14 +365,15 @@ namespace Norvetec.Guilds
         private static void HandleCreate(string[] args)
         {
             // args[0] is "guild" and args[1] is "create", so a name and a tag need at least four
-            // tokens. A name that contains spaces splits across tokens, and only args[2] is sent.
+            // tokens. The last token is the tag; a name that contains spaces is joined back from the
+            // tokens before it.
             if (args.Length < 4)
             {
                 Print("Usage: /guild create <name> <tag>");
                 return;
             }
 
-            SendToServer("CreateGuild", EncodeCreatePayload(args[2], args[3]), "Requesting guild creation...");
+            SendToServer("CreateGuild", EncodeCreatePayload(string.Join(" ", args, 2, args.Length - 3), args[args.Length - 1]), "Requesting guild creation...");
         }
 
         /// <summary>

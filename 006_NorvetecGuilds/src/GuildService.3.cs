@@ -272,7 +272,7 @@ namespace Norvetec.Guilds
             // reads as 0 m.
             float dist = (float)Math.Sqrt(dx * dx + dz * dz);
 
-            // Compass from world axes ("North" = -Z).
+            // Compass from world axes ("North" = +Z, as on the map).
             string compass = Compass8(dx, dz);
 
             ZPackage response = new ZPackage();
@@ -290,9 +290,9 @@ namespace Norvetec.Guilds
         /// <summary>8-point compass bearing from world deltas.</summary>
         internal static string Compass8(float dx, float dz)
         {
-            // Atan2(dx, -dz) measures clockwise from -Z: dx 10, dz 0 gives 90 degrees, "E"; dx 0,
-            // dz 10 gives 180, "S".
-            double angle = Math.Atan2(dx, -dz) * 180.0 / Math.PI; // 0 = North (-Z), clockwise
+            // Atan2(dx, dz) measures clockwise from +Z: dx 10, dz 0 gives 90 degrees, "E"; dx 0,
+            // dz -10 gives 180, "S".
+            double angle = Math.Atan2(dx, dz) * 180.0 / Math.PI; // 0 = North (+Z), clockwise
             // Atan2 returns -180..180, so negative bearings are shifted into 0..360 before
             // bucketing.
             if (angle < 0) angle += 360.0;

@@ -408,11 +408,12 @@ namespace Norvetec.Guilds
                 bool hasViewerCaps = false;
                 try
                 {
-                    // The founder flag comes before the rank count. Rank rows are parsed only for
-                    // the founder, and the count is limited to 0..64.
+                    // The founder flag comes before the rank count. The server writes the rank rows
+                    // for every viewer, so they are always read (the count limited to 0..64) to reach
+                    // the tails after them; only the founder keeps them.
                     bool isFounder = pkg.ReadBool();
                     int panelRankCount = pkg.ReadInt();
-                    if (panelRankCount >= 0 && panelRankCount <= 64 && isFounder)
+                    if (panelRankCount >= 0 && panelRankCount <= 64)
                     {
                         panelRanks = new List<GuildInfoPanel.RankRow>(panelRankCount);
                         for (int i = 0; i < panelRankCount; i++)
@@ -422,7 +423,7 @@ namespace Norvetec.Guilds
                             int rankPerms = pkg.ReadInt();
                             panelRanks.Add(new GuildInfoPanel.RankRow(rankName, rankTier, rankPerms));
                         }
-                        hasViewerCaps = true;
+                        hasViewerCaps = isFounder;
                     }
                 }
                 catch (Exception) { panelRanks = null; hasViewerCaps = false; }

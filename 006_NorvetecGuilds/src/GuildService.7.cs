@@ -487,8 +487,15 @@ public static partial class GuildService
             return;
         }
 
-        // Client-wide throttle: at most one forward every 2 seconds across all senders; messages
-        // inside the window are dropped, not queued.
+        // Only the speaker's own client forwards a line; the server relays it under that sender's
+        // identity.
+        if (senderID != ZDOMan.GetSessionID())
+        {
+            return;
+        }
+
+        // Client-wide throttle: at most one forward every 2 seconds; messages inside the window are
+        // dropped, not queued.
         if ((DateTime.UtcNow - _lastForward).TotalSeconds < 2)
         {
             return;

@@ -341,7 +341,9 @@ namespace Norvetec.Guilds
                     {
                         ZNet.PlayerInfo pi = pInfo;
                         ZDOID cid = pi.m_characterID;
-                        if (cid.UserID == userId)
+                        // The named speaker must be the peer that sent the request: a line is relayed
+                        // only under its sender's own identity.
+                        if (cid.UserID == userId && StablePlayerId.FromPlatformUserId(pi.m_userInfo.m_id) == sender)
                         {
                             playerName = pi.m_name;
                             try

@@ -195,14 +195,14 @@ namespace Norvetec.Tests
             server.WaitFor(@"\[Access\] CONNECTED 'Bob'");
             alice.Send("/guild create Vikings VIK");
             alice.WaitFor(@"Guild \[VIK\] created\.");
-            bob.Send("/guild create Ravens RAV");
+            bob.Send("/guild create Black Ravens RAV");
             bob.WaitFor(@"Guild \[RAV\] created\.");
             // Alice shows by name in the server's player list a moment after she joins: ask again until she does.
             Until(alice, "/guild who", @" - Founder|No guild members online", "Alice - Founder");
             alice.Send("/guild list");
             alice.WaitFor(@"Ravens");
             alice.Send("/guild info RAV");
-            alice.WaitFor(@"Ravens");
+            alice.WaitFor(@"Black Ravens \[RAV\]");
             alice.Send("/guild info Nowhere");
             alice.WaitFor(@"No guild named 'Nowhere'\.");
         }
@@ -248,12 +248,18 @@ namespace Norvetec.Tests
             string welcome = alice.WaitFor(@"Your Norvetec link code is \w{6}");
             hugin.Send("/claim " + Regex.Match(welcome, @"code is (\w{6})").Groups[1].Value);
             alice.WaitFor(@"Discord linked\.");
-            // In no guild yet, her global chat is relayed too. A client forwards at most one chat line (the shouts
-            // to her included) every 2 seconds: each line waits that out.
+            // Bob, not linked, speaks where Alice hears him: his line is not relayed. In no guild yet, her global
+            // chat is relayed too. A client forwards at most one chat line every 2 seconds: each line waits that out.
+            using var bob = server.Client("Bob", BobId);
+            server.WaitFor(@"\[Access\] CONNECTED 'Bob'");
+            System.Threading.Thread.Sleep(2000);
+            bob.Send("Unlinked words");
+            alice.WaitFor(@"Bob: Unlinked words");
             System.Threading.Thread.Sleep(2000);
             alice.Send("Fair winds");
             server.WaitFor(@"Event GuildChatSentEvent from Guilds");
             hugin.WaitFor(@"\[Hugin\] Event .*""global"".*Fair winds");
+            Assert.False(hugin.Saw("Unlinked words"), hugin.Output);
             System.Threading.Thread.Sleep(2000);
             alice.Send("/guild create Vikings VIK");
             alice.WaitFor(@"Guild \[VIK\] created\.");
@@ -293,6 +299,8 @@ namespace Norvetec.Tests
             alice.Send("/guild hall locate");
             alice.WaitFor(@"Hall: 0m \w+ of you at \(0, 0\), radius 20\.");
             alice.WaitFor(@"\[Map\] Pin Bed 'Guild hall \[VIK\]' at \(0\.00, 0\.00, 0\.00\)");
+            alice.Send("!move 0 -30");
+            Until(alice, "/guild hall locate", @"Hall: \d+m \w+ of you", "Hall: 30m N of you");
             alice.Send("/guild info");
             alice.WaitFor(@"=== Vikings \[VIK\] ===");
             alice.Send("/guild hall show");
@@ -455,16 +463,30 @@ namespace Norvetec.Tests
             alice.WaitFor(@"Member promoted\.");
             alice.WaitFor(@"\(panel opened\)"); // the panel is shown again from the server's answer
             alice.Send("!fill 1 Scout");
+            alice.Send("!click Create");
             alice.WaitFor(@"Tier must be a number 1-99");
             alice.Send("!fill 2 10");
+            alice.Send("!click Create");
             alice.WaitFor(@"Rank created\.");
+            alice.WaitFor(@"\(panel opened\)");
+            // Enter in a field submits the row too; each step asks for the rank once.
+            alice.Send("!fill 1 Guard");
+            alice.Send("!hold Return");
+            alice.Send("!fill 2 20");
+            alice.Send("!release Return");
+            alice.WaitFor(@"Rank created\.");
+            alice.WaitFor(@"\(panel opened\)");
+            Assert.False(alice.Saw(@"Failed"), alice.Output);
             alice.Send("!click Close");
             alice.WaitFor(@"\[Host\] Clicked Close");
             alice.Send("!click Close");
             alice.WaitFor(@"\[Host\] No open button 'Close'");
+            alice.Send("/guild tagcolor #FF0000");
+            alice.WaitFor(@"Tag color updated\.");
             bob.Send("/guild info");
             bob.WaitFor(@"\(panel opened\)");
             bob.Send("!ui");
+            bob.WaitFor(@"\[UI\] text: Vikings \[<color=#FF0000>VIK</color>\]");
             bob.WaitFor(@"\[UI\] text: .*Bob(</color>)?  -  Officer");
             bob.WaitFor(@"\[UI\] button \d+: Close");
             bob.Send("!press Escape");

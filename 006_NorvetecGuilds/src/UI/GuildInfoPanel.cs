@@ -984,10 +984,10 @@ namespace Norvetec.Guilds.UI
             TMP_InputField nameInput = AddInput(rowGo.transform, 170f, string.Empty, "new rank name", 32, false);
             TMP_InputField tierInput = AddInput(rowGo.transform, 56f, string.Empty, "tier", 3, true);
             UnityAction submit = () => SubmitCreate(nameInput, tierInput);
-            // Ending edit in either field, such as Enter or clicking away, also submits, so the
-            // Create button is just one of three triggers.
-            nameInput.onEndEdit.AddListener(ignored => submit());
-            tierInput.onEndEdit.AddListener(ignored => submit());
+            // Submitting either field with Enter also submits the row. Leaving it otherwise (clicking
+            // away, such as onto the Create button) does not, so each step asks once.
+            nameInput.onSubmit.AddListener(ignored => submit());
+            tierInput.onSubmit.AddListener(ignored => submit());
             AddSmallButton(rowGo.transform, "Create", 76f, submit);
         }
 
@@ -1056,7 +1056,7 @@ namespace Norvetec.Guilds.UI
             GameObject renameRow = AddChipRow(block.transform);
             TMP_InputField renameInput = AddInput(renameRow.transform, 170f, rankName, "rename to...", 32, false);
             UnityAction submitRename = () => SubmitRename(rankName, renameInput);
-            renameInput.onEndEdit.AddListener(ignored => submitRename());
+            renameInput.onSubmit.AddListener(ignored => submitRename());
             AddSmallButton(renameRow.transform, "OK", 44f, submitRename);
             AddSmallButton(renameRow.transform, "Del", 44f, () => GuildService.PanelRankDelete(rankName));
         }

@@ -26,6 +26,8 @@ namespace Norvetec.Guilds.UI
         private const float DrapeClamp = 4f;
 
         private static GameObject _ring;
+        /// <summary>The ring's own material; destroying the GameObject does not free it, so Hide does.</summary>
+        private static Material _ringMat;
         private static bool _wanted;
         private static bool _hasGeo;
         /// <summary>
@@ -80,7 +82,7 @@ namespace Norvetec.Guilds.UI
             }
         }
 
-        /// <summary>Turn the ring off and destroy its GameObject (our own - never a neighbour's).</summary>
+        /// <summary>Turn the ring off and destroy its GameObject and material (our own - never a neighbour's).</summary>
         private static void Hide()
         {
             // Build calls Hide first and sets _wanted again afterwards, so this reset does not
@@ -90,6 +92,11 @@ namespace Norvetec.Guilds.UI
             {
                 try { UnityEngine.Object.Destroy(_ring); } catch (Exception) { }
                 _ring = null;
+            }
+            if (_ringMat != null)
+            {
+                try { UnityEngine.Object.Destroy(_ringMat); } catch (Exception) { }
+                _ringMat = null;
             }
         }
 
@@ -176,6 +183,7 @@ namespace Norvetec.Guilds.UI
                 LineRenderer lr = go.AddComponent<LineRenderer>();
                 string src;
                 Material mat = ResolveLineMaterial(gold, out src);
+                _ringMat = mat;
                 if (mat != null)
                     lr.material = mat;      // own instance, never the shared default
                 // Vertex colour is set as well, so the ring is gold even when no material could be

@@ -36,6 +36,7 @@ namespace TMPro
         public ContentType contentType { get; set; }
         public bool isFocused { get; private set; }
         public SubmitEvent onEndEdit { get; } = new SubmitEvent();
+        public SubmitEvent onSubmit { get; } = new SubmitEvent();
 
         public string text
         {
@@ -50,11 +51,12 @@ namespace TMPro
 
         public void ActivateInputField() { isFocused = true; }
 
-        /// <summary>Leaving the field ends the edit: onEndEdit runs with the text.</summary>
+        /// <summary>Leaving the field ends the edit: onEndEdit runs with the text, after onSubmit when Enter is held.</summary>
         public void DeactivateInputField(bool clearSelection = false)
         {
             if (!isFocused) return;
             isFocused = false;
+            if (Input.GetKey(KeyCode.Return)) onSubmit.Invoke(m_text);
             onEndEdit.Invoke(m_text);
         }
     }
