@@ -237,15 +237,15 @@ namespace Norvetec.Balance
             }
 
             // m_damages is a struct: modify a copy and write it back.
-            var worth = itemDrop.m_itemData.m_shared.m_damages;
+            var damages = itemDrop.m_itemData.m_shared.m_damages;
             // Damage types left null keep their current value. The given ones are set to absolute
             // numbers, not multiplied, so repeating this call gives the same result.
-            if (blunt.HasValue) worth.m_blunt = blunt.Value;
-            if (slash.HasValue) worth.m_slash = slash.Value;
-            if (pierce.HasValue) worth.m_pierce = pierce.Value;
-            if (poison.HasValue) worth.m_poison = poison.Value;
+            if (blunt.HasValue) damages.m_blunt = blunt.Value;
+            if (slash.HasValue) damages.m_slash = slash.Value;
+            if (pierce.HasValue) damages.m_pierce = pierce.Value;
+            if (poison.HasValue) damages.m_poison = poison.Value;
 
-            itemDrop.m_itemData.m_shared.m_damages = worth;
+            itemDrop.m_itemData.m_shared.m_damages = damages;
             return 1;
         }
 
@@ -297,10 +297,10 @@ namespace Norvetec.Balance
                 // name is skipped even if it is a different object.
                 if (p == null || !seen.Add(p.name)) continue; // dedupe by prefab name
 
-                var tr = p.GetComponent<TreeLog>();
-                if (tr != null && tr.m_dropWhenDestroyed != null)
+                var treeLog = p.GetComponent<TreeLog>();
+                if (treeLog != null && treeLog.m_dropWhenDestroyed != null)
                 {
-                    ScaleDropTable(tr.m_dropWhenDestroyed, mult);
+                    ScaleDropTable(treeLog.m_dropWhenDestroyed, mult);
                     scaled++;
                     // Each prefab is scaled through at most one component. TreeLog wins over
                     // MineRock5, which wins over MineRock, so no table is scaled twice.
@@ -315,10 +315,10 @@ namespace Norvetec.Balance
                     continue;
                 }
 
-                var rock4 = p.GetComponent<MineRock>();
-                if (rock4 != null && rock4.m_dropItems != null)
+                var mineRock = p.GetComponent<MineRock>();
+                if (mineRock != null && mineRock.m_dropItems != null)
                 {
-                    ScaleDropTable(rock4.m_dropItems, mult);
+                    ScaleDropTable(mineRock.m_dropItems, mult);
                     scaled++;
                 }
             }
