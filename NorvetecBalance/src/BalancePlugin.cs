@@ -280,7 +280,7 @@ namespace Norvetec.Balance
             return null;
         }
 
-        // ---------------------------------------------------------------- Feel/Friction 1: resource yield
+        // ---------------------------------------------------------------- resource yield
 
         // Scales the count out of every tree-log drop (m_dropWhenDestroyed), every
         // destructible-rock drop (m_dropItems) and every ore-vein drop (same field) in the
@@ -335,7 +335,7 @@ namespace Norvetec.Balance
             table.m_dropMax = Mathf.Max(table.m_dropMin, Mathf.RoundToInt(table.m_dropMax * multiplier));
         }
 
-        // ---------------------------------------------------------------- Feel/Friction 2: early-game crafting
+        // ---------------------------------------------------------------- early-game crafting
 
         // Scales every Piece.m_resources / Recipe.m_resources requirement list whose named
         // resources are all within EarlyGameResources - whole-recipe only (a recipe that
@@ -405,7 +405,7 @@ namespace Norvetec.Balance
             return true;
         }
 
-        // ---------------------------------------------------------------- Internal research pass: carry weight
+        // ---------------------------------------------------------------- carry weight
 
         // Flat addition to the Player prefab's m_maxCarryWeight, NOT a multiplier - see the
         // config comment above.
@@ -428,7 +428,7 @@ namespace Norvetec.Balance
             _log.LogInfo("[Balance] Carry weight: " + before + " -> " + player.m_maxCarryWeight);
         }
 
-        // ---------------------------------------------------------------- Internal research pass: stamina
+        // ---------------------------------------------------------------- stamina
 
         // Player stamina DRAIN rates: run, sneak, dodge, jump, block (both tiers), swim,
         // grapple. Regen rates (m_staminaRegen/m_staminaRegenDelay) are deliberately NOT
@@ -508,7 +508,7 @@ namespace Norvetec.Balance
             _log.LogInfo("[Balance] Weapon attack stamina cost scaled x" + multiplier + " on " + scaled + " weapon(s).");
         }
 
-        // ---------------------------------------------------------------- Internal research pass: portals
+        // ---------------------------------------------------------------- portals
 
         // Sets m_teleportable to true on every item in EarlyMetalPortalItems when
         // AllowEarlyMetalPortals is on; otherwise leaves the vanilla restriction in place.
@@ -544,7 +544,7 @@ namespace Norvetec.Balance
             _log.LogInfo("[Balance] Early metal ore/bars made teleportable on " + found + "/" + EarlyMetalPortalItems.Length + " items (Silver+ still restricted).");
         }
 
-        // ---------------------------------------------------------------- Internal research pass: sailing
+        // ---------------------------------------------------------------- sailing
 
         // Every Ship prefab's four speed-relevant public force fields (m_force,
         // m_sailForceFactor, m_backwardForce, m_rudderSpeed), scaled by a single multiplier.
@@ -576,7 +576,7 @@ namespace Norvetec.Balance
             _log.LogInfo("[Balance] Sail speed scaled x" + mult + " on " + scaled + " ship prefab(s).");
         }
 
-        // ---------------------------------------------------------------- Internal research pass: food
+        // ---------------------------------------------------------------- food
 
         // Every Consumable-type item's food/foodStamina/foodEitr/foodRegen, scaled
         // together by one multiplier. Matched by both itemType == Consumable and a
