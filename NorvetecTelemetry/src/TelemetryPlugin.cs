@@ -121,11 +121,11 @@ namespace Norvetec.Telemetry
         internal static void Tick()
         {
             float now = Time.unscaledTime;
-            float d = Time.unscaledDeltaTime;
+            float delta = Time.unscaledDeltaTime;
             // Only frames between 0 and 10 seconds are kept. A zero delta or a long stall, such as
             // a load or a debugger pause, would otherwise skew the average and p95. The buffer
             // grows without bound between samples and is emptied only in Sample.
-            if (d > 0f && d < 10f) _frameMs.Add(d * 1000f);
+            if (delta > 0f && delta < 10f) _frameMs.Add(delta * 1000f);
             if (now < _nextSample) return;
 
             // The next deadline is set before sampling, so a Sample that throws still waits a full
@@ -139,10 +139,10 @@ namespace Norvetec.Telemetry
         {
             try
             {
-                int v = TelemetryPlugin.IntervalSeconds != null ? TelemetryPlugin.IntervalSeconds.Value : 60;
-                if (v < 10) v = 10;
-                if (v > 600) v = 600;
-                return v;
+                int seconds = TelemetryPlugin.IntervalSeconds != null ? TelemetryPlugin.IntervalSeconds.Value : 60;
+                if (seconds < 10) seconds = 10;
+                if (seconds > 600) seconds = 600;
+                return seconds;
             }
             catch (Exception) { return 60; }
         }
@@ -156,17 +156,17 @@ namespace Norvetec.Telemetry
             _reflectionResolved = true;
             try
             {
-                Type zt = typeof(ZDOMan);
-                _fObjectsById = zt.GetField("m_objectsByID", BindingFlags.Instance | BindingFlags.NonPublic);
-                _fZdosSentLastSec = zt.GetField("m_zdosSentLastSec", BindingFlags.Instance | BindingFlags.NonPublic);
-                _fZdosRecvLastSec = zt.GetField("m_zdosRecvLastSec", BindingFlags.Instance | BindingFlags.NonPublic);
-                _fNextSendPeer = zt.GetField("m_nextSendPeer", BindingFlags.Instance | BindingFlags.NonPublic);
-                _fZdoPeers = zt.GetField("m_peers", BindingFlags.Instance | BindingFlags.NonPublic);
-                Type st = typeof(SimulationDistance);
-                if (st != null)
+                Type zdoManType = typeof(ZDOMan);
+                _fObjectsById = zdoManType.GetField("m_objectsByID", BindingFlags.Instance | BindingFlags.NonPublic);
+                _fZdosSentLastSec = zdoManType.GetField("m_zdosSentLastSec", BindingFlags.Instance | BindingFlags.NonPublic);
+                _fZdosRecvLastSec = zdoManType.GetField("m_zdosRecvLastSec", BindingFlags.Instance | BindingFlags.NonPublic);
+                _fNextSendPeer = zdoManType.GetField("m_nextSendPeer", BindingFlags.Instance | BindingFlags.NonPublic);
+                _fZdoPeers = zdoManType.GetField("m_peers", BindingFlags.Instance | BindingFlags.NonPublic);
+                Type simDistanceType = typeof(SimulationDistance);
+                if (simDistanceType != null)
                 {
-                    _fSimNear = st.GetField("m_nearSimulationDistance", BindingFlags.Instance | BindingFlags.NonPublic);
-                    _fSimFar = st.GetField("m_farSimulationDistance", BindingFlags.Instance | BindingFlags.NonPublic);
+                    _fSimNear = simDistanceType.GetField("m_nearSimulationDistance", BindingFlags.Instance | BindingFlags.NonPublic);
+                    _fSimFar = simDistanceType.GetField("m_farSimulationDistance", BindingFlags.Instance | BindingFlags.NonPublic);
                 }
             }
             catch (Exception ex)
@@ -221,8 +221,8 @@ namespace Norvetec.Telemetry
                                 // All pairs are compared, which is quadratic in player count but
                                 // small for a server. Fewer than two players leaves the spread at
                                 // 0.
-                                float dd = Vector3.Distance(list[i].m_position, list[j].m_position);
-                                if (dd > maxDist) maxDist = dd;
+                                float distance = Vector3.Distance(list[i].m_position, list[j].m_position);
+                                if (distance > maxDist) maxDist = distance;
                             }
                         }
                     }
@@ -240,14 +240,14 @@ namespace Norvetec.Telemetry
                         foreach (ZNetPeer peer in peers)
                         {
                             if (peer == null || peer.m_socket == null) continue;
-                            int q = 0;
-                            try { q = peer.m_socket.GetSendQueueSize(); }
+                            int queueSize = 0;
+                            try { queueSize = peer.m_socket.GetSendQueueSize(); }
                             catch (Exception) { continue; }
                             // A negative queue size is treated as empty so it cannot lower the
                             // sum.
-                            if (q < 0) q = 0;
-                            if (q > qMaxB) qMaxB = q;
-                            qSumB += q;
+                            if (queueSize < 0) queueSize = 0;
+                            if (queueSize > qMaxB) qMaxB = queueSize;
+                            qSumB += queueSize;
                             // Only peers whose queue was read count toward the average, so one
                             // failing socket does not dilute qAvgB.
                             peerCount++;
@@ -267,20 +267,20 @@ namespace Norvetec.Telemetry
                 try
                 {
                     // This field is looked up on every sample rather than cached with the others.
-                    FieldInfo sdf = typeof(ZNet).GetField("m_simulationDistance", BindingFlags.Instance | BindingFlags.NonPublic);
-                    object sd = sdf != null && ZNet.instance != null ? sdf.GetValue(ZNet.instance) : null;
-                    if (sd != null)
+                    FieldInfo simDistanceField = typeof(ZNet).GetField("m_simulationDistance", BindingFlags.Instance | BindingFlags.NonPublic);
+                    object simDistance = simDistanceField != null && ZNet.instance != null ? simDistanceField.GetValue(ZNet.instance) : null;
+                    if (simDistance != null)
                     {
                         // The unboxing cast throws if the field is not an int. The outer catch
                         // then leaves this value and any later one null.
-                        if (_fSimNear != null) simNear = (int?)_fSimNear.GetValue(sd);
-                        if (_fSimFar != null) simFar = (int?)_fSimFar.GetValue(sd);
+                        if (_fSimNear != null) simNear = (int?)_fSimNear.GetValue(simDistance);
+                        if (_fSimFar != null) simFar = (int?)_fSimFar.GetValue(simDistance);
                     }
                 }
                 catch (Exception) { }
 
                 // Emit ----------------------------------------------------------
-                var obj = new Dictionary<string, object>
+                var snapshot = new Dictionary<string, object>
                 {
                     { "v", SchemaVersion },
                     { "t", DateTime.UtcNow.ToString("o") },
@@ -300,7 +300,7 @@ namespace Norvetec.Telemetry
                     { "simNear", simNear },
                     { "simFar", simFar }
                 };
-                string line = JsonConvert.SerializeObject(obj);
+                string line = JsonConvert.SerializeObject(snapshot);
                 AppendLine(line);
 
                 if (!_headerLogged)
@@ -336,11 +336,10 @@ namespace Norvetec.Telemetry
             try
             {
                 if (_reflectionDead || f == null || ZDOMan.instance == null) return null;
-                object o = f.GetValue(ZDOMan.instance);
-                var c = o as System.Collections.ICollection;
+                var collection = f.GetValue(ZDOMan.instance) as System.Collections.ICollection;
                 // A field that holds a non-collection reads as null rather than zero, so null
                 // always means unknown, never empty.
-                return c != null ? c.Count : (int?)null;
+                return collection != null ? collection.Count : (int?)null;
             }
             catch (Exception) { return null; }
         }
