@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Norvetec.Protection
 {
     /// <summary>
-    /// Norvetec offline-build protection (ADR-0009, ADR-0025).
+    /// Norvetec offline-build protection.
     /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("com.norvetec.core",

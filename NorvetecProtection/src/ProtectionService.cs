@@ -42,7 +42,7 @@ namespace Norvetec.Protection
             NorvetecCore.Messages.RegisterHandler("Protection", "CensusResult", OnCensusResult);
             // Push-only, no reply expected - fires when the automatic sweep newly escalates this player's adoption-decay verdict.
             NorvetecCore.Messages.RegisterHandler("Protection", "DecayWarningNotice", OnDecayWarningNotice);
-            // ADR-0025 Stage 1: dry-run listing of who's currently eligible for destruction + a request to destroy one candidate.
+            // Dry-run listing of who's currently eligible for destruction + a request to destroy one candidate.
             NorvetecCore.Messages.RegisterHandler("Protection", "RequestDestructionCandidates", OnRequestDestructionCandidates);
             NorvetecCore.Messages.RegisterHandler("Protection", "RequestDestroyCandidate", OnRequestDestroyCandidate);
             // A per-piece listing (each piece's own id, not aggregated by owner) of everything within a radius.
@@ -269,7 +269,7 @@ namespace Norvetec.Protection
         }
 
         /// <summary>
-        /// ADR-0025 Stage 2 (explicit admin command): destroys exactly one named candidate from the dry-run
+        /// Explicit admin command: destroys exactly one named candidate from the dry-run
         /// ledger, identified by its "&lt;userId&gt;:&lt;id&gt;" key. Re-checks the piece and its exemption
         /// fresh before touching anything (never trusts the stored snapshot alone) and authorises only admins.
         /// </summary>
@@ -354,7 +354,7 @@ namespace Norvetec.Protection
                 return DestroyOutcome.NowExempt;
             }
 
-            // Re-verify the owner's current verdict the same way the Stage-1 dry run flagged them.
+            // Re-verify the owner's current verdict the same way the dry run flagged them.
             double windowDays = ProtectionPlugin.AbandonmentWindowDays != null ? ProtectionPlugin.AbandonmentWindowDays.Value : 0d;
             DateTime now = DateTime.UtcNow;
             // The last-seen map is built from the single fresh observation so attribution uses the
@@ -428,9 +428,9 @@ namespace Norvetec.Protection
         }
 
         /// <summary>
-        /// ADR-0025 Stage 3 (Automatic): called at the end of each census sweep's
+        /// Automatic destruction: called at the end of each census sweep's
         /// EvaluateAndNotifyDecay. Reuses <see cref="TryDestroyOneCandidate"/> unchanged (same checkpoint
-        /// re-check as Stage 2, same audit record) - the only difference is the trigger is the sweep
+        /// re-check as the manual destroy, same audit record) - the only difference is the trigger is the sweep
         /// rather than a named admin command. Gated by <see cref="ProtectionPlugin.EnableAutoDestruction"/>
         /// and capped by <see cref="ProtectionPlugin.MaxAutoDestructionsPerSweep"/>.
         /// </summary>
@@ -559,7 +559,7 @@ namespace Norvetec.Protection
 
         /// <summary>
         /// Re-evaluates each owner's adoption-decay verdict from this sweep's fresh last-seen
-        /// data and reacts on any change (ADR-0010). Escalations get logged and pushed to the owner's
+        /// data and reacts on any change. Escalations get logged and pushed to the owner's
         /// own connected peer (or published to the guild for guild halls); a de-escalation (owner seen
         /// again) is logged but not pushed.
         /// Always a no-op when <see cref="ProtectionPlugin.AbandonmentWindowDays"/> is &lt;= 0.
@@ -584,7 +584,7 @@ namespace Norvetec.Protection
                 DecayVerdict previous = DecayWarningStore.GetLastVerdict(_warningStore, p.StablePlayerId);
                 DecayVerdict current = DecayPolicy.Evaluate(p.OwnerLastSeenUtc, now, windowDays);
 
-                // ADR-0025 Stage 1 destruction dry-run ledger: reconcile this owner's eligible-piece list against
+                // Destruction dry-run ledger: reconcile this owner's eligible-piece list against
                 // whatever the verdict actually is for this sweep (rebuild if still eligible, drop if no longer eligible).
                 if (candidateLedger != null)
                 {
@@ -611,7 +611,7 @@ namespace Norvetec.Protection
                         string guildId;
                         if (GroupOwnerKey.TryGetGuildId(p.StablePlayerId, out guildId))
                         {
-                            // ADR-0010: guild halls notice every connected member of the guild, not just one owner.
+                            // Guild halls notice every connected member of the guild, not just one owner.
                             NorvetecCore.Events.Publish(new GroupDecayVerdictEvent("Protection", guildId, noticeText, p.PieceCount));
                         }
                         else
@@ -629,9 +629,9 @@ namespace Norvetec.Protection
                 }
             }
 
-            // ADR-0025 Stage 1: the dry-run candidate list should reflect this sweep's decisions even when every
+            // The dry-run candidate list should reflect this sweep's decisions even when every
             // owner's verdict happened to be unchanged.
-            // ADR-0025 Stage 3: automatic destruction runs at the end of the sweep so the ledger it sees is
+            // Automatic destruction runs at the end of the sweep so the ledger it sees is
             // exactly what the sweep just reconciled, and the checkpoint re-check still applies.
             if (candidateLedgerTouched)
             {
