@@ -207,9 +207,9 @@ namespace Norvetec.Protection
         /// </summary>
         private static byte[] EncodeEmpty()
         {
-            ZPackage w = new ZPackage();
-            w.Write(string.Empty);
-            return w.GetArray();
+            ZPackage writer = new ZPackage();
+            writer.Write(string.Empty);
+            return writer.GetArray();
         }
 
         private static void OnRequestCensus(MessageEnvelope envelope)
@@ -361,7 +361,7 @@ namespace Norvetec.Protection
             // same guild, rental and player rules as the sweep that flagged the piece.
             Dictionary<string, DateTime> ownerLastSeen = BuildLastSeenMap(new List<PieceObservation> { fresh });
             DateTime? freshLastSeen = null;
-            { DateTime tmp; if (ownerLastSeen.TryGetValue(fresh.OwnerStablePlayerId ?? string.Empty, out tmp)) freshLastSeen = tmp; }
+            { DateTime lastSeen; if (ownerLastSeen.TryGetValue(fresh.OwnerStablePlayerId ?? string.Empty, out lastSeen)) freshLastSeen = lastSeen; }
             DecayVerdict freshVerdict = DecayPolicy.Evaluate(freshLastSeen, now, windowDays);
             if (freshVerdict != DecayVerdict.Warn100)
             {
@@ -651,12 +651,12 @@ namespace Norvetec.Protection
                 // Offline owners miss the push, but the stored verdict stops a repeat, so they are
                 // not re-notified on return unless the verdict changes again.
                 if (peer == null) return; // offline owner: nothing to push
-                ZPackage w = new ZPackage();
-                w.Write(text ?? string.Empty);
+                ZPackage writer = new ZPackage();
+                writer.Write(text ?? string.Empty);
                 MessageEnvelope env = new MessageEnvelope
                 {
                     ProtocolVersion = 1, Category = "Protection", MessageType = "DecayWarningNotice",
-                    SenderId = to, SequenceNumber = 0, PayloadBytes = w.GetArray()
+                    SenderId = to, SequenceNumber = 0, PayloadBytes = writer.GetArray()
                 };
                 NorvetecCore.Transport.Send(peer.m_uid, env);
                 // Also deliver as a HUD notice, not only as chat text.
@@ -778,13 +778,13 @@ namespace Norvetec.Protection
         {
             try
             {
-                ZPackage w = new ZPackage();
-                w.Write(ok);
-                w.Write(text ?? string.Empty);
+                ZPackage writer = new ZPackage();
+                writer.Write(ok);
+                writer.Write(text ?? string.Empty);
                 MessageEnvelope env = new MessageEnvelope
                 {
                     ProtocolVersion = 1, Category = "Protection", MessageType = "CensusResult",
-                    SenderId = to, SequenceNumber = 0, PayloadBytes = w.GetArray()
+                    SenderId = to, SequenceNumber = 0, PayloadBytes = writer.GetArray()
                 };
                 ZNetPeer peer = FindPeer(to);
                 // A disconnected recipient silently gets no reply; the report was already logged.

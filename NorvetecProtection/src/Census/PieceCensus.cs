@@ -146,9 +146,9 @@ namespace Norvetec.Protection.Census
                         // true once the whole prefab has been walked.
                         done = ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefabName, scratch, ref state);
                     }
-                    catch (Exception gx)
+                    catch (Exception ex)
                     {
-                        if (Log != null) Log.LogWarning($"[Protection] GetAllZDOsWithPrefabIterative('{prefabName}') failed: {gx.Message}");
+                        if (Log != null) Log.LogWarning($"[Protection] GetAllZDOsWithPrefabIterative('{prefabName}') failed: {ex.Message}");
                         // If an exception occurs partway through, the ZDOs already appended to
                         // scratch are still observed.
                         break;
@@ -160,19 +160,19 @@ namespace Norvetec.Protection.Census
                 {
                     if (zdo == null) continue;
                     totalZDOsSeen++;
-                    PieceObservation po = BuildObservation(zdo, prefabName, history, historyUsable, onlineByCharId, stations);
-                    if (po == null) continue;
+                    PieceObservation observation = BuildObservation(zdo, prefabName, history, historyUsable, onlineByCharId, stations);
+                    if (observation == null) continue;
 
                     // This is a horizontal (XZ) distance only, so height is ignored. Filtering
                     // happens after BuildObservation, so out-of-range pieces still cost a full
                     // observation.
                     if (center.HasValue)
                     {
-                        float dx = po.PosX - center.Value.x;
-                        float dz = po.PosZ - center.Value.z;
+                        float dx = observation.PosX - center.Value.x;
+                        float dz = observation.PosZ - center.Value.z;
                         if ((dx * dx + dz * dz) > radiusSq) continue;
                     }
-                    observations.Add(po);
+                    observations.Add(observation);
                 }
             }
             sw.Stop();
@@ -225,7 +225,7 @@ namespace Norvetec.Protection.Census
             try { pos = zdo.GetPosition(); }
             catch (Exception) { return null; }
 
-            var po = new PieceObservation
+            var observation = new PieceObservation
             {
                 PrefabName = prefabName,
                 PosX = pos.x, PosY = pos.y, PosZ = pos.z
@@ -236,17 +236,17 @@ namespace Norvetec.Protection.Census
                 var uid = zdo.m_uid;
                 // The key has the form "UserID:ID". If building it fails, ZdoKey stays null and
                 // the piece is skipped by both ledgers and the aggregator's diff.
-                po.ZdoKey = uid.UserID.ToString() + ":" + uid.ID.ToString();
+                observation.ZdoKey = uid.UserID.ToString() + ":" + uid.ID.ToString();
             }
             catch (Exception) { }
 
             // On failure the Revision stays 0, which may later read as touched against a stored
             // non-zero value.
-            try { po.Revision = zdo.DataRevision; } catch (Exception) { }
+            try { observation.Revision = zdo.DataRevision; } catch (Exception) { }
 
-            po.OwnerStablePlayerId = ResolveOwnerFromZdo(zdo, history, historyUsable, onlineByCharId);
+            observation.OwnerStablePlayerId = ResolveOwnerFromZdo(zdo, history, historyUsable, onlineByCharId);
             // If stations are unavailable, every piece reads as not covered.
-            po.WorkbenchCovered = stations != null && IsCovered(pos, stations);
+            observation.WorkbenchCovered = stations != null && IsCovered(pos, stations);
 
             // Claim check: a piece inside a registered claim is claim-governed and exempt,
             // except group and rental claims with recorded activity, which get a synthetic
@@ -256,22 +256,22 @@ namespace Norvetec.Protection.Census
             // activity stays exempt, like any other claim.
             if (claimHit != null && claimHit.Type == LocationType.GuildHall && claimHit.GroupLastActivityUtc != null)
             {
-                po.OwnerStablePlayerId = GroupOwnerKey.For(claimHit.OwnerGuildId);
-                po.Exempt = false;
+                observation.OwnerStablePlayerId = GroupOwnerKey.For(claimHit.OwnerGuildId);
+                observation.Exempt = false;
             }
             else if (claimHit != null && claimHit.Type == LocationType.RentalProperty && claimHit.GroupLastActivityUtc != null)
             {
-                po.OwnerStablePlayerId = RentalOwnerKey.For(claimHit.LocationId);
-                po.Exempt = false;
+                observation.OwnerStablePlayerId = RentalOwnerKey.For(claimHit.LocationId);
+                observation.Exempt = false;
             }
             else
             {
                 // A piece outside any claim is not exempt and keeps its resolved owner, which may
                 // be null.
-                po.Exempt = claimHit != null;
+                observation.Exempt = claimHit != null;
             }
 
-            return po;
+            return observation;
         }
 
         /// <summary>
@@ -322,13 +322,13 @@ namespace Norvetec.Protection.Census
             usable = false;
             try
             {
-                World w = ZNet.World;
+                World world = ZNet.World;
                 // An empty history is treated the same as a missing one, because no creator index
                 // can be resolved against it.
-                if (w != null && w.m_playerHistory != null && w.m_playerHistory.Count > 0)
+                if (world != null && world.m_playerHistory != null && world.m_playerHistory.Count > 0)
                 {
                     // This is the game's own list, not a copy, so it is read without modification.
-                    history = w.m_playerHistory;
+                    history = world.m_playerHistory;
                     usable = true;
                 }
             }
@@ -404,10 +404,10 @@ namespace Norvetec.Protection.Census
                 if (station == null) continue;
                 try
                 {
-                    float r = station.GetStationBuildRange();
+                    float buildRange = station.GetStationBuildRange();
                     // This is a full 3D distance, unlike the XZ-only radius filter used in the
                     // sweep.
-                    if (Vector3.Distance(station.transform.position, pos) <= r) return true;
+                    if (Vector3.Distance(station.transform.position, pos) <= buildRange) return true;
                 }
                 catch (Exception) { }
             }

@@ -31,11 +31,11 @@ namespace Norvetec.Protection.Decay
             if (ownerLastSeenUtc == null) return DecayVerdict.None;  // no data -> never punish
             // TotalDays is fractional, so 4.99 days in a 10-day window stays None and 5.0 reaches
             // Warn50.
-            double d = (nowUtc - ownerLastSeenUtc.Value).TotalDays;
-            if (d < 0) return DecayVerdict.None;             // clock skew / future timestamp
-            if (d >= windowDays) return DecayVerdict.Warn100;
-            if (d >= windowDays * 0.8) return DecayVerdict.Warn80;
-            if (d >= windowDays * 0.5) return DecayVerdict.Warn50;
+            double daysOffline = (nowUtc - ownerLastSeenUtc.Value).TotalDays;
+            if (daysOffline < 0) return DecayVerdict.None;             // clock skew / future timestamp
+            if (daysOffline >= windowDays) return DecayVerdict.Warn100;
+            if (daysOffline >= windowDays * 0.8) return DecayVerdict.Warn80;
+            if (daysOffline >= windowDays * 0.5) return DecayVerdict.Warn50;
             return DecayVerdict.None;
         }
 

@@ -32,10 +32,10 @@ namespace Norvetec.Protection.Decay
                 var rec = store.Load(stablePlayerId);
                 if (rec == null || string.IsNullOrEmpty(rec.LastVerdict))
                     return DecayVerdict.None;
-                DecayVerdict v;
+                DecayVerdict verdict;
                 // The verdict is stored by name rather than number, so renaming an enum member
                 // turns old records into None.
-                return Enum.TryParse(rec.LastVerdict, out v) ? v : DecayVerdict.None;
+                return Enum.TryParse(rec.LastVerdict, out verdict) ? verdict : DecayVerdict.None;
             }
             catch (Exception) { return DecayVerdict.None; }
         }
