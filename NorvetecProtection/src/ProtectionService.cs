@@ -162,7 +162,7 @@ namespace Norvetec.Protection
         {
             try
             {
-                if (Chat.instance != null) ((Terminal)Chat.instance).AddString(text);
+                if (Chat.instance != null) Chat.instance.AddString(text);
             }
             catch (Exception) { }
         }
