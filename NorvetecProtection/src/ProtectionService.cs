@@ -660,7 +660,7 @@ namespace Norvetec.Protection
                 };
                 NorvetecCore.Transport.Send(peer.m_uid, env);
                 // Also deliver as a HUD notice, not only as chat text.
-                HudNotice.Send(peer.m_uid, 1, text, Log);
+                HudNotice.Send(peer.m_uid, HudNotice.TopLeft, text, Log);
             }
             catch (Exception ex) { if (Log != null) Log.LogWarning("[Protection] Decay notice push failed for " + to + ": " + ex.Message); }
         }
