@@ -163,17 +163,17 @@ namespace Norvetec.VoiceChat.Network
             // Diagnostic: instrument the realtime mic-callback cadence so we can
             // tell whether chunks are being generated CONTINUOUSLY or in BURSTS.
             // Logged at Debug level every 3s.
-            float _now = Time.unscaledTime;
+            float chunkTime = Time.unscaledTime;
             if (_diagLastChunkTime != 0f)
             {
-                float gap = _now - _diagLastChunkTime;
+                float gap = chunkTime - _diagLastChunkTime;
                 if (gap > _diagMaxChunkGap) _diagMaxChunkGap = gap;
             }
-            _diagLastChunkTime = _now;
+            _diagLastChunkTime = chunkTime;
             _diagChunkCount++;
-            if (_now - _diagLastLogTime >= DiagLogInterval)
+            if (chunkTime - _diagLastLogTime >= DiagLogInterval)
             {
-                _diagLastLogTime = _now;
+                _diagLastLogTime = chunkTime;
                 if (Plugin.Log != null && _diagChunkCount > 0)
                 {
                     Plugin.Log.LogDebug(string.Format(
@@ -481,8 +481,8 @@ namespace Norvetec.VoiceChat.Network
                 Vector3 sourcePos = new Vector3(worldX, worldY, worldZ);
                 float dist = Vector3.Distance(
                     Player.m_localPlayer.transform.position, sourcePos);
-                float _maxDist = Configuration.EffectiveMaxVoiceDistance;
-                if (dist > _maxDist)
+                float maxDist = Configuration.EffectiveMaxVoiceDistance;
+                if (dist > maxDist)
                 {
                     RecvDroppedRange++;
                     return;
@@ -666,18 +666,18 @@ namespace Norvetec.VoiceChat.Network
             float fadeStart = Configuration.FadeStartDistance != null
                 ? Configuration.FadeStartDistance.Value
                 : 5.0f;
-            float _maxDist = Configuration.EffectiveMaxVoiceDistance;
-            if (fadeStart > _maxDist)
+            float maxDist = Configuration.EffectiveMaxVoiceDistance;
+            if (fadeStart > maxDist)
             {
-                fadeStart = _maxDist;
+                fadeStart = maxDist;
             }
 
             if (distance <= fadeStart)
                 return 1.0f;
-            if (distance >= _maxDist)
+            if (distance >= maxDist)
                 return 0.0f;
 
-            float fadeRange = _maxDist - fadeStart;
+            float fadeRange = maxDist - fadeStart;
             float linearFactor = 1.0f - ((distance - fadeStart) / fadeRange);
             return linearFactor;
         }
