@@ -377,7 +377,7 @@ namespace Norvetec.VoiceChat.Network
 
             if (anyReadyPeer)
             {
-                _cachedTargets.Add(0L);
+                _cachedTargets.Add(ZRoutedRpc.Everybody);
                 return;
             }
 
