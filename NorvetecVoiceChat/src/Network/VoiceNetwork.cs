@@ -678,8 +678,7 @@ namespace Norvetec.VoiceChat.Network
                 return 0.0f;
 
             float fadeRange = maxDist - fadeStart;
-            float linearFactor = 1.0f - ((distance - fadeStart) / fadeRange);
-            return linearFactor;
+            return 1.0f - ((distance - fadeStart) / fadeRange);
         }
     }
 }
