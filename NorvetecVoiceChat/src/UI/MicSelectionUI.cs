@@ -334,33 +334,33 @@ namespace Norvetec.VoiceChat.UI
                 // model.
                 try { head = other.GetHeadPoint() + Vector3.up * 0.5f; } catch (Exception) { continue; }
 
-                Vector3 sp = cam.WorldToScreenPoint(head);
+                Vector3 screenPoint = cam.WorldToScreenPoint(head);
                 // A negative z means the head point is behind the camera; WorldToScreenPoint would
                 // still give a mirrored on-screen position, so these players are skipped.
-                if (sp.z < 0f) continue;
+                if (screenPoint.z < 0f) continue;
 
                 // GUI coordinates run from the top of the screen while screen-space y runs from
                 // the bottom, so y is flipped here.
-                float screenY = Screen.height - sp.y;
+                float screenY = Screen.height - screenPoint.y;
 
                 // Speaker emblem sits just above the player's head point.
-                float r = 12f;
+                float markerSize = 12f;
                 EnsureSpeakerIcon();
                 if (_speakerTex != null)
                 {
-                    Rect spk = FitAspect(sp.x, screenY - 10f, 26f, 16f, _speakerTex.width, _speakerTex.height);
+                    Rect spk = FitAspect(screenPoint.x, screenY - 10f, 26f, 16f, _speakerTex.width, _speakerTex.height);
                     GUI.DrawTexture(new Rect(spk.x - 2, spk.y - 2, spk.width + 4, spk.height + 4), _medalTex);
                     GUI.DrawTexture(spk, _speakerTex);
                 }
                 else
                 {
-                    GUI.DrawTexture(new Rect(sp.x - r / 2f, screenY - r - 4f, r, r), _speakTex);
+                    GUI.DrawTexture(new Rect(screenPoint.x - markerSize / 2f, screenY - markerSize - 4f, markerSize, markerSize), _speakTex);
                 }
 
                 string name;
                 try { name = SanitizeForDisplay(other.GetPlayerName()); } catch (Exception) { name = "?"; }
                 Vector2 size = _nameStyle.CalcSize(new GUIContent(name));
-                var nameRect = new Rect(sp.x - size.x / 2f, screenY - r - size.y - 8f, size.x, size.y);
+                var nameRect = new Rect(screenPoint.x - size.x / 2f, screenY - markerSize - size.y - 8f, size.x, size.y);
 
                 // Dark drop-behind so the name plate reads against
                 // bright sky, water and torch glow.
