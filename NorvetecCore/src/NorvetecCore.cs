@@ -13,12 +13,12 @@ using Norvetec.Core.Networking;
 namespace Norvetec.Core
 {
     /// <summary>
-    /// Shared plumbing for the Norvetec suite (ADR-0004).
+    /// Shared plumbing for the Norvetec suite.
     ///
     /// Everything here is INFRASTRUCTURE. No feature behaviour. No
     /// Harmony patches. No user-facing output. Other plugins take a
-    /// hard dependency on this one and call its public API directly
-    /// (Hard 7) - there is no inter-plugin event bus under ~20
+    /// hard dependency on this one and call its public API directly;
+    /// there is no inter-plugin event bus under ~20
     /// players and ~70 messages/minute.
     ///
     /// Awake() is idempotent: the first instance wins (any later one
@@ -56,13 +56,13 @@ namespace Norvetec.Core
         /// Diagnostic. Logs each joining player's resolved stable id and
         /// reports whether a reconnecting player produced the same value.
         /// Off by default - switch it on only to re-check identity
-        /// resolution (e.g. after a Valheim update; R-008). IdentityProbe
+        /// resolution (e.g. after a Valheim update). IdentityProbe
         /// is the only OPTIONAL component gated on this flag;
         /// EnvelopeTransport and ModCheckService.Ticker are always created.
         /// </summary>
         public static ConfigEntry<bool> LogIdentityOnConnect;
 
-        // --- Core services (Hard 7: direct API, no events) ---------
+        // --- Core services (direct API, no events) ---------
         public static IEventBus                    Events   { get; private set; }
         /// <summary>
         /// Static setters are private: these are assigned once in Awake and stay null if Awake
@@ -78,7 +78,7 @@ namespace Norvetec.Core
 
         /// <summary>
         /// Registers the IGroupAuthorizationProvider for the server.
-        /// A later registration replaces an earlier one. See ADR-0002 G2.
+        /// A later registration replaces an earlier one.
         /// </summary>
         public static void RegisterGroupAuthorizationProvider(IGroupAuthorizationProvider provider)
         {
@@ -95,7 +95,7 @@ namespace Norvetec.Core
         /// Opens a JSON store for the given plugin + record type.
         /// Every plugin MUST use this rather than constructing
         /// JsonPersistentStore directly, so a change to the location
-        /// rules (ADR-0008 3a) only ever happens in one place.
+        /// rules only ever happens in one place.
         /// </summary>
         public static IPersistentStore<T> OpenStore<T>(string pluginCategory) where T : class
         {
@@ -134,7 +134,7 @@ namespace Norvetec.Core
                     "Valheim update (R-008). IdentityProbe is the only OPTIONAL component gated on this " +
                     "flag - EnvelopeTransport and ModCheckService.Ticker are created either way.");
 
-                // Create the data root so "exists" means something (ADR-0009 3b).
+                // Create the data root so "exists" means something.
                 System.IO.Directory.CreateDirectory(StoragePaths.Root);
 
                 // Order matters: MessageValidator must exist before MessageDispatcher takes it,
@@ -158,7 +158,7 @@ namespace Norvetec.Core
                 // EnvelopeTransport.Update once ZRoutedRpc exists.
                 Transport.Initialize(Log);
 
-                // --- M0.6 server-side client-mod presence check (ADR-0024)
+                // --- Server-side client-mod presence check
                 RequireClientMods = Config.Bind(Category, "RequireClientMods", false,
                     "Kick linked players whose game does not answer the client-mod " +
                     "presence check (ADR-0024). Unlinked players are never checked " +
@@ -191,7 +191,7 @@ namespace Norvetec.Core
                 Log.LogInfo(string.Format("[Core] {0} v{1} ready. Data root: {2}",
                     PluginName, PluginVersion, StoragePaths.Root));
 
-                // --- only OPTIONAL (diagnostic-only) component.
+                // --- The only OPTIONAL (diagnostic-only) component.
                 // Unlike EnvelopeTransport and ModCheckService.Ticker
                 // (created unconditionally above) IdentityProbe logs
                 // per-join identity detail and is switched off by default -

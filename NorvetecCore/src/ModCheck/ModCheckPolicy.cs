@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace Norvetec.Core.ModCheck
 {
     /// <summary>
-    /// Pure decision engine for the M0.6 client mod-presence check
-    /// (ADR-0024). No UnityEngine/Valheim/BepInEx dependencies - deliberately
+    /// Pure decision engine for the client mod-presence check.
+    /// No UnityEngine/Valheim/BepInEx dependencies - deliberately
     /// dependency-free and fully unit-testable, same discipline as
     /// JsonPersistentStore.SanitizeKey. ModCheckService owns all side effects
     /// (RPC sends, kick calls, HUD messages); this class only answers

@@ -17,10 +17,10 @@ namespace Norvetec.Core.Networking
     /// PayloadBytes    : Byte[] (null is sent as empty)
     ///
     /// EnvelopeTransport does NOT create any other Norvetec
-    /// MonoBehaviours (ADR-0026). Registers its RPC listener once the
+    /// MonoBehaviours. Registers its RPC listener once the
     /// native ZRoutedRpc singleton exists. On the server the sender
-    /// identity comes from the connection (P1-IDENT-01). Transport
-    /// remains on NorvetecCore.Transport (Hard 7).
+    /// identity comes from the connection. Transport
+    /// remains on NorvetecCore.Transport.
     /// </summary>
     public class EnvelopeTransport : MonoBehaviour
     {
@@ -165,7 +165,7 @@ namespace Norvetec.Core.Networking
                 return;
             }
 
-            // P1-IDENT-01: server never trusts the client-supplied sender.
+            // The server never trusts the client-supplied sender.
             if (ZNet.instance != null && ZNet.instance.IsServer())
             {
                 // The sender id is replaced from the connection before dispatch, so validation and

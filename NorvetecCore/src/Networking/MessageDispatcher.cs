@@ -59,7 +59,7 @@ namespace Norvetec.Core.Networking
             ValidationResult result = _validator.Validate(envelope);
             if (result != ValidationResult.Ok)
             {
-                // Reject-and-log (Hard 9) - never crash a live session.
+                // Reject-and-log - never crash a live session.
                 if (_log != null)
                     _log.LogWarning("[Core] Rejected " + (envelope.Category ?? "?")
                         + "/" + (envelope.MessageType ?? "?")

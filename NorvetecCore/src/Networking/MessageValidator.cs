@@ -12,7 +12,7 @@ namespace Norvetec.Core.Networking
     public class MessageValidator : IMessageValidator
     {
         /// <summary>
-        /// Hard 10 rate-limit knob: maximum messages accepted per
+        /// Rate-limit knob: maximum messages accepted per
         /// (sender, category) pair within one one-second window. A
         /// single hardcoded value for v1 - a config knob can be added
         /// later if a legitimate feature ever needs to exceed it.
@@ -20,7 +20,7 @@ namespace Norvetec.Core.Networking
         public const int MaxMessagesPerCategoryPerSecond = 20;
 
         /// <summary>
-        /// The suite's categories (ADR-0006). Grows only by adding a
+        /// The suite's categories. Grows only by adding a
         /// name here AND registering a handler - an envelope in an
         /// unknown category is rejected (UnknownCategory), never
         /// blind-routed.
@@ -72,7 +72,7 @@ namespace Norvetec.Core.Networking
             if (Array.IndexOf(KnownCategories, envelope.Category) < 0)
                 return ValidationResult.UnknownCategory;
 
-            // ADR-0022: IsValid is the single rule for a usable sender.
+            // IsValid is the single rule for a usable sender.
             if (!envelope.SenderId.IsValid)
                 return ValidationResult.InvalidSender;
 

@@ -7,8 +7,7 @@ namespace Norvetec.Core.Persistence
 {
     /// <summary>
     /// The default IPersistentStore: one JSON file per key, on disk,
-    /// grouped by plugin CATEGORY and record type (ADR-0008 sections
-    /// 1 and 3a).
+    /// grouped by plugin CATEGORY and record type.
     ///
     /// Each instance writes ONLY under its own record type's folder:
     /// Root/&lt;Category&gt;/&lt;RecordType&gt;/&lt;key&gt;.json
@@ -48,16 +47,16 @@ namespace Norvetec.Core.Persistence
 
         public JsonPersistentStore(string pluginCategory, ManualLogSource log)
         {
-            // ADR-0009 3b: grouped by CATEGORY inside the root folder,
+            // Grouped by CATEGORY inside the root folder,
             // then by record type - never all types jumbled in one bucket.
             _folder = StoragePaths.ForCategoryAndType(pluginCategory, typeof(T));
             _log = log;
             _settings = new JsonSerializerSettings
             {
                 // Indented text: these files are meant to be humanly
-                // readable on a server (ADR-0008).
+                // readable on a server.
                 Formatting = Formatting.Indented,
-                // TypeNameHandling.None forever (ADR-0006). Records are
+                // TypeNameHandling.None forever. Records are
                 // plain shapes; a type tag in a file an admin could edit
                 // would be a deserialization gadget.
                 TypeNameHandling = TypeNameHandling.None,
@@ -78,8 +77,8 @@ namespace Norvetec.Core.Persistence
         }
 
         /// <summary>
-        /// Turns a key into a safe single file name (ADR-0008 section 3a,
-        /// defence in depth). Any character that is not a letter, digit,
+        /// Turns a key into a safe single file name (defence in
+        /// depth). Any character that is not a letter, digit,
         /// '-', '_' or '.' becomes '_', and leading and trailing dots are
         /// dropped. The result is capped at 128 characters.
         ///

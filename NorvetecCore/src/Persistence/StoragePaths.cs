@@ -3,8 +3,8 @@ using System;
 namespace Norvetec.Core.Persistence
 {
     /// <summary>
-    /// The ONE place that decides where Norvetec data lives on disk
-    /// (ADR-0008 section 3a). Everything else asks this class -
+    /// The ONE place that decides where Norvetec data lives on disk.
+    /// Everything else asks this class -
     /// nothing hardcodes a path, so moving data later is a change in
     /// one file.
     /// </summary>
@@ -14,7 +14,7 @@ namespace Norvetec.Core.Persistence
         public const string RootFolderName = "Norvetec";
 
         /// <summary>
-        /// The data root: BepInEx/config/Norvetec (ADR-0009 section 3b).
+        /// The data root: BepInEx/config/Norvetec.
         /// </summary>
         public static string Root
         {
