@@ -30,7 +30,7 @@ namespace Norvetec.Core.ModCheck
         public static void Init(ManualLogSource log)
         {
             _log = log;
-            RegisterClientPlugin("com.norvetec.core", "0.4.12");
+            RegisterClientPlugin(NorvetecCore.PluginGuid, NorvetecCore.PluginVersion);
             NorvetecCore.Messages.RegisterHandler("Core", "ModCheckChallenge", OnChallenge);
             NorvetecCore.Messages.RegisterHandler("Core", "ModCheckResponse", OnResponse);
         }
@@ -69,8 +69,8 @@ namespace Norvetec.Core.ModCheck
 
         private static string RequiredCsv()
         {
-            try { return NorvetecCore.ModCheckRequiredPlugins != null ? NorvetecCore.ModCheckRequiredPlugins.Value : "com.norvetec.core"; }
-            catch (Exception) { return "com.norvetec.core"; }
+            try { return NorvetecCore.ModCheckRequiredPlugins != null ? NorvetecCore.ModCheckRequiredPlugins.Value : NorvetecCore.PluginGuid; }
+            catch (Exception) { return NorvetecCore.PluginGuid; }
         }
 
         private static void OnChallenge(MessageEnvelope envelope) // client
