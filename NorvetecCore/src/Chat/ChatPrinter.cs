@@ -52,13 +52,13 @@ namespace Norvetec.Core.Chat
         public static string GuardedHex(string hex)
         {
             if (string.IsNullOrEmpty(hex)) return null;
-            string v = hex.Trim();
-            if (v.Length != 7 || v[0] != '#') return null;
+            string trimmed = hex.Trim();
+            if (trimmed.Length != 7 || trimmed[0] != '#') return null;
             for (int i = 1; i < 7; i++)
             {
-                if (!Uri.IsHexDigit(v[i])) return null;
+                if (!Uri.IsHexDigit(trimmed[i])) return null;
             }
-            return v.ToUpperInvariant();
+            return trimmed.ToUpperInvariant();
         }
     }
 }

@@ -80,16 +80,16 @@ namespace Norvetec.Core.ConfigSync
 
             var chunk = new List<string[]>();
             int size = 0;
-            foreach (string[] v in values)
+            foreach (string[] entry in values)
             {
-                int bytes = v.Sum(s => Encoding.UTF8.GetByteCount(s ?? string.Empty) + 5);
+                int bytes = entry.Sum(s => Encoding.UTF8.GetByteCount(s ?? string.Empty) + 5);
                 if (chunk.Count > 0 && size + bytes > ChunkBudgetBytes)
                 {
                     if (!SendChunk(peer.m_uid, to, chunk)) { return false; }
                     chunk.Clear();
                     size = 0;
                 }
-                chunk.Add(v);
+                chunk.Add(entry);
                 size += bytes;
             }
             if (chunk.Count > 0 && !SendChunk(peer.m_uid, to, chunk)) { return false; }
@@ -101,9 +101,9 @@ namespace Norvetec.Core.ConfigSync
         {
             var pkg = new ZPackage();
             pkg.Write(chunk.Count);
-            foreach (string[] v in chunk)
+            foreach (string[] entry in chunk)
             {
-                foreach (string s in v) { pkg.Write(s ?? string.Empty); }
+                foreach (string s in entry) { pkg.Write(s ?? string.Empty); }
             }
             var envelope = new MessageEnvelope
             {

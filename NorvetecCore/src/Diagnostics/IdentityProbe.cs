@@ -32,11 +32,11 @@ namespace Norvetec.Core.Diagnostics
                 if (Time.unscaledTime < _nextCheck) { return; }
                 _nextCheck = Time.unscaledTime + 1f;
 
-                var now = new HashSet<long>();
+                var connected = new HashSet<long>();
                 foreach (ZNetPeer peer in ZNet.instance.GetConnectedPeers())
                 {
                     if (peer == null) { continue; }
-                    now.Add(peer.m_uid);
+                    connected.Add(peer.m_uid);
                     if (_present.Contains(peer.m_uid)) { continue; }
                     string name = peer.m_playerName ?? string.Empty;
                     string host = peer.m_socket != null ? peer.m_socket.GetHostName() : "?";
@@ -54,7 +54,7 @@ namespace Norvetec.Core.Diagnostics
                     _previous[name] = id;
                 }
                 _present.Clear();
-                _present.UnionWith(now);
+                _present.UnionWith(connected);
             }
             catch (Exception ex)
             {

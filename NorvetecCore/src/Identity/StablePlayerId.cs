@@ -25,9 +25,9 @@ namespace Norvetec.Core.Identity
             try
             {
                 if (!platformUserId.IsValid) return default(StablePlayerId);
-                string s = platformUserId.ToString();
-                if (string.IsNullOrEmpty(s)) return default(StablePlayerId);
-                return new StablePlayerId(s);
+                string text = platformUserId.ToString();
+                if (string.IsNullOrEmpty(text)) return default(StablePlayerId);
+                return new StablePlayerId(text);
             }
             // Wider than InvalidOperationException: ToString() on a malformed instance may throw
             // anything.

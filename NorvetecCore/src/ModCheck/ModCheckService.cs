@@ -95,12 +95,12 @@ namespace Norvetec.Core.ModCheck
                     foreach (PluginInfo pi in Chainloader.PluginInfos.Values)
                     {
                         if (pi == null || pi.Metadata == null) { continue; }
-                        string pg = pi.Metadata.GUID ?? string.Empty;
+                        string guid = pi.Metadata.GUID ?? string.Empty;
                         // Registered plugins already sit in the list, so the chainloader's copy is
                         // skipped to avoid a duplicate entry.
-                        if (pg.Length == 0 || _clientPlugins.ContainsKey(pg)) { continue; }
-                        string pv = pi.Metadata.Version != null ? pi.Metadata.Version.ToString() : "?";
-                        plugins.Add(pg + "=" + pv);
+                        if (guid.Length == 0 || _clientPlugins.ContainsKey(guid)) { continue; }
+                        string version = pi.Metadata.Version != null ? pi.Metadata.Version.ToString() : "?";
+                        plugins.Add(guid + "=" + version);
                         // At most 100 chainloader entries are added on top of the registered ones,
                         // which bounds the response size.
                         if (++count >= 100) { break; }

@@ -97,8 +97,8 @@ namespace Norvetec.Core.Networking
 
             lock (_gate)
             {
-                RateWindow w;
-                if (!_rate.TryGetValue(key, out w))
+                RateWindow window;
+                if (!_rate.TryGetValue(key, out window))
                 {
                     // A sender's first message opens its window and is always allowed.
                     _rate[key] = new RateWindow { WindowStartUtc = now, Count = 1 };
@@ -106,18 +106,18 @@ namespace Norvetec.Core.Networking
                 }
 
                 // New one-second window for this pair
-                if ((now - w.WindowStartUtc).TotalSeconds >= 1.0)
+                if ((now - window.WindowStartUtc).TotalSeconds >= 1.0)
                 {
                     // Fixed window, not sliding: 20 messages at 0.99s and 20 more at 1.0s are all
                     // accepted.
-                    w.WindowStartUtc = now;
-                    w.Count = 1;
+                    window.WindowStartUtc = now;
+                    window.Count = 1;
                     return true;
                 }
 
                 // Rejected messages still increment the count, but it resets with the next window.
-                w.Count++;
-                bool allowed = w.Count <= MaxMessagesPerCategoryPerSecond;
+                window.Count++;
+                bool allowed = window.Count <= MaxMessagesPerCategoryPerSecond;
                 // Pruning is only reached on this path, so a server whose buckets never hit a
                 // second message in a window never prunes.
                 PruneStaleIfDue(now);
