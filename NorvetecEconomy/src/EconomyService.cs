@@ -59,96 +59,96 @@ namespace Norvetec.Economy
             // void and replies must come back as separate messages.
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "ProposeContract",
-                (Action<MessageEnvelope>)OnProposeContract);
+                OnProposeContract);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "ProposeContractResult",
-                (Action<MessageEnvelope>)(r => HandleSimpleResultReply(r, "Contract proposed.")));
+                r => HandleSimpleResultReply(r, "Contract proposed."));
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "RespondContract",
-                (Action<MessageEnvelope>)OnRespondContract);
+                OnRespondContract);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "RespondContractResult",
-                (Action<MessageEnvelope>)(r => HandleSimpleResultReply(r, "Response recorded.")));
+                r => HandleSimpleResultReply(r, "Response recorded."));
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "WithdrawContract",
-                (Action<MessageEnvelope>)OnWithdrawContract);
+                OnWithdrawContract);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "WithdrawContractResult",
-                (Action<MessageEnvelope>)(r => HandleSimpleResultReply(r, "Proposal withdrawn.")));
+                r => HandleSimpleResultReply(r, "Proposal withdrawn."));
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "PendingContracts",
-                (Action<MessageEnvelope>)OnPendingContracts);
+                OnPendingContracts);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "PendingContractsResult",
-                (Action<MessageEnvelope>)OnPendingContractsResult);
+                OnPendingContractsResult);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "RequestContracts",
-                (Action<MessageEnvelope>)OnRequestContracts);
+                OnRequestContracts);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "RequestContractsResult",
-                (Action<MessageEnvelope>)OnContractsResult);
+                OnContractsResult);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "ContractDetail",
-                (Action<MessageEnvelope>)OnContractDetail);
+                OnContractDetail);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "ContractDetailResult",
-                (Action<MessageEnvelope>)OnContractDetailResult);
+                OnContractDetailResult);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "ClaimContract",
-                (Action<MessageEnvelope>)OnClaimContract);
+                OnClaimContract);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "ClaimContractResult",
-                (Action<MessageEnvelope>)(r => HandleSimpleResultReply(r, "Fulfillment claimed. The other party must confirm or dispute.")));
+                r => HandleSimpleResultReply(r, "Fulfillment claimed. The other party must confirm or dispute."));
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "ConfirmContract",
-                (Action<MessageEnvelope>)OnConfirmContract);
+                OnConfirmContract);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "ConfirmContractResult",
-                (Action<MessageEnvelope>)(r => HandleSimpleResultReply(r, "Contract completed.")));
+                r => HandleSimpleResultReply(r, "Contract completed."));
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "DisputeContract",
-                (Action<MessageEnvelope>)OnDisputeContract);
+                OnDisputeContract);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "DisputeContractResult",
-                (Action<MessageEnvelope>)(r => HandleSimpleResultReply(r, "Contract disputed and frozen. An admin must rule on it.")));
+                r => HandleSimpleResultReply(r, "Contract disputed and frozen. An admin must rule on it."));
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "CancelContract",
-                (Action<MessageEnvelope>)OnCancelContract);
+                OnCancelContract);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "CancelContractResult",
-                (Action<MessageEnvelope>)(r => HandleSimpleResultReply(r, "Contract cancelled.")));
+                r => HandleSimpleResultReply(r, "Contract cancelled."));
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "RuleContract",
-                (Action<MessageEnvelope>)OnRuleContract);
+                OnRuleContract);
 
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "RuleContractResult",
-                (Action<MessageEnvelope>)(r => HandleSimpleResultReply(r, "Ruling recorded.")));
+                r => HandleSimpleResultReply(r, "Ruling recorded."));
 
             // Club notice receiver (contract proposals + expiry notifications).
             NorvetecCore.Messages.RegisterHandler(
                 "Economy", "ContractNotice",
-                (Action<MessageEnvelope>)OnContractNotice);
+                OnContractNotice);
         }
 
         internal static IEnumerable<ContractRecord> AllContracts()
