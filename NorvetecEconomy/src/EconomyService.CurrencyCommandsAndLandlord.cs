@@ -329,7 +329,7 @@ namespace Norvetec.Economy
             Print("/economy repair-balance <player>  (admin, target must be online, rebuilds from the transaction log)");
         }
 
-        // ---- B-2a property handlers + helpers ----
+        // ---- Property handlers + helpers ----
 
         internal static void RegisterLandlordHandlers()
         {
@@ -338,7 +338,7 @@ namespace Norvetec.Economy
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "RequestProperties", OnRequestProperties);
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "RequestPropertiesResult", OnRequestPropertiesResult);
 
-            // B-2e sale + B-2f rental.
+            // Sale + rental.
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "ProposePropertySale", OnProposePropertySale);
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "ProposePropertySaleResult", OnCurrencyReasonResult);
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "ProposeRentalOffer", OnProposeRentalOffer);
@@ -348,7 +348,7 @@ namespace Norvetec.Economy
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "RespondProperty", OnRespondProperty);
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "RespondPropertyResult", OnCurrencyReasonResult);
 
-            // B-2f rental-only.
+            // Rental-only.
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "RentPay", OnRentPay);
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "RentPayResult", OnCurrencyReasonResult);
             Norvetec.Core.NorvetecCore.Messages.RegisterHandler("Economy", "RentStatus", OnRentStatus);
