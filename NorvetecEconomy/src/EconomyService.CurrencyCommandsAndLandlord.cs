@@ -460,7 +460,7 @@ namespace Norvetec.Economy
                 record.History = new List<RentPaymentHistoryEntry>();
             }
             record.History.Add(new RentPaymentHistoryEntry { AtUtc = DateTime.UtcNow, Kind = kind, Note = note ?? string.Empty });
-            while (record.History.Count > 100)
+            while (record.History.Count > RentalAgreementRecord.MaxHistoryEntries)
             {
                 record.History.RemoveAt(0);
             }

@@ -262,8 +262,7 @@ namespace Norvetec.Economy
             // The cap keeps stored records bounded. The oldest entries are dropped first, so a
             // long dispute loses its early history, such as the Proposed entry, once it passes 100
             // entries.
-            const int cap = 100;
-            while (record.History.Count > cap) record.History.RemoveAt(0);
+            while (record.History.Count > ContractRecord.MaxHistoryEntries) record.History.RemoveAt(0);
         }
 
         // Expiry is never a scheduled job: it is evaluated and persisted the
