@@ -76,8 +76,7 @@ namespace Norvetec.Economy
 
             if (!TryReadSingleString(envelope.PayloadBytes, out var orderId, out _) || string.IsNullOrEmpty(orderId))
             {
-                const string usage = "Usage requires an order id (see /order list).";
-                ReplyResult(actor, resultMessageType, false, usage, string.Empty);
+                ReplyResult(actor, resultMessageType, false, "Usage requires an order id (see /order list).", string.Empty);
                 return;
             }
 
@@ -111,8 +110,7 @@ namespace Norvetec.Economy
             catch (Exception ex)
             {
                 Log?.LogError("[Economy] Failed to save order " + order.OrderId + " transition to " + targetStatus + ": " + ex.Message);
-                const string fail = "Server failed to save the order. Try again.";
-                ReplyResult(actor, resultMessageType, false, fail, string.Empty);
+                ReplyResult(actor, resultMessageType, false, "Server failed to save the order. Try again.", string.Empty);
                 return;
             }
 
