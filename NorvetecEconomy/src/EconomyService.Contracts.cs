@@ -525,8 +525,8 @@ namespace Norvetec.Economy
             {
                 // A null payload reads as empty, and ReadInt then throws. That error, and any
                 // other truncated reply, is reported through the catch as an unreadable reply.
-                ZPackage r = new ZPackage(envelope.PayloadBytes ?? Array.Empty<byte>());
-                int count = r.ReadInt();
+                ZPackage reader = new ZPackage(envelope.PayloadBytes ?? Array.Empty<byte>());
+                int count = reader.ReadInt();
                 if (count == 0)
                 {
                     Print("No pending contract proposals. Propose with /contract propose.");
@@ -535,13 +535,13 @@ namespace Norvetec.Economy
                 Print($"=== Contract proposals ({count}) ===");
                 for (int i = 0; i < count; i++)
                 {
-                    string id = r.ReadString();
-                    string direction = r.ReadString();
-                    string other = r.ReadString();
-                    string give = r.ReadString();
-                    string get = r.ReadString();
-                    string gold = r.ReadString();
-                    string hours = r.ReadString();
+                    string id = reader.ReadString();
+                    string direction = reader.ReadString();
+                    string other = reader.ReadString();
+                    string give = reader.ReadString();
+                    string get = reader.ReadString();
+                    string gold = reader.ReadString();
+                    string hours = reader.ReadString();
                     // The field read order here must match the writes in OnPendingContracts: id,
                     // direction, name, give, get, gold, hours.
                     string offer = $"[{ShortId(id)}] {(direction == "in" ? "from " + other : "to " + other)}: give {give} / get {get}";
@@ -564,8 +564,8 @@ namespace Norvetec.Economy
             if (ZNet.instance != null && ZNet.instance.IsDedicated()) return;
             try
             {
-                ZPackage r = new ZPackage(envelope.PayloadBytes ?? Array.Empty<byte>());
-                int count = r.ReadInt();
+                ZPackage reader = new ZPackage(envelope.PayloadBytes ?? Array.Empty<byte>());
+                int count = reader.ReadInt();
                 if (count == 0)
                 {
                     Print("No contracts. See /contract list all for finished ones.");
@@ -574,11 +574,11 @@ namespace Norvetec.Economy
                 Print($"=== Contracts ({count}) ===");
                 for (int i = 0; i < count; i++)
                 {
-                    string id = r.ReadString();
-                    string status = r.ReadString();
-                    string other = r.ReadString();
-                    string give = r.ReadString();
-                    string get = r.ReadString();
+                    string id = reader.ReadString();
+                    string status = reader.ReadString();
+                    string other = reader.ReadString();
+                    string give = reader.ReadString();
+                    string get = reader.ReadString();
                     Print($"[{ShortId(id)}] {status} with {other}: give {give} / get {get}");
                 }
             }
@@ -595,18 +595,18 @@ namespace Norvetec.Economy
             if (TryReadSimpleResult(envelope.PayloadBytes, out bool ok, out string refusal, out _) && !ok) { PrintError(refusal); return; }
             try
             {
-                ZPackage r = new ZPackage(envelope.PayloadBytes ?? Array.Empty<byte>());
-                string id = r.ReadString();
-                string status = r.ReadString();
-                string proposer = r.ReadString();
-                string target = r.ReadString();
-                string give = r.ReadString();
-                string get = r.ReadString();
-                string gold = r.ReadString();
-                string created = r.ReadString();
-                string expires = r.ReadString();
-                string dispute = r.ReadString();
-                string ruling = r.ReadString();
+                ZPackage reader = new ZPackage(envelope.PayloadBytes ?? Array.Empty<byte>());
+                string id = reader.ReadString();
+                string status = reader.ReadString();
+                string proposer = reader.ReadString();
+                string target = reader.ReadString();
+                string give = reader.ReadString();
+                string get = reader.ReadString();
+                string gold = reader.ReadString();
+                string created = reader.ReadString();
+                string expires = reader.ReadString();
+                string dispute = reader.ReadString();
+                string ruling = reader.ReadString();
                 Print($"=== Contract {ShortId(id)} [{status}] ===");
                 Print($"{proposer} <-> {target}");
                 Print($"Give: {give}");
@@ -615,14 +615,14 @@ namespace Norvetec.Economy
                 Print($"Opened: {created} | Expires: {expires}");
                 if (!string.IsNullOrEmpty(dispute)) Print($"Dispute: {dispute}");
                 if (!string.IsNullOrEmpty(ruling)) Print($"Ruling: {ruling}");
-                int historyCount = r.ReadInt();
+                int historyCount = reader.ReadInt();
                 if (historyCount > 0) Print("--- history ---");
                 for (int i = 0; i < historyCount; i++)
                 {
-                    string at = r.ReadString();
-                    string kind = r.ReadString();
-                    string actor = r.ReadString();
-                    string note = r.ReadString();
+                    string at = reader.ReadString();
+                    string kind = reader.ReadString();
+                    string actor = reader.ReadString();
+                    string note = reader.ReadString();
                     string line = $"{at} {kind} ({actor})";
                     if (!string.IsNullOrEmpty(note)) line += $": {note}";
                     Print(line);

@@ -702,15 +702,15 @@ namespace Norvetec.Economy
                 // produces no fragments.
                 string[] fragments = (namePart ?? string.Empty).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 string resolved;
-                int code;
-                if (!Filtering.ResolvePlayerName(names, fragments, out resolved, out code))
+                int consumed;
+                if (!Filtering.ResolvePlayerName(names, fragments, out resolved, out consumed))
                     return false;
-                ZNetPeer peer2;
+                ZNetPeer matchedPeer;
                 // The name Filtering resolved has to map back to a connected peer, or the lookup
                 // fails.
-                if (!peerByName.TryGetValue(resolved, out peer2))
+                if (!peerByName.TryGetValue(resolved, out matchedPeer))
                     return false;
-                StablePlayerId playerId = Norvetec.Core.Identity.PeerIdentity.FromPeer(peer2);
+                StablePlayerId playerId = Norvetec.Core.Identity.PeerIdentity.FromPeer(matchedPeer);
                 if (!playerId.IsValid)
                     return false;
                 id = playerId;

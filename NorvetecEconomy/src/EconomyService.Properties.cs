@@ -606,12 +606,12 @@ namespace Norvetec.Economy
                 IPlayerRecord tenant = NorvetecCore.Players != null ? NorvetecCore.Players.GetById(StablePlayerId.FromPersistedString(agreement.TenantPlayerIdValue)) : null;
                 DateTime landlordSeen = landlord != null ? landlord.LastSeenUtc : DateTime.MinValue;
                 DateTime tenantSeen = tenant != null ? tenant.LastSeenUtc : DateTime.MinValue;
-                DateTime most = landlordSeen > tenantSeen ? landlordSeen : tenantSeen;
+                DateTime latestSeen = landlordSeen > tenantSeen ? landlordSeen : tenantSeen;
                 // If neither party has a player record, both times stay MinValue and no activity
                 // is written.
-                if (most > DateTime.MinValue)
+                if (latestSeen > DateTime.MinValue)
                 {
-                    NorvetecCore.Locations.UpdateGroupActivity(agreement.LocationId, most);
+                    NorvetecCore.Locations.UpdateGroupActivity(agreement.LocationId, latestSeen);
                 }
             }
             catch (Exception)

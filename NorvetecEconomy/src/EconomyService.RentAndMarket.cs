@@ -165,10 +165,10 @@ namespace Norvetec.Economy
                 for (int i = 0; i < rentedCount; i++)
                 {
                     string agreementId = package.ReadString();
-                    string parentId = package.ReadString();
+                    string propertyId = package.ReadString();
                     string status = package.ReadString();
                     string rent = package.ReadString();
-                    Print($"[{ShortId(agreementId)}] property {parentId} - {status} - {rent} gold/period");
+                    Print($"[{ShortId(agreementId)}] property {propertyId} - {status} - {rent} gold/period");
                 }
             }
             catch (Exception)

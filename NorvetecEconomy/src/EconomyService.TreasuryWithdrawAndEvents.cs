@@ -149,7 +149,7 @@ namespace Norvetec.Economy
 
             // The payload carries the txn id rather than the treasury id, so the client's confirm
             // can only refer to the server's pending entry.
-            var applyPayload = new MessageEnvelope
+            var applyEnvelope = new MessageEnvelope
             {
                 ProtocolVersion = 1,
                 Category = "Economy",
@@ -170,7 +170,7 @@ namespace Norvetec.Economy
                 return;
             }
 
-            NorvetecCore.Transport.Send(peer, applyPayload);
+            NorvetecCore.Transport.Send(peer, applyEnvelope);
         }
 
         private static void OnTreasuryWithdrawApply(MessageEnvelope envelope)

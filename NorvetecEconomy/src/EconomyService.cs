@@ -234,10 +234,10 @@ namespace Norvetec.Economy
             {
                 // Name lookup failed - fall back to a truncated id below.
             }
-            string v = id.Value ?? string.Empty;
+            string idValue = id.Value ?? string.Empty;
             // Raw ids are cut to 12 characters for display. For example, a 40-character id shows
             // only its first 12.
-            return "player " + (v.Length <= 12 ? v : v.Substring(0, 12));
+            return "player " + (idValue.Length <= 12 ? idValue : idValue.Substring(0, 12));
         }
 
         internal static string ShortId(string id)
