@@ -245,14 +245,14 @@ internal class TreasuryPanel : MonoBehaviour
     {
         // Borrow the chat terminal's font + material so the panel matches the
         // in-game HUD.
-        if (Chat.instance == null || ((Terminal)Chat.instance).m_output == null)
+        if (Chat.instance == null || Chat.instance.m_output == null)
         {
             EconomyPlugin.Log?.LogWarning("[Economy] Chat.instance not ready - Treasury panel unavailable this session.");
             return;
         }
 
-        var font = ((Terminal)Chat.instance).m_output.font;
-        var material = ((Terminal)Chat.instance).m_output.fontSharedMaterial;
+        var font = Chat.instance.m_output.font;
+        var material = Chat.instance.m_output.fontSharedMaterial;
 
         if (_canvasGo != null)
         {
@@ -448,8 +448,8 @@ internal class TreasuryPanel : MonoBehaviour
         textRt.offsetMin = Vector2.zero;
         textRt.offsetMax = Vector2.zero;
         var text = textGo.AddComponent<TextMeshProUGUI>();
-        text.font = Chat.instance != null ? ((Terminal)Chat.instance).m_output.font : null;
-        text.fontSharedMaterial = Chat.instance != null ? ((Terminal)Chat.instance).m_output.fontSharedMaterial : null;
+        text.font = Chat.instance != null ? Chat.instance.m_output.font : null;
+        text.fontSharedMaterial = Chat.instance != null ? Chat.instance.m_output.fontSharedMaterial : null;
         text.text = label;
         text.fontSize = 16f;
         text.alignment = TextAlignmentOptions.Center;
