@@ -35,7 +35,7 @@ namespace Norvetec.Economy.Prefabs
 
         private void Awake()
         {
-            _nview = base.GetComponent<ZNetView>();
+            _nview = GetComponent<ZNetView>();
         }
 
         private void Start()
@@ -106,13 +106,13 @@ namespace Norvetec.Economy.Prefabs
             _zdoId = zdo.m_uid;
 
             // Idempotent guard: an id already on the ZDO is reused.
-            var existingFallback = zdo.GetString(ZdoKeyTreasuryId, string.Empty);
+            var stampedId = zdo.GetString(ZdoKeyTreasuryId, string.Empty);
             // A stamped id is reused without checking that the record exists; DisplayName stays
             // "Treasury" if the record is missing.
-            if (!string.IsNullOrEmpty(existingFallback))
+            if (!string.IsNullOrEmpty(stampedId))
             {
-                _cachedTreasuryId = existingFallback;
-                var existing = EconomyStores.Treasuries.Load(existingFallback);
+                _cachedTreasuryId = stampedId;
+                var existing = EconomyStores.Treasuries.Load(stampedId);
                 if (existing != null)
                 {
                     _cachedDisplayName = existing.DisplayName;
