@@ -12,7 +12,7 @@ using Norvetec.Core.Identity;
 namespace Norvetec.Access.Runtime
 {
     /// <summary>
-    /// First-contact flow + post-link welcome + link-instruction application (R-013 tier 1).
+    /// First-contact flow + post-link welcome + link-instruction application (tier 1).
     ///
     /// Server-side only. Does not touch DiscordRole, factions, or obligations.
     ///

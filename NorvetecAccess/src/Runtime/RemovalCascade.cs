@@ -8,7 +8,7 @@ using Norvetec.Core.Identity;
 namespace Norvetec.Access.Runtime
 {
     /// <summary>
-    /// The three-tier domain/binding split. This class ONLY owns the foundation-staged
+    /// The three-tier domain/binding split. This class ONLY owns the foundation-staged
     /// side effects of an account action:
     ///
     ///  - Tier 1 / unlink:  DiscordLink record deleted on the server. Characters intact.
@@ -105,7 +105,7 @@ namespace Norvetec.Access.Runtime
             if (ServerPeers.TryFind(id, out long peerId, out long charUserId) && peerId != 0)
                 ServerPeers.KickPeer(peerId, id.Value, _log);
 
-            // fire PlayerBannedEvent regardless of subscriber presence.
+            // Fire PlayerBannedEvent regardless of subscriber presence.
             NorvetecCore.Events.Publish(new PlayerBannedEvent("Access", id, reason, fromDiscord, purgeBuilds));
             _log.LogInfo("[Access] BANNED " + id + (purgeBuilds ? " (tier 3: purge requested)" : " (tier 2)") + (string.IsNullOrEmpty(reason) ? "" : ": " + reason));
 
