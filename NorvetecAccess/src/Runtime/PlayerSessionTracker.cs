@@ -137,9 +137,9 @@ namespace Norvetec.Access.Runtime
                 string name = info.m_name ?? string.Empty;
                 current.Add(key);
 
-                // Despite its name, this flag is true when the key was NOT online last poll,
+                // This flag is true when the key was NOT online last poll,
                 // meaning a new arrival.
-                bool wasOnline = !_online.Contains(key);
+                bool justArrived = !_online.Contains(key);
                 // A player's first appearance never counts as a name change, because no previous
                 // name exists.
                 bool nameChanged = _names.TryGetValue(key, out var prevName) && prevName != name;
@@ -148,7 +148,7 @@ namespace Norvetec.Access.Runtime
                 // Persist registry data on arrivals and name changes, or periodically for everyone so
                 // LastSeen stays roughly current. Position rides along since it is already in the
                 // snapshot, and the seen file is a natural home for it.
-                bool needsPersist = wasOnline || nameChanged
+                bool needsPersist = justArrived || nameChanged
                     || !_lastPersist.TryGetValue(key, out var last) || (Time.unscaledTime - last) >= SeenPersistIntervalSeconds;
 
                 if (needsPersist)
@@ -157,7 +157,7 @@ namespace Norvetec.Access.Runtime
                     _lastPersist[key] = Time.unscaledTime;
                 }
 
-                if (wasOnline)
+                if (justArrived)
                 {
                     NorvetecCore.Players.SetOnline(id, true);
                     NorvetecCore.Events.Publish(new Norvetec.Core.Events.PlayerConnectedEvent("Access", id));
