@@ -234,8 +234,7 @@ public class HuginBridge
                 ok = false;
             }
 
-            var done = ok;
-            MainThreadResults.Enqueue(() => onResult(done));
+            MainThreadResults.Enqueue(() => onResult(ok));
         });
     }
 
