@@ -409,9 +409,9 @@ namespace Norvetec.Guilds
                 return false;
             }
             // A tag is at most 6 characters. "ABCDEF" passes and "ABCDEFG" fails.
-            if (tag.Length > 6)
+            if (tag.Length > MaxTagLength)
             {
-                reason = "Guild tag is too long (max " + 6 + ").";
+                reason = "Guild tag is too long (max " + MaxTagLength + ").";
                 return false;
             }
             // Square brackets are refused because the tag is shown wrapped in [ ], as in the
@@ -578,7 +578,7 @@ namespace Norvetec.Guilds
                 Details = details,
             });
             // Bound the log so one guild cannot grow it without limit.
-            while (guild.HistoryLog.Count > 200)
+            while (guild.HistoryLog.Count > Guild.MaxHistoryEntries)
             {
                 guild.HistoryLog.RemoveAt(0);
             }

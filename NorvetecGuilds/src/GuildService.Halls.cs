@@ -171,7 +171,7 @@ namespace Norvetec.Guilds
                     // as delivered.
                     if (!target.IsValid) continue;
                     PushNotice(target, "GuildChatMessage", payload);
-                    PushHudNotice(target, 1, evt.VerdictText);
+                    PushHudNotice(target, HudTopLeft, evt.VerdictText);
                     delivered++;
                 }
 
@@ -527,7 +527,7 @@ namespace Norvetec.Guilds
                 AuthorStablePlayerIdValue = actor.Value,
                 PostedAtUtc = DateTime.UtcNow
             });
-            while (guild.Announcements.Count > 20) guild.Announcements.RemoveAt(0);
+            while (guild.Announcements.Count > Guild.MaxAnnouncements) guild.Announcements.RemoveAt(0);
             AppendHistory(guild, "AnnouncementPosted", actor, null, member.DisplayNameCache + ": " + clean);
 
             if (!TrySaveGuild(guild))

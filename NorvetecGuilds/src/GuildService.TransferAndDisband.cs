@@ -255,7 +255,7 @@ namespace Norvetec.Guilds
             // tag, proposer name and minutes in that order.
             PushNotice(targetId, "TransferNotice",
                 EncodeInviteNotice(guild.Name, guild.Tag, founder.DisplayNameCache, GuildsPlugin.TransferExpiryMinutes.Value));
-            PushHudNotice(targetId, 1,
+            PushHudNotice(targetId, HudTopLeft,
                 "Leadership of " + guild.Name + " [" + guild.Tag + "] offered - /guild transfer accept");
         }
 
@@ -449,7 +449,7 @@ namespace Norvetec.Guilds
             // so the table holds only live confirmations.
             foreach (KeyValuePair<string, DateTime> kv in PendingDisbands)
             {
-                if ((now - kv.Value).TotalSeconds > 60d) stale.Add(kv.Key);
+                if ((now - kv.Value).TotalSeconds > DisbandConfirmSeconds) stale.Add(kv.Key);
             }
             foreach (string key in stale) PendingDisbands.Remove(key);
 
@@ -457,7 +457,7 @@ namespace Norvetec.Guilds
             // Keyed by guild, not by actor: any member with Disband permission can confirm another
             // member's first request within the window.
             bool confirming = PendingDisbands.TryGetValue(guild.GuildId, out asked)
-                && (now - asked).TotalSeconds <= 60d;
+                && (now - asked).TotalSeconds <= DisbandConfirmSeconds;
 
             if (!confirming)
             {
@@ -467,7 +467,7 @@ namespace Norvetec.Guilds
                 ReplyResult(actor, "DisbandGuildResult", false,
                     "This will PERMANENTLY disband '" + guild.Name + "' [" + guild.Tag + "] - members removed, "
                     + guild.Members.Count + " member(s) told, hall claim released. Type /guild disband again within "
-                    + 60 + " seconds to confirm.", string.Empty);
+                    + DisbandConfirmSeconds + " seconds to confirm.", string.Empty);
                 return;
             }
 
@@ -581,7 +581,7 @@ namespace Norvetec.Guilds
                     {
                         PushNotice(id, "GuildChatMessage",
                             EncodeChatMessage(guild.Tag, "Notice", string.Empty, message));
-                        PushHudNotice(id, 1, "Guild '" + guild.Name + "' disbanded");
+                        PushHudNotice(id, HudTopLeft, "Guild '" + guild.Name + "' disbanded");
                     }
                     else
                     {
