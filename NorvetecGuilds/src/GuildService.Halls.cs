@@ -716,9 +716,8 @@ namespace Norvetec.Guilds
 
                 // Fallback: the character ids of connected peers that belong to guild members.
                 HashSet<long> memberCharIds = new HashSet<long>();
-                foreach (ZNet.PlayerInfo pi in players)
+                foreach (ZNet.PlayerInfo info in players)
                 {
-                    ZNet.PlayerInfo info = pi;
                     StablePlayerId sid;
                     // Entries whose platform user id cannot be converted are skipped rather than
                     // failing the whole census.

@@ -351,11 +351,8 @@ namespace Norvetec.Guilds
                 List<ZNetPeer> peers;
                 try { peers = ZNet.instance.GetConnectedPeers(); } catch (Exception) { return map; }
                 if (peers == null) return map;
-                foreach (var info in players)
+                foreach (var pInfo in players)
                 {
-                    // Copying the struct into a local keeps the nested field reads on one value
-                    // rather than on the loop variable.
-                    var pInfo = info; // ZNet.PlayerInfo is a struct
                     StablePlayerId pid;
                     try { pid = StablePlayerId.FromPlatformUserId(pInfo.m_userInfo.m_id); }
                     catch (Exception) { continue; }
@@ -481,9 +478,8 @@ namespace Norvetec.Guilds
                 var players = ZNet.instance.GetPlayerList();
                 if (players == null) return;
                 var sent = 0;
-                foreach (var info in players)
+                foreach (var pInfo in players)
                 {
-                    var pInfo = info;
                     StablePlayerId pid;
                     try { pid = StablePlayerId.FromPlatformUserId(pInfo.m_userInfo.m_id); }
                     catch (Exception) { continue; }

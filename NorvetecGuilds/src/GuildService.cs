@@ -146,9 +146,8 @@ namespace Norvetec.Guilds
             {
                 List<ZNet.PlayerInfo> list = ZNet.instance.GetPlayerList();
                 if (list == null) return online;
-                foreach (ZNet.PlayerInfo pInfo in list)
+                foreach (ZNet.PlayerInfo pi in list)
                 {
-                    ZNet.PlayerInfo pi = pInfo;
                     try
                     {
                         StablePlayerId pid = StablePlayerId.FromPlatformUserId(pi.m_userInfo.m_id);
@@ -337,9 +336,8 @@ namespace Norvetec.Guilds
             {
                 List<ZNet.PlayerInfo> list = ZNet.instance.GetPlayerList();
                 if (list != null)
-                    foreach (ZNet.PlayerInfo pInfo in list)
+                    foreach (ZNet.PlayerInfo pi in list)
                     {
-                        ZNet.PlayerInfo pi = pInfo;
                         ZDOID cid = pi.m_characterID;
                         // The named speaker must be the peer that sent the request: a line is relayed
                         // only under its sender's own identity.
