@@ -211,16 +211,16 @@ namespace Norvetec.Guilds
                 string guildName = pkg.ReadString();
                 string tag = pkg.ReadString();
                 bool own = pkg.ReadBool();
-                bool self = false;
+                bool ally = false;
                 // The trailing ally flag may be absent from the payload, and then it reads as not
                 // an ally.
-                try { self = pkg.ReadBool(); } catch (Exception) { self = false; }
+                try { ally = pkg.ReadBool(); } catch (Exception) { ally = false; }
 
                 // Own guild wins over ally; with neither flag set, the hall is announced as
                 // foreign territory.
                 Print(own
                     ? "Welcome to " + guildName + " [" + tag + "]."
-                    : (self ? "Welcome, ally of " + guildName + " [" + tag + "]." : "You enter " + guildName + " [" + tag + "] territory."));
+                    : (ally ? "Welcome, ally of " + guildName + " [" + tag + "]." : "You enter " + guildName + " [" + tag + "] territory."));
             }
             catch (Exception)
             {

@@ -405,7 +405,7 @@ namespace Norvetec.Guilds
                 // payload ends at the online flags and yields null -> the Ranks view
                 // is cleared.
                 List<GuildInfoPanel.RankRow> panelRanks = null;
-                bool hasViewerCaps = false;
+                bool viewerIsFounder = false;
                 try
                 {
                     // The founder flag comes before the rank count. The server writes the rank rows
@@ -423,10 +423,10 @@ namespace Norvetec.Guilds
                             int rankPerms = pkg.ReadInt();
                             panelRanks.Add(new GuildInfoPanel.RankRow(rankName, rankTier, rankPerms));
                         }
-                        hasViewerCaps = isFounder;
+                        viewerIsFounder = isFounder;
                     }
                 }
-                catch (Exception) { panelRanks = null; hasViewerCaps = false; }
+                catch (Exception) { panelRanks = null; viewerIsFounder = false; }
                 // F1.1 additive tail: away texts, index-aligned with roster. Applied only
                 // when the roster went through the verified path and the count matches;
                 // otherwise the rows stay as they are (never fabricate away state).
@@ -454,10 +454,10 @@ namespace Norvetec.Guilds
                 string infoTagColorHex = null;
                 try
                 {
-                    string tc = pkg.ReadString();
+                    string sentColorHex = pkg.ReadString();
                     // An empty colour is treated the same as an absent one: the header stays
                     // untinted.
-                    if (!string.IsNullOrEmpty(tc)) infoTagColorHex = tc;
+                    if (!string.IsNullOrEmpty(sentColorHex)) infoTagColorHex = sentColorHex;
                 }
                 catch (Exception) { infoTagColorHex = null; }
                 string infoTagColor = null;
@@ -480,7 +480,7 @@ namespace Norvetec.Guilds
                 else GuildInfoPanel.ClearRoster();
                 // The Ranks view is shown only when the founder's rank rows parsed completely.
                 // Otherwise it is cleared.
-                if (hasViewerCaps && panelRanks != null)
+                if (viewerIsFounder && panelRanks != null)
                 {
                     GuildInfoPanel.ShowRanks(panelRanks);
                 }

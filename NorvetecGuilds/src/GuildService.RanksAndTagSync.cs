@@ -607,23 +607,23 @@ namespace Norvetec.Guilds
                 // The guard suffix follows the colour table, so it is only readable when the
                 // colour count parsed; if the colour read threw, this read starts mid-stream and
                 // normally fails into the catch.
-                var gc = p.ReadInt();
-                if (gc >= 0 && gc <= 64)
+                var guardCount = p.ReadInt();
+                if (guardCount >= 0 && guardCount <= 64)
                 {
-                    var decodedGuards = new List<HallGuard>(gc);
-                    for (int i = 0; i < gc; i++)
+                    var decodedGuards = new List<HallGuard>(guardCount);
+                    for (int i = 0; i < guardCount; i++)
                     {
                         var guard = new HallGuard();
                         guard.X = p.ReadSingle();
                         guard.Z = p.ReadSingle();
                         guard.Radius = p.ReadSingle();
-                        var mc = p.ReadInt();
+                        var memberCount = p.ReadInt();
                         // Throwing aborts the whole suffix rather than skipping one guard, because
                         // after a bad count the stream position is unknown and every later field
                         // would be misread.
-                        if (mc < 0 || mc > MaxTagSyncEntries)
+                        if (memberCount < 0 || memberCount > MaxTagSyncEntries)
                             throw new Exception("guard member count out of range");
-                        for (int m = 0; m < mc; m++)
+                        for (int m = 0; m < memberCount; m++)
                         {
                             var member = p.ReadString();
                             if (!string.IsNullOrEmpty(member)) guard.Allowed.Add(member);
