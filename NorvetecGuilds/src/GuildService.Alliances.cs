@@ -13,7 +13,7 @@ using UnityEngine;
 
 // Guild-to-guild alliances: pairwise pacts and alliance-wide chat (/a).
 //
-// v1 DECISIONS LOG:
+// Decisions:
 //   • Pacts are PAIRWISE, never transitive: a pact between X and Y links
 //     exactly X and Y — never X↔(Y's allies) and never Y↔(X's allies).
 //     Every check below is literally "is the other guild one of MY guild's

@@ -43,7 +43,7 @@ namespace Norvetec.Guilds
         {
             try
             {
-                // Confirm the overload still exists before patching (R-008 break-detection).
+                // Confirm the overload still exists before patching (break-detection).
                 MethodInfo checkAccess = typeof(Container).GetMethod("CheckAccess",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (checkAccess == null)
@@ -1023,7 +1023,7 @@ namespace Norvetec.Guilds
         }
 
         /// <summary>
-        /// Single-string payload codec for slices that pass one string.
+        /// Single-string payload codec for messages that pass one string.
         /// A null string is written as empty and reads back as <i>empty</i>, NOT null.
         /// </summary>
         internal static byte[] EncodeSingleString(string s)

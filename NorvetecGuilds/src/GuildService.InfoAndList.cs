@@ -229,10 +229,10 @@ namespace Norvetec.Guilds
 
         // Binary result: [bool found][string location][string name][string tag][string charter][string founder][int memberCount][string ranks][string hallSummary]
         // [string announcements][int rosterCount]{[string name][string rank]}xN [float hallX][float hallY][float hallZ][float hallRadius]
-        // then B2 additive: [int onlineCount]{[bool online]}xN
-        // then B3 additive: [bool canPromote][bool canKick][bool founder]
-        //                   [int rankCount]{[string name][int tier][int perms]}xM
-        // then F1.1 additive: [int awayCount]{[string awayText]}xA   (index-aligned with roster; "" = nothing to say)
+        // then [int onlineCount]{[bool online]}xN
+        // then [bool canPromote][bool canKick][bool founder]
+        //      [int rankCount]{[string name][int tier][int perms]}xM
+        // then [int awayCount]{[string awayText]}xA   (index-aligned with roster; "" = nothing to say)
         // then [string tagColorHex]
         private static byte[] EncodeInfoFound(string name, string tag, string charter, string founderName, int memberCount,
             string ranks, string hallSummary, string announcements, List<KeyValuePair<string, string>> roster,
@@ -274,7 +274,7 @@ namespace Norvetec.Guilds
             if (rosterOnline != null)
                 foreach (bool online in rosterOnline)
                     pkg.Write(online);
-            // B3 additive tail
+            // Additive tail
             pkg.Write(viewerCaps.Key);
             pkg.Write(viewerCaps.Value);
             pkg.Write(isFounder);
@@ -290,13 +290,13 @@ namespace Norvetec.Guilds
                     pkg.Write(rank != null ? rank.Tier : 0);
                     pkg.Write(rank != null ? (int)rank.Permissions : 0);
                 }
-            // F1.1 additive tail: index-aligned with roster above. Older payloads just
+            // Additive tail: index-aligned with roster above. Older payloads just
             // lack these bytes; the client then leaves its rows unchanged.
             pkg.Write(awayTexts != null ? awayTexts.Count : 0);
             if (awayTexts != null)
                 foreach (string away in awayTexts)
                     pkg.Write(away ?? string.Empty);
-            // App Tint additive tail: the guild's resolved tag color for the Info panel
+            // Additive tail: the guild's resolved tag color for the Info panel
             // header. Empty means "leave the header untinted".
             pkg.Write(tagColorHex ?? string.Empty);
             return pkg.GetArray();
@@ -343,7 +343,7 @@ namespace Norvetec.Guilds
                     HallRing.SetGeo(hallX, hallY, hallZ, hallRadius);
                 }
                 catch (Exception) { HallRing.ClearGeo(); }
-                // B2 additive tail: per-entry online flags. An older server's payload
+                // Additive tail: per-entry online flags. An older server's payload
                 // ends here (-> null -> the plain roster fallback below), and we verify
                 // the declared count before trusting the flags.
                 List<GuildInfoPanel.RosterRow> rosterRows = null;
@@ -362,7 +362,7 @@ namespace Norvetec.Guilds
                             bool online = pkg.ReadBool(); // strict ReadBool: torn stream throws -> caught below
                             rosterRows.Add(new GuildInfoPanel.RosterRow(roster[i].Key, roster[i].Value, online));
                         }
-                        // B3 additive tail (after the online flags): viewer caps. Only
+                        // Additive tail (after the online flags): viewer caps. Only
                         // trusted inside the rosterRows path (the only consumer).
                         viewerCanPromote = pkg.ReadBool();
                         viewerCanKick = pkg.ReadBool();
@@ -380,7 +380,7 @@ namespace Norvetec.Guilds
                 // is never shown twice.
                 if (rosterRows == null)
                 {
-                    // Old-server / malformed-count fallback (unchanged B1 behavior).
+                    // Old-server / malformed-count fallback (unchanged behavior).
                     panelBody.Append('\n').Append("<b>Roster</b>\n");
                     foreach (KeyValuePair<string, string> entry in roster)
                     {
@@ -400,7 +400,7 @@ namespace Norvetec.Guilds
                     foreach (string message in recentMessages)
                         panelBody.Append("  ").Append(message).Append('\n');
                 }
-                // B3 additive tail: structured RANKS section for the management panel's
+                // Additive tail: structured RANKS section for the management panel's
                 // Ranks view, shown only to the founder. Byte-compatible: an older
                 // payload ends at the online flags and yields null -> the Ranks view
                 // is cleared.
@@ -427,7 +427,7 @@ namespace Norvetec.Guilds
                     }
                 }
                 catch (Exception) { panelRanks = null; viewerIsFounder = false; }
-                // F1.1 additive tail: away texts, index-aligned with roster. Applied only
+                // Additive tail: away texts, index-aligned with roster. Applied only
                 // when the roster went through the verified path and the count matches;
                 // otherwise the rows stay as they are (never fabricate away state).
                 try
@@ -448,7 +448,7 @@ namespace Norvetec.Guilds
                     }
                 }
                 catch (Exception) { /* torn/absent away fields: leave rows as-is */ }
-                // App Tint additive tail: the guild's resolved tag color, applied ONCE
+                // Additive tail: the guild's resolved tag color, applied ONCE
                 // to the Info panel header. An absent/empty read leaves the header
                 // untinted.
                 string infoTagColorHex = null;
@@ -556,7 +556,7 @@ namespace Norvetec.Guilds
                 pkg.Write(guild.Tag ?? string.Empty);
                 pkg.Write(guild.Members.Count);
             }
-            // B3 additive page trailer.
+            // Additive page trailer.
             pkg.Write(page);
             pkg.Write(totalPages);
             PushNotice(sender, "RequestGuildListResult", pkg.GetArray());
@@ -586,7 +586,7 @@ namespace Norvetec.Guilds
                 }
                 // The trailer is read after all entries. When it is missing, the catch falls back
                 // to the unpaged header.
-                try // additive page trailer; pre-B3 servers send none
+                try // additive page trailer; older servers send none
                 {
                     int page = pkg.ReadInt();
                     int totalPages = pkg.ReadInt();
