@@ -745,7 +745,7 @@ namespace Norvetec.Guilds
             }
         }
 
-        internal static void ReplyResult(StablePlayerId to, string messageType, bool ok, string reason = null, string next = null)
+        internal static void ReplyResult(StablePlayerId to, string messageType, bool ok, string reason = null, string extra = null)
         {
             MessageEnvelope reply = new MessageEnvelope
             {
@@ -754,7 +754,7 @@ namespace Norvetec.Guilds
                 MessageType = messageType,
                 SenderId = to,
                 SequenceNumber = 0,
-                PayloadBytes = EncodeSimpleResult(ok, reason, next),
+                PayloadBytes = EncodeSimpleResult(ok, reason, extra),
             };
             long peer = FindPeerForPlayer(to);
             // A zero peer uid would make the send target nobody in particular, so the reply is

@@ -100,7 +100,7 @@ namespace Norvetec.Guilds
             }
 
             // Tell the inviter right away; the invitee learns via the notice and the HUD.
-            ReplyResult(actor, "InviteToGuildResult", true, null, next: targetName);
+            ReplyResult(actor, "InviteToGuildResult", true, null, extra: targetName);
 
             byte[] noticeBody = EncodeInviteNotice(guild.Name, guild.Tag, ResolveDisplayName(actor),
                                                    GuildsPlugin.InviteExpiryMinutes.Value);
@@ -277,7 +277,7 @@ namespace Norvetec.Guilds
             NorvetecCore.Events.Publish(new PlayerJoinedGuildEvent("Guilds", guild.GuildId, actor));
             BroadcastTagSync();
             PublishRosterSync(guild);
-            ReplyResult(actor, resultKind, true, multiWarn, next: guild.Tag);
+            ReplyResult(actor, resultKind, true, multiWarn, extra: guild.Tag);
         }
 
         private static void HandleRespondToInvite(string[] args, bool accept)
@@ -401,7 +401,7 @@ namespace Norvetec.Guilds
             PushNotice(targetId, "GuildKickNotice",
                        EncodeKickNotice(guild.Name, guild.Tag, actorMember.DisplayNameCache));
             PushHudNotice(targetId, 1, "Kicked from " + guild.Name + " [" + guild.Tag + "] by " + actorMember.DisplayNameCache);
-            ReplyResult(actor, "KickMemberResult", true, next: target.DisplayNameCache);
+            ReplyResult(actor, "KickMemberResult", true, extra: target.DisplayNameCache);
         }
 
         private static void HandleKick(string[] args)
@@ -565,7 +565,7 @@ namespace Norvetec.Guilds
             NorvetecCore.Events.Publish(new PlayerRankChangedEvent("Guilds", guild.GuildId,
                                                                     StablePlayerId.FromPersistedString(target.StablePlayerIdValue),
                                                                     oldRankId, newRank.RankId, actor));
-            ReplyResult(actor, resultKind, true, next: target.DisplayNameCache + " -> " + newRank.Name);
+            ReplyResult(actor, resultKind, true, extra: target.DisplayNameCache + " -> " + newRank.Name);
         }
 
         private static void HandlePromote(string[] args)
