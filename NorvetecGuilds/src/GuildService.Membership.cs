@@ -105,7 +105,7 @@ namespace Norvetec.Guilds
             byte[] noticeBody = EncodeInviteNotice(guild.Name, guild.Tag, ResolveDisplayName(actor),
                                                    GuildsPlugin.InviteExpiryMinutes.Value);
             PushNotice(target, "GuildInviteNotice", noticeBody);
-            PushHudNotice(target, 1,
+            PushHudNotice(target, HudTopLeft,
                           "Guild invite: " + guild.Name + " [" + guild.Tag + "] - /guild accept " + guild.Tag);
         }
 
@@ -400,7 +400,7 @@ namespace Norvetec.Guilds
             // succeeded, so they are never told of a kick that did not persist.
             PushNotice(targetId, "GuildKickNotice",
                        EncodeKickNotice(guild.Name, guild.Tag, actorMember.DisplayNameCache));
-            PushHudNotice(targetId, 1, "Kicked from " + guild.Name + " [" + guild.Tag + "] by " + actorMember.DisplayNameCache);
+            PushHudNotice(targetId, HudTopLeft, "Kicked from " + guild.Name + " [" + guild.Tag + "] by " + actorMember.DisplayNameCache);
             ReplyResult(actor, "KickMemberResult", true, extra: target.DisplayNameCache);
         }
 

@@ -981,7 +981,7 @@ namespace Norvetec.Guilds.UI
         private void AddCreateRow()
         {
             GameObject rowGo = AddChipRow(_ranksGroup.transform);
-            TMP_InputField nameInput = AddInput(rowGo.transform, 170f, string.Empty, "new rank name", 32, false);
+            TMP_InputField nameInput = AddInput(rowGo.transform, 170f, string.Empty, "new rank name", GuildService.MaxNameLength, false);
             TMP_InputField tierInput = AddInput(rowGo.transform, 56f, string.Empty, "tier", 3, true);
             UnityAction submit = () => SubmitCreate(nameInput, tierInput);
             // Submitting either field with Enter also submits the row. Leaving it otherwise (clicking
@@ -1054,7 +1054,7 @@ namespace Norvetec.Guilds.UI
             }
 
             GameObject renameRow = AddChipRow(block.transform);
-            TMP_InputField renameInput = AddInput(renameRow.transform, 170f, rankName, "rename to...", 32, false);
+            TMP_InputField renameInput = AddInput(renameRow.transform, 170f, rankName, "rename to...", GuildService.MaxNameLength, false);
             UnityAction submitRename = () => SubmitRename(rankName, renameInput);
             renameInput.onSubmit.AddListener(ignored => submitRename());
             AddSmallButton(renameRow.transform, "OK", 44f, submitRename);
