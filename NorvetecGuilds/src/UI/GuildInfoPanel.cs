@@ -463,22 +463,22 @@ namespace Norvetec.Guilds.UI
         private void Build()
         {
             // Lazy build on first use: Chat.instance doesn't exist yet when the mod wakes.
-            if (Chat.instance == null || ((Terminal)Chat.instance).m_output == null)
+            if (Chat.instance == null || Chat.instance.m_output == null)
             {
                 if (GuildService.Log != null) GuildService.Log.LogWarning("[Guilds] Chat.instance not ready - info panel unavailable this session.");
                 return;
             }
             // The panel is built on its own overlay canvas; this check only requires that the chat
             // output is already on a live canvas before its font and material are borrowed.
-            if (((UnityEngine.UI.Graphic)((Terminal)Chat.instance).m_output).canvas == null)
+            if (((UnityEngine.UI.Graphic)Chat.instance.m_output).canvas == null)
             {
                 if (GuildService.Log != null) GuildService.Log.LogWarning("[Guilds] Chat has no canvas - info panel unavailable this session.");
                 return;
             }
 
             // Borrow the chat output's live font and shared material for body text.
-            _bodyFont = ((TMP_Text)((Terminal)Chat.instance).m_output).font;
-            _bodyMaterial = ((TMP_Text)((Terminal)Chat.instance).m_output).fontSharedMaterial;
+            _bodyFont = Chat.instance.m_output.font;
+            _bodyMaterial = Chat.instance.m_output.fontSharedMaterial;
             _headerFont = ResolveHeaderFont() ?? _bodyFont;
 
             Sprite s = ResolvePanelSprite(out _panelSpriteName);

@@ -200,7 +200,7 @@ namespace Norvetec.Guilds.UI
                 float[] heights = new float[Segments + 1];
                 for (int i = 0; i <= Segments; i++)
                 {
-                    double t = (2.0 * Math.PI) * i / (double)Segments;
+                    double t = (2.0 * Math.PI) * i / Segments;
                     heights[i] = SampleGround(_cx + _cr * (float)Math.Cos(t),
                                               _cz + _cr * (float)Math.Sin(t));
                 }
@@ -214,7 +214,7 @@ namespace Norvetec.Guilds.UI
                 lr.positionCount = Segments + 1;
                 for (int i = 0; i <= Segments; i++)
                 {
-                    double t = (2.0 * Math.PI) * i / (double)Segments;
+                    double t = (2.0 * Math.PI) * i / Segments;
                     float x = _cx + _cr * (float)Math.Cos(t);
                     float z = _cz + _cr * (float)Math.Sin(t);
                     float y = heights[i];
