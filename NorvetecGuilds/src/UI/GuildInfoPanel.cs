@@ -234,10 +234,10 @@ namespace Norvetec.Guilds.UI
             {
                 if (GuildsPlugin.InfoPanelTheme != null)
                 {
-                    string v = (GuildsPlugin.InfoPanelTheme.Value ?? "auto").Trim().ToLowerInvariant();
+                    string theme = (GuildsPlugin.InfoPanelTheme.Value ?? "auto").Trim().ToLowerInvariant();
                     // Any value other than "light" or "dark", including null and unknown strings,
                     // counts as "auto" and returns null.
-                    if (v == "light" || v == "dark") return v;
+                    if (theme == "light" || theme == "dark") return theme;
                 }
             }
             catch (Exception) { /* config plumbing shouldn't break color lookup - fall back to auto */ }
@@ -481,12 +481,12 @@ namespace Norvetec.Guilds.UI
             _bodyMaterial = Chat.instance.m_output.fontSharedMaterial;
             _headerFont = ResolveHeaderFont() ?? _bodyFont;
 
-            Sprite s = ResolvePanelSprite(out _panelSpriteName);
+            Sprite panelSprite = ResolvePanelSprite(out _panelSpriteName);
             // A borrowed sprite gives a light background and dark text, unless the theme is forced.
             string theme = ThemeOverride();
             // Examples: theme "light" gives dark text; "dark" gives light text; "auto" gives dark
             // text only when a sprite was found.
-            _darkText = theme == "light" || (theme != "dark" && s != null);
+            _darkText = theme == "light" || (theme != "dark" && panelSprite != null);
 
             // Build can run again when a previous build left _root null; the old canvas is
             // destroyed first so two overlays never stack.
@@ -532,9 +532,9 @@ namespace Norvetec.Guilds.UI
             panelRect.pivot = new Vector2(0.5f, 0.5f);
             panelRect.sizeDelta = new Vector2(680f, 660f);
             Image panelImage = panel.AddComponent<Image>();
-            if (s != null)
+            if (panelSprite != null)
             {
-                panelImage.sprite = s;
+                panelImage.sprite = panelSprite;
                 panelImage.type = Image.Type.Sliced;
                 panelImage.color = ParchmentTint;
             }

@@ -149,24 +149,24 @@ namespace Norvetec.Guilds.UI
                 if (shader != null) source = "Unlit/Color shader";
             }
 
-            Material m = null;
+            Material material = null;
             try
             {
                 // Copying the builtin material means setting the tint below never alters the
                 // shared resource.
-                if (shared != null) m = new Material(shared);
-                else if (shader != null) m = new Material(shader);
+                if (shared != null) material = new Material(shared);
+                else if (shader != null) material = new Material(shader);
             }
-            catch (Exception) { m = null; }     // a failed construction must not kill the ring
-            if (m != null)
+            catch (Exception) { material = null; }     // a failed construction must not kill the ring
+            if (material != null)
             {
                 // Tint where supported (startColor is also set, so either path yields the gold).
-                try { if (m.HasProperty("_Color")) m.color = tint; } catch (Exception) { }
+                try { if (material.HasProperty("_Color")) material.color = tint; } catch (Exception) { }
             }
             else
                 source = "default (all lookups missed)"; // LineRenderer uses its own default
 
-            return m;
+            return material;
         }
 
         private static void Build()
