@@ -104,7 +104,7 @@ namespace Norvetec.VoiceChat.UI
                     // Escape is left out because it is handled above as cancel, so it can never
                     // become a binding; the mouse buttons (Mouse0 to Mouse6) are left out so a click on
                     // the panel, such as Rebind again to cancel, reaches the panel instead.
-                    if (key == KeyCode.None || key == KeyCode.Escape || (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse0 + 6)) continue;
+                    if (key == KeyCode.None || key == KeyCode.Escape || (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6)) continue;
                     if (!BepInEx.UnityInput.Current.GetKeyDown(key)) continue;
 
                     var shortcut = new KeyboardShortcut(key);
